@@ -1,0 +1,19 @@
+using System.Text.Json;
+
+using IntegrationHost.WorkflowDesigner.Core.Mutations;
+using IntegrationHost.WorkflowDesigner.Core.Projection;
+using IntegrationHost.WorkflowDesigner.Core.Validation;
+using IntegrationHost.WorkflowDesigner.Core.Workflow;
+
+namespace IntegrationHost.WorkflowDesigner.Core;
+
+
+/// <summary>
+/// Result of building one service bus setting change: the status, the change set, the candidate
+/// document state and the diagnostic, carried together.
+/// </summary>
+internal sealed record AzureServiceBusSettingBuildResult(
+    AzureServiceBusSettingBuildStatus Status,
+    WorkflowChangeSet ChangeSet,
+    WorkflowDocumentState CandidateState,
+    WorkflowDiagnostic Diagnostic);

@@ -1,0 +1,10 @@
+namespace IntegrationHost.WorkflowDesigner.Core.Commands;
+
+/// <summary>
+/// ExpectedActionsJson holds the actions expected before MutationJson is applied.
+/// </summary>
+public sealed record MutateActivityAppendLineV1(
+    Guid ActivitySettingId,
+    Guid TransformerHostSettingId,
+    string ExpectedActionsJson,
+    string MutationJson);

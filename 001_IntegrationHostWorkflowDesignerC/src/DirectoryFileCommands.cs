@@ -1,0 +1,20 @@
+using IntegrationHost.WorkflowDesigner.Contracts;
+using Newtonsoft.Json.Linq;
+
+namespace IntegrationHost.WorkflowDesigner.Core;
+
+internal enum DirectoryFileSettingBuildStatus
+{
+    Ready,
+    NoChange,
+    Rejected
+}
+
+/// <summary>
+/// Diagnostic is non-nullable, so every status carries one, Ready included.
+/// </summary>
+internal sealed record DirectoryFileSettingBuildResult(
+    DirectoryFileSettingBuildStatus Status,
+    WorkflowChangeSet? ChangeSet,
+    WorkflowDocumentState? CandidateState,
+    WorkflowDiagnostic Diagnostic);

@@ -1,0 +1,14 @@
+using System;
+using MessageEditor.Bridge;
+using DravaZo.MessageStructure;
+
+namespace MessageEditor;
+
+public class EditorInitialization
+{
+    /// <summary>
+    /// A factory, so the message is fetched when needed rather than at construction.
+    /// </summary>
+    public Func<IMessage> Message { get; set; }
+    public bool IsMasterContainer { get; set; }
+}
