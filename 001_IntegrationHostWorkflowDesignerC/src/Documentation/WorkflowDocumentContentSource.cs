@@ -10,5 +10,5 @@ public sealed record WorkflowDocumentContentSource(
     string Label,
     WorkflowDocumentValue Value,
     string? When,
-    string Note,
+    string? Note = null,
     bool Otherwise = false);

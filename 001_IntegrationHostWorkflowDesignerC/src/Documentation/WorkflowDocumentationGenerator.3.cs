@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 using DravaZo.MessageParsers;
-using DravaZo.WorkflowConditionSets;
 using DravaZo.WorkflowExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -21,7 +20,7 @@ public static partial class WorkflowDocumentationGenerator
             var settingName = SettingName(setting);
             // Guid.Empty stands in when Id is missing or cannot be parsed. It is used both for the
             // section and for the result reference.
-            var guid = TryGuid(setting, nameof(FilterableSetting.Id), out var parsedGuid)
+            var guid = TryGuid(setting, "Id", out var parsedGuid)
                 ? parsedGuid
                 : Guid.Empty;
             // The step number keeps anchors unique across activities. Pre-filter step anchors are
@@ -29,8 +28,8 @@ public static partial class WorkflowDocumentationGenerator
             var anchor = "wfdoc-step-" + number.ToString(CultureInfo.InvariantCulture);
             // DisableNotAvailable overrides Disabled, so a setting that cannot be disabled is
             // never shown as disabled even if its Disabled flag is true.
-            var isDisabled = Bool(setting, nameof(FilterableSetting.Disabled), false)
-                && !Bool(setting, nameof(FilterableSetting.DisableNotAvailable), false);
+            var isDisabled = Bool(setting, "Disabled", false)
+                && !Bool(setting, "DisableNotAvailable", false);
             var facts = new List<WorkflowDocumentFact>();
             var blocks = new List<WorkflowDocumentBlock>();
             var valueSteps = new List<WorkflowDocumentBlock>();
@@ -257,7 +256,7 @@ public static partial class WorkflowDocumentationGenerator
                 // The diagram-style logic block is only used when some card is more than plain
                 // assignments and the card count stays within MaximumLogicNodes. Otherwise the
                 // steps block alone carries the detail.
-                if (cards.Any(node => node.Kind != WorkflowDocumentLogicNodeKind.Assignments)
+                if (cards.Any(node => node.Kind != WorkflowDocumentLogicKind.Step)
                     && cardCount <= MaximumLogicNodes)
                 {
                     logicBlock = new("Transformer logic", "Each box summarises the steps at that point; the detail follows below.", cards);
@@ -288,7 +287,7 @@ public static partial class WorkflowDocumentationGenerator
             // content rows are built.
             if (typeName == "CodeSenderSetting")
             {
-                var code = DescribeCode(setting).Code;
+                var code = DescribeCode(setting).Detail ?? "";
                 AddCodeAssignments(setting, code, null, false, origin);
                 // A code activity with no code that still sets variables through transformers is
                 // described as shared logic. The disabled prefix is rebuilt here because the whole
@@ -341,8 +340,8 @@ public static partial class WorkflowDocumentationGenerator
 
             // A message-type label is shown only when the message is summarised and the template
             // is not blank.
-            var type = summariseMessage && Str(setting, nameof(Setting.MessageTemplate)).Trim().Length > 0
-                ? MessageTypeLabel(Int(setting, nameof(Setting.MessageType), 0)) : "";
+            var type = summariseMessage && Str(setting, "MessageTemplate").Trim().Length > 0
+                ? MessageTypeLabel(Int(setting, "MessageType", 0)) : "";
             if (filter is not null)
             {
                 // diagram.Count is taken before the stage is added below, so it is the index this
@@ -408,7 +407,7 @@ public static partial class WorkflowDocumentationGenerator
                 // isDisabled.
                 if (whole.Groups[1].Value.Equals(receiverId.ToString("D"), StringComparison.OrdinalIgnoreCase)
                     && whole.Groups[2].Value.Equals("inbound", StringComparison.OrdinalIgnoreCase)
-                    && !Bool(setting, nameof(FilterableSetting.Disabled), false))
+                    && !Bool(setting, "Disabled", false))
                 {
                     forwarders.Add(SettingName(setting));
                 }
@@ -439,18 +438,18 @@ public static partial class WorkflowDocumentationGenerator
             // Returns null when there is no Filters id or the id is not in settingsById. A filter
             // whose condition is empty also returns null, but any pre-filter transformer steps
             // have already been added to blocks by then.
-            if (!TryGuid(setting, nameof(Setting.Filters), out var filterId)
+            if (!TryGuid(setting, "Filters", out var filterId)
                 || !settingsById.TryGetValue(filterId, out var filter))
             {
                 return null;
             }
 
             var condition = BuildCondition(
-                filter[nameof(FilterableSetting.Filters)] as JArray,
+                filter["Filters"] as JArray,
                 accepts,
                 ReferenceEquals(setting, receiver) ? UseAccept : UseRuns + SettingName(setting),
                 filter);
-            if (filter[nameof(FilterableSetting.Transformers)] is JArray preferred && preferred.Count > 0)
+            if (filter["Transformers"] is JArray preferred && preferred.Count > 0)
             {
                 blocks.Add(new WorkflowDocumentStepsBlock("Before the filter is checked",
                     null,
@@ -602,27 +601,27 @@ public static partial class WorkflowDocumentationGenerator
             // The first flag that is set wins, so this order decides the mode. For example, a
             // receiver with both ReturnApplicationAccept and ReturnApplicationReject set replies
             // with an accept. ReturnNoResponse overrides every other flag.
-            if (!HasResponse(setting) || Bool(setting, nameof(Setting.ReturnNoResponse), false))
+            if (!HasResponse(setting) || Bool(setting, "ReturnNoResponse", false))
             {
                 return ResponseMode.None;
             }
 
-            if (Bool(setting, nameof(WorkflowReceiverSetting.ReturnApplicationAccept), false))
+            if (Bool(setting, "ReturnApplicationAccept", false))
             {
                 return ResponseMode.Accept;
             }
 
-            if (Bool(setting, nameof(WorkflowReceiverSetting.ReturnApplicationReject), false))
+            if (Bool(setting, "ReturnApplicationReject", false))
             {
                 return ResponseMode.Reject;
             }
 
-            if (Bool(setting, nameof(WorkflowReceiverSetting.ReturnApplicationError), false))
+            if (Bool(setting, "ReturnApplicationError", false))
             {
                 return ResponseMode.Error;
             }
 
-            if (Bool(setting, nameof(WorkflowReceiverSetting.ReturnResponseFromActivity), false))
+            if (Bool(setting, "ReturnResponseFromActivity", false))
             {
                 return ResponseMode.FromActivity;
             }
@@ -630,7 +629,7 @@ public static partial class WorkflowDocumentationGenerator
             // ReturnCustomResponse counts as true when missing, but only on HTTP receivers. An
             // HTTP receiver with no flags set replies with a custom response; MLLP and web-service
             // receivers with no flags send no reply.
-            return Bool(setting, nameof(WorkflowReceiverSetting.ReturnCustomResponse),
+            return Bool(setting, "ReturnCustomResponse",
                 ShortType(setting) == "HttpReceiverSetting") ? ResponseMode.Custom : ResponseMode.None;
         }
     }

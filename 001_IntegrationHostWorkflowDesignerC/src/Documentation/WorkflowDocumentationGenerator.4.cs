@@ -176,10 +176,10 @@ public static partial class WorkflowDocumentationGenerator
             {
                 var owner = TryGuid(assignment, "Id", out var id) && owners.TryGetValue(id, out var value) ? value : null;
                 var owningSetting = owner == null ? "" : SettingName(owner);
-                Box(assignment, owner == null ? "a filter" : owner == receiver ? "the receiver's filter" : $"the filter of “{owningSetting}”");
+                RecordConditionSetUse(assignment, owner == null ? "a filter" : owner == receiver ? "the receiver's filter" : $"the filter of “{owningSetting}”");
                 foreach (var transformer in (assignment["Transformers"] as JArray)?.OfType<JObject>()
                     ?? Enumerable.Empty<JObject>())
-                    Box(transformer, owner == null ? "a condition" : $"a condition in “{owningSetting}”");
+                    RecordConditionSetUse(transformer, owner == null ? "a condition" : $"a condition in “{owningSetting}”");
             }
         }
 

@@ -1,8 +1,6 @@
 using System.Text.RegularExpressions;
 using DravaZo.MessageParsers;
-using DravaZo.WorkflowConditionSets;
 using DravaZo.WorkflowExpressions;
-using IntegrationHost.WorkflowDesigner.Core.Preview;
 using Newtonsoft.Json.Linq;
 
 namespace IntegrationHost.WorkflowDesigner.Core.Documentation;
@@ -107,7 +105,8 @@ public static partial class WorkflowDocumentationGenerator
             TraceScope? trace = null)
         {
             var root = new List<WorkflowDocumentStep>();
-            var open = new Stack<(WorkflowDocumentGroupKind Kind, string Anchor, WorkflowDocumentCondition? Condition, WorkflowDocumentValue? Over, List<WorkflowDocumentStep> Steps)>();
+            var scope = new GroupScope { open = new(), root = root, builder = this };
+            var open = scope.open;
 
             foreach (var row in rows.OfType<JObject>())
             {
@@ -124,7 +123,7 @@ public static partial class WorkflowDocumentationGenerator
                         // The loop path is read in the loop usage context. Afterwards the context
                         // is set to UseValue, whatever it was before.
                         usageContext = UseLoop;
-                        open.Push((WorkflowDocumentGroupKind.ForEach, NextGroupAnchor(anchor), null, SourceValue(row, "FromPath", source, sample: true), []));
+                        open.Push((WorkflowDocumentGroupKind.ForEach, NextGroupAnchor(anchor), null, SourceValue(row, "FromPath", source, alwaysNameSource: true), []));
                         usageContext = UseValue;
                         break;
                     case "EndConditionalTransformerAction":
@@ -132,7 +131,7 @@ public static partial class WorkflowDocumentationGenerator
                         // An end or next marker with no open group is ignored rather than failing.
                         if (open.Count > 0)
                         {
-                            CloseTop();
+                            scope.CloseGroup();
                         }
                         break;
                     case "CreateMappingTransformerAction":
@@ -150,15 +149,15 @@ public static partial class WorkflowDocumentationGenerator
                             EnumInt(row, "ToDirection", DirectionNames, target.Direction),
                             Int(row, "ToType", 0),
                             target);
-                        var fromValue = SourceValue(row, "FromPath", source, sample: false);
-                        Current().Add(new WorkflowDocumentValueStep(toValue, fromValue, mappingNotes));
+                        var fromValue = SourceValue(row, "FromPath", source, alwaysNameSource: false);
+                        scope.CurrentBody().Add(new WorkflowDocumentValueStep(toValue, fromValue, mappingNotes));
                         // Only mappings to a plain path with no source label are traced.
                         if (trace?.Mappings != null && toValue.SourceLabel == null && toValue.Kind == WorkflowDocumentValueKind.Path)
                         {
                             trace.Mappings.Add(new WorkflowDocumentContentRow(
                                 toValue.PlainText,
                                 toValue.FriendlyName,
-                                [new WorkflowDocumentContentSource(null, fromValue, Condition(), Repeated() ? "repeated for each item" : null)],
+                                [new WorkflowDocumentContentSource(null, fromValue, scope.ActiveCondition(), scope.InLoop() ? "repeated for each item" : null)],
                                 mappingNotes));
                         }
                         break;
@@ -169,8 +168,8 @@ public static partial class WorkflowDocumentationGenerator
                         {
                             variableNotes.Add($"“{sample}” when empty");
                         }
-                        var variableFrom = SourceValue(row, "FromPath", source, sample: false);
-                        Current().Add(new WorkflowDocumentValueStep(
+                        var variableFrom = SourceValue(row, "FromPath", source, alwaysNameSource: false);
+                        scope.CurrentBody().Add(new WorkflowDocumentValueStep(
                             new WorkflowDocumentValue(WorkflowDocumentValueKind.Variable, Text(Str(row, "VariableName")), null, null),
                             variableFrom,
                             variableNotes));
@@ -180,18 +179,18 @@ public static partial class WorkflowDocumentationGenerator
                             // GroupSharedFilters uses that origin to find which fields a stage
                             // assigns.
                             AddAssignment(Str(row, "VariableName"),
-                                new Assignment(variableFrom, variableNotes, Condition(), Repeated(), trace.Origin, trace.OriginWhen));
+                                new Assignment(variableFrom, variableNotes, scope.ActiveCondition(), scope.InLoop(), trace.Origin, trace.OriginWhen));
                         }
                         break;
                     case "AppendLineTransformerAction":
-                        Current().Add(new WorkflowDocumentTextStep(WorkflowDocumentTextStepKind.AppendLine,
+                        scope.CurrentBody().Add(new WorkflowDocumentTextStep(WorkflowDocumentTextStepKind.AppendLine,
                             "Adds a line to the message",
                             ParseText(Str(row, "FromPath")),
                             null));
                         break;
                     case "NotificationTransformerAction":
                         var critical = Bool(row, "Critical", false);
-                        Current().Add(new WorkflowDocumentTextStep(WorkflowDocumentTextStepKind.Notification,
+                        scope.CurrentBody().Add(new WorkflowDocumentTextStep(WorkflowDocumentTextStepKind.Notification,
                             critical ? "Raises a critical notification" : "Raises a notification",
                             ParseText(Str(row, "FromPath")),
                             null));
@@ -203,14 +202,14 @@ public static partial class WorkflowDocumentationGenerator
                         {
                             break;
                         }
-                        Current().Add(new WorkflowDocumentTextStep(WorkflowDocumentTextStepKind.Comment, "", Text(comment.Trim()), null));
+                        scope.CurrentBody().Add(new WorkflowDocumentTextStep(WorkflowDocumentTextStepKind.Comment, "", Text(comment.Trim()), null));
                         break;
                     case "CodeTransformerAction":
                         var (title, detail) = DescribeCode(row);
-                        Current().Add(new WorkflowDocumentTextStep(WorkflowDocumentTextStepKind.Code, "Runs custom code", Text(title), detail));
+                        scope.CurrentBody().Add(new WorkflowDocumentTextStep(WorkflowDocumentTextStepKind.Code, "Runs custom code", Text(title), detail));
                         if (trace is not null)
                         {
-                            AddCodeAssignments(row, detail, Condition(), Repeated(), trace);
+                            AddCodeAssignments(row, detail, scope.ActiveCondition(), scope.InLoop(), trace);
                         }
                         break;
                     case "CustomTransformerAction":
@@ -222,8 +221,8 @@ public static partial class WorkflowDocumentationGenerator
                             ? ""
                             : string.Join("; ", settings.Properties()
                                 .Where(p => p.Value is JObject)
-                                .Select(RenderContent));
-                        Current().Add(new WorkflowDocumentTextStep(WorkflowDocumentTextStepKind.Custom,
+                                .Select(scope.MappingText));
+                        scope.CurrentBody().Add(new WorkflowDocumentTextStep(WorkflowDocumentTextStepKind.Custom,
                             $"Runs the custom transformer “{customName}”",
                             Text(parameters),
                             null));
@@ -231,7 +230,7 @@ public static partial class WorkflowDocumentationGenerator
                     default:
                         // Unrecognised rows are kept under their type name so they do not vanish
                         // from the document.
-                        Current().Add(new WorkflowDocumentTextStep(WorkflowDocumentTextStepKind.Unknown,
+                        scope.CurrentBody().Add(new WorkflowDocumentTextStep(WorkflowDocumentTextStepKind.Unknown,
                             "A step this document does not recognise",
                             Text(type),
                             null));
@@ -243,7 +242,7 @@ public static partial class WorkflowDocumentationGenerator
             // result.
             while (open.Count > 0)
             {
-                CloseTop();
+                scope.CloseGroup();
             }
             return root;
         }
@@ -409,7 +408,7 @@ public static partial class WorkflowDocumentationGenerator
                 var fullDetail = $"{title}{fullOver}";
                 // The full text is kept only when the shown one differs from it.
                 nodes.Add(new WorkflowDocumentLogicNode(
-                    group.Kind == WorkflowDocumentGroupKind.When ? WorkflowDocumentLogicKind.Condition : WorkflowDocumentLogicKind.Loop,
+                    group.Kind == WorkflowDocumentGroupKind.When ? WorkflowDocumentLogicKind.When : WorkflowDocumentLogicKind.ForEach,
                     Shorten(detail, 170),
                     group.Anchor,
                     SummarizeSteps(group.Steps))

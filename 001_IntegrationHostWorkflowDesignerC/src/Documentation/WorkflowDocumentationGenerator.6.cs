@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using DravaZo.WorkflowConditionSets;
 using DravaZo.WorkflowExpressions;
 using Newtonsoft.Json.Linq;
 
@@ -34,7 +33,8 @@ public static partial class WorkflowDocumentationGenerator
 
             // Later assignments win. The last initial or unconditional entry is the fallback, and
             // only the conditional entries after it can still override it.
-            var activeIndex = entries.FindLastIndex(e => e.IsInitial || e.When == null);
+            var lookup = new VariableLookup { name = name, origin = origin, depth = depth, builder = this, label = label };
+            var activeIndex = entries.FindLastIndex(e => lookup.IsFixedValue(e) || e.When == null);
             var selectedEntries = entries.Skip(activeIndex + 1).ToList();
             foreach (var alternative in selectedEntries.Take(2))
             {
@@ -45,7 +45,7 @@ public static partial class WorkflowDocumentationGenerator
                     alternative.Origin == origin ? null : alternative.OriginWhen,
                     alternative.When
                 }.Where(p => p != null));
-                parts.Add(ApplyAssignmentContent(alternative, conditions.Length == 0 ? null : conditions, false));
+                parts.Add(lookup.SourceOf(alternative, conditions.Length == 0 ? null : conditions, false));
             }
             if (selectedEntries.Count > 2)
             {
@@ -60,7 +60,7 @@ public static partial class WorkflowDocumentationGenerator
             {
                 // The flag marks this as the fallback when conditional alternatives are listed
                 // before it.
-                parts.Add(ApplyAssignmentContent(entries[activeIndex], null, selectedEntries.Count > 0));
+                parts.Add(lookup.SourceOf(entries[activeIndex], null, selectedEntries.Count > 0));
             }
             else
             {
@@ -388,7 +388,7 @@ public static partial class WorkflowDocumentationGenerator
             if (direction == 2)
                 return new(WorkflowDocumentValueKind.Text, ParseText(path), null, null);
             TryGuid(row, "FromSetting", out var setting);
-            return PathValue(path, setting, direction, Int(row, "FromType"),
+            return PathValue(path, setting, direction, Int(row, "FromType", 0),
                 alwaysNameSource ? (Guid.Empty, -1) : defaultSource);
         }
 
@@ -440,7 +440,7 @@ public static partial class WorkflowDocumentationGenerator
             bool hasCsvHeader = type == "DatabaseReceiverSetting" && direction == 0 ||
                                 type == "DatabaseSenderSetting" && direction == 0 ||
                                 row["MessageTypeOptions"] is JObject options &&
-                                Bool(options, "HasHeader");
+                                Bool(options, "HasHeader", false);
             if (!hasCsvHeader)
                 return null;
 

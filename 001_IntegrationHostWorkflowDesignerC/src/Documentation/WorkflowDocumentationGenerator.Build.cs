@@ -265,7 +265,7 @@ public static partial class WorkflowDocumentationGenerator
             // produced.
             if (!template.Contains("${", StringComparison.Ordinal) || WholeMessageExpression.IsMatch(template.Trim().TrimStart('$').TrimStart('{').TrimEnd('}')))
                 return rows; // a template that is only the message makes no claim about partial content
-            var kind = Int(setting, "MessageType");
+            var kind = Int(setting, "MessageType", 0);
             var located = kind switch
             {
                 1 or 8 => LocateHl7(template),

@@ -90,7 +90,7 @@ public static partial class WorkflowDocumentationGenerator
 
         // One assignment of a variable: its value and notes, the condition it is reached under, whether it is set in a
         // loop, the step it came from with that step's condition, and whether code may set it.
-        private sealed record Assignment(WorkflowDocumentValue Value, IReadOnlyList<string> Notes, string When, bool InLoop, string Origin, string OriginWhen, bool FromCode);
+        internal sealed record Assignment(WorkflowDocumentValue Value, IReadOnlyList<string> Notes, string When, bool InLoop, string Origin, string OriginWhen, bool FromCode = false);
 
         // The step being traced, its condition, and the content-mapping rows it assigns.
         private sealed record TraceScope(string Origin, string OriginWhen, List<WorkflowDocumentContentRow> Mappings);
@@ -110,7 +110,7 @@ public static partial class WorkflowDocumentationGenerator
             {
                 // A stack enumerates from the top, so reversing it joins the conditions from
                 // outermost to innermost, as in "A and B". Loops and empty conditions add nothing.
-                var parts = open.Reverse().Where(frame => frame.Kind == WorkflowDocumentGroupKind.If && frame.Condition is { IsEmpty: false })
+                var parts = open.Reverse().Where(frame => frame.Kind == WorkflowDocumentGroupKind.When && frame.Condition is { IsEmpty: false })
                     .Select(frame => DiagramConditionText(frame.Condition, false)).ToList();
                 // Null rather than an empty string when no If group applies.
                 return parts.Count == 0 ? null : string.Join(" and ", parts);
@@ -143,12 +143,12 @@ public static partial class WorkflowDocumentationGenerator
             internal bool NameStartsWith(string prefix) => name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
 
             // An assignment with no condition, loop or code behind it, and not limited to another step's route, holds one fixed value.
-            private bool IsFixedValue(Assignment assignment) => assignment.When == null && !assignment.InLoop && !assignment.FromCode && (assignment.OriginWhen == null || assignment.Origin == origin);
+            internal bool IsFixedValue(Assignment assignment) => assignment.When == null && !assignment.InLoop && !assignment.FromCode && (assignment.OriginWhen == null || assignment.Origin == origin);
 
             // The source an assignment gives a variable where it is used. A value that is just another variable is followed,
             // a few levels deep, to that variable's own assignment so the chain resolves to one value; otherwise notes mark
             // a value that code may set or that is the last one set in a loop.
-            private WorkflowDocumentContentSource SourceOf(Assignment assignment, string when, bool otherwise)
+            internal WorkflowDocumentContentSource SourceOf(Assignment assignment, string when, bool otherwise)
             {
                 var value = assignment.Value;
                 // Variable chains are followed only while depth is below 4. This bounds the

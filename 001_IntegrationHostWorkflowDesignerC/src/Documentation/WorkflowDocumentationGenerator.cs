@@ -181,7 +181,7 @@ public static partial class WorkflowDocumentationGenerator
 
     private static readonly string[] SystemVariablePrefixes = ["Counter(", "Rand(", "RecentDate(", "UpcomingDate(", "DataTable:"];
 
-    private static readonly Dictionary<string, (string[], string[], bool)> SetIdSegments
+    private static readonly Dictionary<string, (string[] Owners, string[], bool AlwaysWrite)> SetIdSegments
         = new(StringComparer.OrdinalIgnoreCase)
     {
         ["PID"] = ([], [], true),
@@ -237,7 +237,7 @@ public static partial class WorkflowDocumentationGenerator
         private readonly Guid receiverId;
         private readonly Dictionary<Guid, JObject> settingsById = [];
         private readonly List<WorkflowDocumentConnection> connections = [];
-        private readonly List<(int Position, List<(string Text, WorkflowDocumentConditionGroup Condition)> Conditions, HashSet<string> Parameters, string Reason)> filteredStages = [];
+        private readonly List<(int Index, List<(string Key, WorkflowDocumentConditionGroup Group)> Groups, HashSet<string> Fields, string Origin)> filteredStages = [];
         private bool receiverFiltered;
         private WorkflowDocumentCondition? receiverCondition;
         private bool anyActivityFiltered;
@@ -342,7 +342,7 @@ public static partial class WorkflowDocumentationGenerator
                     UponArrival => 1,
                     AfterValidation => stagesBeforeResponse,
                     _ => diagramStages.Count,
-                }, response.Value.Stage);
+                }, response.Value.Diagram);
             }
 
             var filtered = receiverFiltered ? "Messages that pass its filter" : "Each message";

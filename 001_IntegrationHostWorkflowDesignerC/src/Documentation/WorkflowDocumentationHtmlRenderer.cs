@@ -210,9 +210,12 @@ public static class WorkflowDocumentationHtmlRenderer
     {
         ArgumentNullException.ThrowIfNull(options);
         // The soup-theme-light class on the root selects the light palette rules. It also disables
-        // the designed dark-scheme media rule, which applies only when this class is absent.
-        return "<!DOCTYPE html>\n<html lang=\"en\"" + " class=\"soup-theme-light\"" + ">\n<head>\n<meta charset=\"utf-8\">\n<meta name=\"viewport\" content=\"width=device-width, initial-scale=1\">\n<title>"
-            + E(document.Title) + "</title>\n<style>\n" + GetStyleSheet(options) + "</style>\n</head>\n<body class=\"wfdoc-page wfdoc-page--designed\">\n"
+        // the designed dark-scheme media rule, which applies only when this class is absent. A
+        // dark theme takes the soup-theme-dark class, and its body leaves out the designed page
+        // class, whose rules keep the page light.
+        var dark = options.DarkTheme == true;
+        return "<!DOCTYPE html>\n<html lang=\"en\"" + (dark ? " class=\"soup-theme-dark\"" : " class=\"soup-theme-light\"") + ">\n<head>\n<meta charset=\"utf-8\">\n<meta name=\"viewport\" content=\"width=device-width, initial-scale=1\">\n<title>"
+            + E(document.Title) + "</title>\n<style>\n" + GetStyleSheet(options) + "</style>\n</head>\n<body class=\"wfdoc-page" + (dark ? "" : " wfdoc-page--designed") + "\">\n"
             + RenderBody(document, options) + "</body>\n</html>\n";
     }
 

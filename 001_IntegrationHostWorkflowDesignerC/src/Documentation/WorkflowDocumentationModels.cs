@@ -1,5 +1,3 @@
-using IntegrationHost.WorkflowDesigner.Core.Graph;
-
 namespace IntegrationHost.WorkflowDesigner.Core.Documentation
 {
     /// <summary>One stage shown in a workflow documentation diagram.</summary>
@@ -9,11 +7,14 @@ namespace IntegrationHost.WorkflowDesigner.Core.Documentation
         string Subtitle,
         string Anchor,
         bool Disabled,
-        string Condition,
-        IReadOnlyList<WorkflowDocumentDiagramDetail> Details,
+        string? Condition = null,
+        IReadOnlyList<WorkflowDocumentDiagramDetail>? Details = null,
         int Branch = 0,
         string? BranchCondition = null)
     {
+        /// <summary>A stage built without details has an empty list.</summary>
+        public IReadOnlyList<WorkflowDocumentDiagramDetail> Details { get; init; } = Details ?? [];
+
         /// <summary>
         /// Set only through an object initializer or a with-expression, so it stays out of the
         /// positional constructor and Deconstruct but still counts in record equality. It is null
@@ -29,21 +30,4 @@ namespace IntegrationHost.WorkflowDesigner.Core.Documentation
 
     /// <summary>One detail line beneath a diagram stage.</summary>
     public sealed record WorkflowDocumentDiagramDetail(string Text, string Anchor, int Depth = 0);
-}
-
-namespace IntegrationHost.WorkflowDesigner.Core.Commands
-{
-    /// <summary>Appends a new activity immediately after the specified anchor setting.</summary>
-    public sealed record AddActivityAfterV1(
-        Guid AnchorSettingId,
-        Guid NewActivitySettingId,
-        WorkflowBuiltInActivityKind ActivityKind = WorkflowBuiltInActivityKind.MllpSender,
-        int? InitialMessageType = null,
-        string? CustomActivitySettingJson = null);
-
-    /// <summary>Replaces one top-level activity while preserving graph attachment.</summary>
-    public sealed record ChangeActivityTypeV1(Guid SettingId, string ReplacementSettingJson);
-
-    /// <summary>Deletes one activity.</summary>
-    public sealed record DeleteActivityV1(Guid SettingId);
 }

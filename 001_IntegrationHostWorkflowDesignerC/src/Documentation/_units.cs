@@ -14,8 +14,8 @@ public sealed record WorkflowDocumentSection(
     string? Lead,
     IReadOnlyList<WorkflowDocumentFact> Facts,
     IReadOnlyList<WorkflowDocumentBlock> Blocks,
-    Guid? SettingId,
-    string? Note);
+    Guid? SettingId = null,
+    string? Note = null);
 
 /// <summary>A label and its text for the details of a section.</summary>
 public sealed record WorkflowDocumentFact(
