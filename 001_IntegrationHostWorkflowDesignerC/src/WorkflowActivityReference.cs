@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using DravaZo.WorkflowExpressions;
 
 namespace IntegrationHost.WorkflowDesigner.Core;
 

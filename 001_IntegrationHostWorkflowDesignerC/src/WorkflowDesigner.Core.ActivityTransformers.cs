@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using DravaZo.WorkflowExpressions;
 
 namespace IntegrationHost.WorkflowDesigner.Core;
 

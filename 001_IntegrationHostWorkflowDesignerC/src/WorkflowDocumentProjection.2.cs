@@ -38,7 +38,7 @@ internal sealed class WorkflowDocumentProjection
         var pattern = document["WorkflowPattern"] as JArray;
         if (pattern is null)
         {
-            diagnostics.Add(new WorkflowDiagnostic("document.workflowPattern.invalid", WorkflowDiagnosticSeverity.Error, "WorkflowPattern must be an array.", JsonPointer: "/WorkflowPattern", ProjectionSection: "WorkflowPattern"));
+            diagnostics.Add(new WorkflowDiagnostic("document.workflowPattern.invalid", WorkflowDiagnosticSeverity.Error, "WorkflowPattern must be an array.", JsonPointer: "/WorkflowPattern", FieldKey: "WorkflowPattern"));
             return new WorkflowDocumentProjection(settings, references, diagnostics);
         }
 
@@ -57,11 +57,11 @@ internal sealed class WorkflowDocumentProjection
             Guid? id = Guid.TryParse(rawId, out var parsed) ? parsed : null;
             if (string.IsNullOrWhiteSpace(rawId))
             {
-                diagnostics.Add(new WorkflowDiagnostic("setting.id.missing", WorkflowDiagnosticSeverity.Error, "A workflow setting is missing its Id.", JsonPointer: pointer + "/Id", ProjectionSection: "Id"));
+                diagnostics.Add(new WorkflowDiagnostic("setting.id.missing", WorkflowDiagnosticSeverity.Error, "A workflow setting is missing its Id.", JsonPointer: pointer + "/Id", FieldKey: "Id"));
             }
             else if (!id.HasValue)
             {
-                diagnostics.Add(new WorkflowDiagnostic("setting.id.invalid", WorkflowDiagnosticSeverity.Error, $"Workflow setting Id '{rawId}' is not a GUID.", JsonPointer: pointer + "/Id", ProjectionSection: "Id"));
+                diagnostics.Add(new WorkflowDiagnostic("setting.id.invalid", WorkflowDiagnosticSeverity.Error, $"Workflow setting Id '{rawId}' is not a GUID.", JsonPointer: pointer + "/Id", FieldKey: "Id"));
             }
             var typeName = setting["$type"]?.ToString() ?? string.Empty;
             // Entries without a valid Id are still kept, so PatternIndex always equals the
@@ -144,7 +144,7 @@ internal sealed class WorkflowDocumentProjection
         {
             // Every role is reset first so that only the root and reachability passes below can
             // raise a setting to RootActivity or ChildActivity.
-            entry.Role = entry.IsSupport ? WorkflowSettingRole.Support : WorkflowSettingRole.StandaloneNonReceiver;
+            entry.Role = entry.IsSupport ? WorkflowSettingRole.Support : WorkflowSettingRole.Unreachable;
         }
         foreach (var root in receivers)
         {
@@ -242,7 +242,7 @@ internal sealed class WorkflowDocumentProjection
         {
             if (activities[index].Type != JTokenType.String || !Guid.TryParse(activities[index].Value<string>(), out var childId)) continue;
             // A child is marked only when it matches exactly one setting and exactly one reference
-            // names it; duplicated or multiply-referenced children keep the StandaloneNonReceiver
+            // names it; duplicated or multiply-referenced children keep the Unreachable
             // role, and so does anything reachable only through them.
             if (!settingsById.TryGetValue(childId, out var matches) || matches.Count != 1 || !referencesByChildId.TryGetValue(childId, out var references) || references.Count != 1) continue;
             var child = matches[0];

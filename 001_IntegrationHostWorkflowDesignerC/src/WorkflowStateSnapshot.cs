@@ -357,5 +357,5 @@ public sealed class WorkflowDraftEnvelopeReadResult
                 code,
                 WorkflowDiagnosticSeverity.Error,
                 message,
-                source: "Core")]);
+                Source: "Core")]);
 }

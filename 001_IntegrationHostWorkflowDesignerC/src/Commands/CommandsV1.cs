@@ -1,5 +1,4 @@
 using System;
-using IntegrationHost.WorkflowDesigner.Core.Updater;
 
 namespace IntegrationHost.WorkflowDesigner.Core.Commands;
 

@@ -1,10 +1,5 @@
 using System;
 using System.Collections.Generic;
-using IntegrationHost.Core.Sourcing;
-using IntegrationHost.Core.Transformation;
-using IntegrationHost.Workflows.V2.Builtins;
-using DravaZo.WorkflowExpressions.TransformerCatalogue;
-using IntegrationHost.WorkflowDesigner.Core.Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

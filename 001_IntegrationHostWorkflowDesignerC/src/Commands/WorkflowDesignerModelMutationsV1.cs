@@ -1,4 +1,3 @@
-using DravaZo.WorkflowExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
