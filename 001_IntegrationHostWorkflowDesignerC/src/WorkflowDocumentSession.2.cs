@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using DravaZo.WorkflowConditionSets;
-using DravaZo.WorkflowExpressions;
 using IntegrationHost.WorkflowDesigner.Core.Commands;
 
 namespace IntegrationHost.WorkflowDesigner.Core

@@ -63,7 +63,7 @@ public sealed partial class WorkflowDocumentSession
             // The version always advances on a real cancel, which makes every outstanding preview
             // stale.
             lastHandEditVersion = ++version;
-            return Result(WorkflowOperationStatus.Applied, diagnostics: state.Projection.Diagnostics);
+            return Result(WorkflowOperationStatus.Applied, null, state.Projection.Diagnostics);
         }
     }
 
@@ -287,7 +287,8 @@ public sealed partial class WorkflowDocumentSession
             {
                 return Result(
                     WorkflowOperationStatus.NoChange,
-                    diagnostics: state.Projection.Diagnostics);
+                    null,
+                    state.Projection.Diagnostics);
             }
 
             WorkflowChangeSet changeSet;
@@ -360,7 +361,7 @@ public sealed partial class WorkflowDocumentSession
                 version,
                 envelope,
                 new WorkflowExecutionOptions(),
-                WorkflowCommandPreviewStatus.Changed,
+                WorkflowCommandPreviewStatus.Ready,
                 changeSet,
                 candidateState,
                 candidateState.Projection.Diagnostics);
@@ -518,6 +519,8 @@ public sealed partial class WorkflowDocumentSession
                 envelope,
                 options,
                 WorkflowCommandPreviewStatus.Rejected,
+                null!,
+                null!,
                 diagnostics: new[]
                 {
                     Diagnostic("command.envelope.invalid", exception.Message)
@@ -611,10 +614,10 @@ public sealed partial class WorkflowDocumentSession
             // A no-op returns before the exhaustion check, so it still succeeds when the version
             // can no longer advance.
             if (preview.Status == WorkflowCommandPreviewStatus.NoChange)
-                return Result(WorkflowOperationStatus.NoChange, diagnostics: preview.Diagnostics);
+                return Result(WorkflowOperationStatus.NoChange, null, preview.Diagnostics);
 
-            if (preview.Status != WorkflowCommandPreviewStatus.Changed || preview.ChangeSet is null || preview.CandidateState is null)
-                return Result(WorkflowOperationStatus.Rejected, diagnostics: preview.Diagnostics);
+            if (preview.Status != WorkflowCommandPreviewStatus.Ready || preview.ChangeSet is null || preview.CandidateState is null)
+                return Result(WorkflowOperationStatus.Rejected, null, preview.Diagnostics);
 
             if (version == long.MaxValue)
                 return Result(

@@ -1,5 +1,3 @@
-using IntegrationHost.WorkflowDesigner.Core.Json;
-using IntegrationHost.WorkflowDesigner.Core.Mcp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -438,7 +436,7 @@ public sealed partial class WorkflowDocumentSession
                 envelope.HistoryCursor,
                 envelope.HistoryLimit,
                 envelope.SessionVersion,
-                resetVersions: false,
+                allowHistoricalCustomTransformerCatalogReplay: false,
                 draftEnvelopeExtensionData: extensionData);
             return new WorkflowDraftRestoreResult(
                 WorkflowDraftReadStatus.Success,
@@ -521,7 +519,7 @@ public sealed partial class WorkflowDocumentSession
             0,
             envelope.HistoryLimit,
             0,
-            resetVersions: true);
+            allowHistoricalCustomTransformerCatalogReplay: true);
         var validated = new List<WorkflowChangeSet>(envelope.History.Count);
         for (int index = 0; index < envelope.History.Count; index++)
         {
@@ -576,7 +574,7 @@ public sealed partial class WorkflowDocumentSession
                 preview = replaySession.Preview(command, options);
             }
 
-            if (preview.Status != WorkflowOperationStatus.ReadyToApply || preview.ChangeSet is null)
+            if (preview.Status != WorkflowCommandPreviewStatus.Ready || preview.ChangeSet is null)
             {
                 var reason = preview.Diagnostics.FirstOrDefault()?.Message ?? "The command was not ready.";
                 diagnostic = DraftDiagnostic(

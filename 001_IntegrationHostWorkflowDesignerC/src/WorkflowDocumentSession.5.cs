@@ -1,4 +1,3 @@
-using DravaZo.WorkflowConditionSets;
 using IntegrationHost.WorkflowDesigner.Core.Commands;
 using Newtonsoft.Json.Linq;
 
@@ -97,7 +96,7 @@ namespace IntegrationHost.WorkflowDesigner.Core
                 // earlier effects. If any apply fails, the whole batch is rejected and nothing is
                 // kept.
                 var applied = replay.Apply(childPreview);
-                if (applied.Status != WorkflowCommandPreviewStatus.Ready ||
+                if (applied.Status != WorkflowOperationStatus.Applied ||
                     applied.ChangeSet == null)
                 {
                     return CreatePreview(
@@ -269,7 +268,7 @@ namespace IntegrationHost.WorkflowDesigner.Core
                 code,
                 WorkflowDiagnosticSeverity.Error,
                 message,
-                Subject: "Draft");
+                Source: "Draft");
         /// <summary>
         /// The payload is validated before the group check, so a malformed payload is reported as a
         /// payload error even when a group was also supplied.

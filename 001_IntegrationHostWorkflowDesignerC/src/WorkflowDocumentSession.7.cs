@@ -1,8 +1,6 @@
 using DravaZo.MessageParsers;
 
-using DravaZo.WorkflowConditionSets;
 
-using DravaZo.WorkflowExpressions;
 
 using IntegrationHost.WorkflowDesigner.Core.Commands;
 

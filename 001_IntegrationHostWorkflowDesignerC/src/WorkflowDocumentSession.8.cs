@@ -1,5 +1,4 @@
 using IntegrationHost.WorkflowDesigner.Core.Commands;
-using IntegrationHost.WorkflowExpressions.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -37,7 +36,7 @@ public sealed partial class WorkflowDocumentSession
         // A setting does not have to be an activity to be toggled.
         if (!state.Projection.TryResolveLogicalActivity(
                 settingId,
-                requireActivity: false,
+                requireChild: false,
                 out setting,
                 out settingDiagnostic)
             || setting is null)
@@ -144,12 +143,14 @@ public sealed partial class WorkflowDocumentSession
                 WorkflowChangeScope.Document,
                 WorkflowChangeKind.Add,
                 pointer,
-                replacement);
+                replacement,
+                null);
             inverse = new WorkflowChangeOperation(
                 WorkflowChangeScope.Document,
                 WorkflowChangeKind.Remove,
                 pointer,
-                OldValueJson: replacement);
+                valueJson: null,
+                expectedJson: replacement);
         }
         else
         {
@@ -447,7 +448,7 @@ public sealed partial class WorkflowDocumentSession
         var anchorSettingId = beforeSettingId ?? afterSettingId!.Value;
         if (!state.Projection.TryResolveLogicalActivity(
                 movedSettingId,
-                requireActivity: true,
+                requireChild: true,
                 out var movedSetting,
                 out var movedSettingDiagnostic)
             || movedSetting is null)
@@ -463,7 +464,7 @@ public sealed partial class WorkflowDocumentSession
 
         if (!state.Projection.TryResolveLogicalActivity(
                 anchorSettingId,
-                requireActivity: true,
+                requireChild: true,
                 out var anchorSetting,
                 out var anchorSettingDiagnostic)
             || anchorSetting is null)
@@ -687,8 +688,8 @@ public sealed partial class WorkflowDocumentSession
         WorkflowCommandEnvelope envelope,
         WorkflowExecutionOptions options,
         WorkflowCommandPreviewStatus status,
-        WorkflowChangeSet? changeSet,
-        WorkflowDocumentState? candidate,
+        WorkflowChangeSet? changeSet = null,
+        WorkflowDocumentState? stateAfterPreview = null,
         params WorkflowDiagnostic[] diagnostics)
     {
         // The cast is required. Passing the array uncast would bind back to this params overload
@@ -698,7 +699,7 @@ public sealed partial class WorkflowDocumentSession
             options,
             status,
             changeSet,
-            candidate,
+            stateAfterPreview,
             (IEnumerable<WorkflowDiagnostic>)diagnostics);
     }
 
@@ -881,7 +882,7 @@ public sealed partial class WorkflowDocumentSession
 
     private WorkflowOperationResult Result(
         WorkflowOperationStatus status,
-        WorkflowChangeSet? changeSet,
+        WorkflowChangeSet? changeSet = null,
         params WorkflowDiagnostic[] diagnostics)
     {
         // The cast selects the IEnumerable overload. Without it this call would resolve to itself.

@@ -713,7 +713,7 @@ public sealed partial class WorkflowDocumentSession
                     preview.Diagnostics.ToArray());
             }
 
-            if (preview.Status != WorkflowCommandPreviewStatus.Valid
+            if (preview.Status != WorkflowCommandPreviewStatus.Ready
                 || preview.ChangeSet is null
                 || preview.CandidateState is null)
             {
