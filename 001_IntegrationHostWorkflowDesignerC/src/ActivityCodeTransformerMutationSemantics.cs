@@ -69,8 +69,8 @@ internal static class ActivityCodeTransformerMutationSemantics
         if (!TryParseMutation(command.MutationJson, out var mutation) || mutation is null)
             return Rejected("command.codeTransformer.mutation.invalid", "MutationJson must contain exactly one supported Code Transformer add, edit, delete, or move operation.", command.TransformerHostSettingId);
 
-        // Synthetic alert activities are excluded, so they cannot own a Code Transformer host.
-        if (!state.Projection.TryResolveLogicalActivity(command.ActivitySettingId, includeSyntheticAlerts: false, out WorkflowSettingEntry? activity, out WorkflowDiagnostic? failure) || activity is null)
+        // A root activity or a reachable child activity may own the Code Transformer host.
+        if (!state.Projection.TryResolveLogicalActivity(command.ActivitySettingId, requireChild: false, out WorkflowSettingEntry? activity, out WorkflowDiagnostic? failure) || activity is null)
             return new ActivityCodeTransformerMutationBuildResult(ActivityCodeTransformerMutationBuildStatus.Rejected, null, null, failure);
         if (state.Document["WorkflowPattern"] is not JArray workflowPattern) return Rejected("command.codeTransformer.document.invalid", "WorkflowPattern must be an array.", command.ActivitySettingId, "/WorkflowPattern");
         if (!ActivityMappingMutationSemantics.TryResolvePrivateActivityTransformerHost(workflowPattern, activity, command.TransformerHostSettingId, out var host, out var hostFailure) || host is null)
@@ -527,5 +527,5 @@ internal static class ActivityCodeTransformerMutationSemantics
     private static string GetDescription(ActivityCodeTransformerMutationKind kind) => kind switch { ActivityCodeTransformerMutationKind.Add => "Add Code transformer", ActivityCodeTransformerMutationKind.Delete => "Delete Code transformer", ActivityCodeTransformerMutationKind.Move => "Move Code transformer", ActivityCodeTransformerMutationKind.Edit => "Edit Code transformer", _ => "Mutate Code transformer" };
     private static ActivityCodeTransformerMutationBuildResult Rejected(string code, string message, Guid? settingId = null, string? jsonPointer = null) => new(ActivityCodeTransformerMutationBuildStatus.Rejected, null, null, Diagnostic(code, message, settingId, jsonPointer));
     private static WorkflowDiagnostic Diagnostic(string code, string message, Guid? settingId = null, string? jsonPointer = null)
-        => new(code, WorkflowDiagnosticSeverity.Error, message, settingId, jsonPointer, SourcePath: "Command");
+        => new(code, WorkflowDiagnosticSeverity.Error, message, settingId, jsonPointer, Source: "Command");
 }

@@ -199,7 +199,7 @@ internal static class ActivityCustomTransformerMutationSemantics
             var changeSet = WorkflowLegacyMutation.BuildChangeSet(
                 commandId,
                 description,
-                undoGroupId: null,
+                historyGroupId: null,
                 state.Document,
                 state.EditorState,
                 nextState.Document,
@@ -229,7 +229,7 @@ internal static class ActivityCustomTransformerMutationSemantics
                 commandKind,
                 publicPayload.ToString(Formatting.None),
                 description,
-                undoGroupId: null,
+                historyGroupId: null,
                 changeSet.ForwardOperations,
                 changeSet.InverseOperations,
                 changeSet.AffectedSettingIds,

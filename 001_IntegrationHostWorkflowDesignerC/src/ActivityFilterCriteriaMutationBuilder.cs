@@ -4,31 +4,6 @@ using Newtonsoft.Json.Linq;
 
 namespace IntegrationHost.WorkflowDesigner.Core;
 
-internal enum ActivityFilterCriteriaMutationKind
-{
-    UpdateFilter,
-    AddFilter,
-    DeleteFilter,
-    MoveFilter,
-    WrapFilterInGroup,
-    InsertFilterInGroup,
-    AppendRowToGroup,
-    UnwrapFilterGroup,
-    UpdateStarter,
-    UpdateVariableFilter
-}
-
-internal enum ActivityFilterCriteriaMutationBuildStatus
-{
-    Success,
-    VersionMissing,
-    VersionInvalid,
-    VersionMismatch,
-    ActivityNotFound,
-    CriteriaMalformed,
-    InvalidMutation
-}
-
 /// <summary>
 /// Parsed form of one edit request; which of the nullable fields carry data depends on Kind, so
 /// callers should read only those the kind uses.

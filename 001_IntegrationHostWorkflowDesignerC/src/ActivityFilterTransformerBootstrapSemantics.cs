@@ -92,9 +92,8 @@ internal static class ActivityFilterTransformerBootstrapSemantics
             return Rejected("command.filterTransformer.mutation.invalid", "The bootstrap command accepts only an exact Transformer add mutation.", command.FilterHostSettingId);
         }
 
-        // Only the activity itself is resolved; descendants are excluded, so a nested setting ID
-        // cannot stand in for the activity.
-        if (!state.Projection.TryResolveLogicalActivity(command.ActivitySettingId, includeDescendants: false, out var activityEntry, out var activityDiagnostic) ||
+        // A root activity or a reachable child activity may own the filter host.
+        if (!state.Projection.TryResolveLogicalActivity(command.ActivitySettingId, requireChild: false, out var activityEntry, out var activityDiagnostic) ||
             activityEntry == null)
         {
             return new ActivityFilterTransformerBootstrapBuildResult(ActivityFilterTransformerBootstrapBuildStatus.Rejected, null, null, activityDiagnostic!);

@@ -890,7 +890,7 @@ internal static class ActivityMappingMutationSemantics
         rootEntry = null!;
         childBoundary = 0;
         error = string.Empty;
-        if (activityEntry.Role == WorkflowSettingRole.ReceiverRoot)
+        if (activityEntry.Role == WorkflowSettingRole.RootActivity)
         {
             rootEntry = activityEntry;
             if (ShouldContinuePastReceiver(activityEntry.Setting))
@@ -903,7 +903,7 @@ internal static class ActivityMappingMutationSemantics
         if (activityEntry.SettingId == null ||
             !state.Projection.TryGetSingleReference(activityEntry.SettingId.Value, out var reference) ||
             reference == null ||
-            reference.Parent.Role != WorkflowSettingRole.ReceiverRoot)
+            reference.Parent.Role != WorkflowSettingRole.RootActivity)
         {
             error = "Mapping sources require the current activity to be the receiver root or one of its direct activities.";
             return false;

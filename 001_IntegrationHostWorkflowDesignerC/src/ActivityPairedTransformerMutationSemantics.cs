@@ -245,14 +245,16 @@ internal static class ActivityPairedTransformerMutationSemantics
 
         if (!state.Projection.TryResolveLogicalActivity(
                 command.ActivitySettingId,
-                allowIntegrationActivity: false,
+                requireChild: false,
                 out var activityEntry,
                 out var activityDiagnostic) ||
             activityEntry is null)
         {
             return new ActivityPairedTransformerMutationBuildResult(
                 ActivityPairedTransformerMutationBuildStatus.Rejected,
-                diagnostic: activityDiagnostic);
+                null,
+                null,
+                activityDiagnostic);
         }
 
         if (state.Document["WorkflowPattern"] is not JArray workflowPattern)
@@ -273,7 +275,9 @@ internal static class ActivityPairedTransformerMutationSemantics
         {
             return new ActivityPairedTransformerMutationBuildResult(
                 ActivityPairedTransformerMutationBuildStatus.Rejected,
-                diagnostic: hostDiagnostic);
+                null,
+                null,
+                hostDiagnostic);
         }
 
         var hostIndex = hostContext.HostIndex;
@@ -334,7 +338,9 @@ internal static class ActivityPairedTransformerMutationSemantics
         {
             return new ActivityPairedTransformerMutationBuildResult(
                 ActivityPairedTransformerMutationBuildStatus.Rejected,
-                diagnostic: mutationDiagnostic);
+                null,
+                null,
+                mutationDiagnostic);
         }
 
         // A no-op returns NoChange without a change set. An identical edit or a move back into
@@ -343,7 +349,9 @@ internal static class ActivityPairedTransformerMutationSemantics
         {
             return new ActivityPairedTransformerMutationBuildResult(
                 ActivityPairedTransformerMutationBuildStatus.NoChange,
-                diagnostic: Diagnostic(
+                null,
+                null,
+                Diagnostic(
                     definition,
                     "noChange",
                     settingId: command.ActivitySettingId,
@@ -386,10 +394,11 @@ internal static class ActivityPairedTransformerMutationSemantics
             var changeSet = WorkflowLegacyMutation.BuildChangeSet(
                 commandId,
                 changeDescription,
-                document: state.Document,
-                editorState: state.EditorState,
-                newDocument: desiredState.Document,
-                newEditorState: desiredState.EditorState);
+                historyGroupId,
+                state.Document,
+                state.EditorState,
+                desiredState.Document,
+                desiredState.EditorState);
 
             // This is pre-set because an empty ForwardOperations short-circuits the applier, which
             // then never assigns it. An empty change set here means the mutation was not a no-op
@@ -1942,7 +1951,9 @@ internal static class ActivityPairedTransformerMutationSemantics
     {
         return new ActivityPairedTransformerMutationBuildResult(
             ActivityPairedTransformerMutationBuildStatus.Rejected,
-            diagnostic: Diagnostic(definition, code, message, settingId, jsonPointer));
+            null,
+            null,
+            Diagnostic(definition, code, message, settingId, jsonPointer));
     }
 
     /// <summary>

@@ -1,4 +1,3 @@
-using DravaZo.WorkflowExpressions;
 using System.Security.Cryptography;
 
 namespace IntegrationHost.WorkflowDesigner.Core;

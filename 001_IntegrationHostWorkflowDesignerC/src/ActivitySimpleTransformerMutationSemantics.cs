@@ -207,7 +207,7 @@ internal static class ActivitySimpleTransformerMutationSemantics
 
         if (!state.Projection.TryResolveLogicalActivity(
                 command.ActivitySettingId,
-                mutationIntent: false,
+                requireChild: false,
                 out var activityEntry,
                 out var resolveDiagnostic) || activityEntry == null)
         {
@@ -814,8 +814,8 @@ internal static class ActivitySimpleTransformerMutationSemantics
             "ToSetting",
             "ToDirection"
         },
-        hasSource: true,
-        hasDestination: true);
+        HasSource: true,
+        HasDestination: true);
 
     private static readonly ActivitySimpleTransformerDefinition NotificationDefinition = new(
         ActivitySimpleTransformerFamily.Notification,
@@ -836,8 +836,8 @@ internal static class ActivitySimpleTransformerMutationSemantics
             "ToDirection",
             "Critical"
         },
-        hasSource: true,
-        hasDestination: true);
+        HasSource: true,
+        HasDestination: true);
 
     private static readonly ActivitySimpleTransformerDefinition CommentDefinition = new(
         ActivitySimpleTransformerFamily.Comment,
@@ -847,8 +847,8 @@ internal static class ActivitySimpleTransformerMutationSemantics
         "Comment",
         new HashSet<string>(StringComparer.Ordinal) { "Comment" },
         new HashSet<string>(StringComparer.Ordinal) { "$type", "Comment" },
-        hasSource: false,
-        hasDestination: false);
+        HasSource: false,
+        HasDestination: false);
 
     /// <summary>
     /// The payload must have exactly these four keys and non-empty GUID strings. Every snapshot

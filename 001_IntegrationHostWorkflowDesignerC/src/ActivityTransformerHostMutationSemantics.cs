@@ -593,5 +593,5 @@ internal static class ActivityTransformerHostMutationSemantics
     /// empty messages are placeholders overwritten on failure.
     /// </summary>
     private static WorkflowDiagnostic Diagnostic(string code, string message, Guid? settingId = null, string? jsonPointer = null) =>
-        new(code, WorkflowDiagnosticSeverity.Error, message, settingId, jsonPointer, RelatedPath: null, Source: "Command");
+        new(code, WorkflowDiagnosticSeverity.Error, message, settingId, jsonPointer, FieldKey: null, Source: "Command");
 }

@@ -1,9 +1,5 @@
 using System.Text.Json;
 
-using IntegrationHost.WorkflowDesigner.Core.Mutations;
-using IntegrationHost.WorkflowDesigner.Core.Projection;
-using IntegrationHost.WorkflowDesigner.Core.Validation;
-using IntegrationHost.WorkflowDesigner.Core.Workflow;
 
 namespace IntegrationHost.WorkflowDesigner.Core;
 

@@ -163,10 +163,9 @@ internal static class AzureServiceBusSettingSemantics
                 "An Azure Service Bus setting edit is one discrete history item and cannot join a history group.",
                 settingId);
 
-        // Deactivated activities are not resolved. The resolver's own diagnostic is returned
-        // unchanged.
+        // A root or child activity resolves. The resolver's own diagnostic is returned unchanged.
         if (!state.Projection.TryResolveLogicalActivity(
-                settingId, includeDeactivated: false, out var entry, out var diagnostic) ||
+                settingId, requireChild: false, out var entry, out var diagnostic) ||
             entry is null)
             return new AzureServiceBusSettingBuildResult(
                 AzureServiceBusSettingBuildStatus.Rejected, null, null, diagnostic);

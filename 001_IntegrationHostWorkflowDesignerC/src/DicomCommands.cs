@@ -1,15 +1,7 @@
 using System.Globalization;
-using IntegrationHost.WorkflowDesigner.Contracts;
 using Newtonsoft.Json.Linq;
 
 namespace IntegrationHost.WorkflowDesigner.Core;
-
-internal enum DicomSettingBuildStatus
-{
-    Ready,
-    NoChange,
-    Rejected
-}
 
 /// <summary>
 /// Only Ready carries a change set and candidate state. Every outcome carries a diagnostic,

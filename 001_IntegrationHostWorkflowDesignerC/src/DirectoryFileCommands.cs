@@ -1,14 +1,6 @@
-using IntegrationHost.WorkflowDesigner.Contracts;
 using Newtonsoft.Json.Linq;
 
 namespace IntegrationHost.WorkflowDesigner.Core;
-
-internal enum DirectoryFileSettingBuildStatus
-{
-    Ready,
-    NoChange,
-    Rejected
-}
 
 /// <summary>
 /// Diagnostic is non-nullable, so every status carries one, Ready included.

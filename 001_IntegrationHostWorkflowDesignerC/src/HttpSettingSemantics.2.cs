@@ -195,7 +195,7 @@ internal static class HttpSettingSemantics
         {
             return Rejected("command.http.group.invalid", "An HTTP setting edit is one discrete history item and cannot join a history group.", settingId);
         }
-        if (!state.Projection.TryResolveLogicalActivity(settingId, requireCallActivity: false, out WorkflowSettingEntry entry, out WorkflowDiagnostic? resolveDiagnostic) || entry is null)
+        if (!state.Projection.TryResolveLogicalActivity(settingId, requireChild: false, out WorkflowSettingEntry entry, out WorkflowDiagnostic? resolveDiagnostic) || entry is null)
         {
             return new HttpSettingBuildResult(HttpSettingBuildStatus.Rejected, null, null, resolveDiagnostic);
         }

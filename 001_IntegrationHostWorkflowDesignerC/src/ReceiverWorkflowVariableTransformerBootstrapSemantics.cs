@@ -170,11 +170,10 @@ internal static class ReceiverWorkflowVariableTransformerBootstrapSemantics
                 command.VariableTransformerHostSettingId);
         }
 
-        // acceptSetting: false makes the lookup resolve only a logical activity, not a bare
-        // setting ID.
+        // requireChild: false lets the root receiver resolve.
         if (!state.Projection.TryResolveLogicalActivity(
                 command.ReceiverSettingId,
-                acceptSetting: false,
+                requireChild: false,
                 out var receiverEntry,
                 out var diag)
             || receiverEntry is null)

@@ -161,7 +161,7 @@ internal static class WebServiceSettingSemantics
             if (!JToken.DeepEquals(replayed.Document, target.Document) || !JToken.DeepEquals(replayed.EditorState, target.EditorState)) return Rejected("command.webService.replay.mismatch", "The Web Service setting command could not reproduce its requested state exactly.", settingId, entry.JsonPointer);
             // The returned state is the replayed one, so callers see exactly what redo would
             // produce.
-            return new(WebServiceSettingBuildStatus.Ready, new WorkflowChangeSet(commandId, commandKind, commandPayloadJson, "Update Web Service setting", historyGroupId, changeSet.ForwardOperations, changeSet.InverseOperations, [settingId], changeSet.AffectedJsonPointers, Position: null), replayed, Diagnostic("command.webService.ready", string.Empty, settingId, entry.JsonPointer));
+            return new(WebServiceSettingBuildStatus.Ready, new WorkflowChangeSet(commandId, commandKind, commandPayloadJson, "Update Web Service setting", historyGroupId, changeSet.ForwardOperations, changeSet.InverseOperations, [settingId], changeSet.AffectedJsonPointers), replayed, Diagnostic("command.webService.ready", string.Empty, settingId, entry.JsonPointer));
         }
         catch (Exception exception) when (exception is JsonException or ArgumentException or InvalidOperationException)
         { return Rejected("command.webService.change.invalid", exception.Message, settingId, entry.JsonPointer); }
