@@ -426,8 +426,7 @@ public sealed partial class WorkflowDocumentSession
                     new[] { Diagnostic("draft.mcpSaveDispatch.invalid", exception.Message) });
             }
 
-            // resetVersions is false, so the restored session keeps the draft's version and
-            // cursor.
+            // The restored session keeps the draft's version and cursor.
             var restored = new WorkflowDocumentSession(
                 state,
                 envelope.BaselineSaveFingerprint,
@@ -509,8 +508,8 @@ public sealed partial class WorkflowDocumentSession
             return false;
         }
 
-        // Starts at version 0 with no history and resetVersions set, so replay versions are
-        // independent of the draft's SessionVersion.
+        // Starts at version 0 with no history, so replay versions are independent of the draft's
+        // SessionVersion; historical custom transformer catalog entries may be replayed.
         var replaySession = new WorkflowDocumentSession(
             firstState,
             firstState.SaveFingerprint,
