@@ -96,6 +96,140 @@ internal static class ActivityVariableMutationSemantics
         return true;
     }
 
+    internal static ActivityVariableMutationBuildResult Build(
+        WorkflowDocumentState state,
+        Guid commandId,
+        string commandKind,
+        Guid? historyGroupId,
+        MutateActivityVariableV1 command)
+    {
+        ArgumentNullException.ThrowIfNull(state);
+        ArgumentNullException.ThrowIfNull(command);
+        // Every Set Variable mutation is its own undo step, so a history group is always rejected.
+        if (historyGroupId is not null)
+        {
+            return Rejected("command.variable.group.invalid", "A Set Variable mutation is one discrete history item and cannot join a history group.", command.ActivitySettingId);
+        }
+
+        if (command.ActivitySettingId == Guid.Empty ||
+            command.TransformerHostSettingId == Guid.Empty ||
+            command.ActivitySettingId == command.TransformerHostSettingId)
+        {
+            return Rejected("command.variable.identity.invalid", "The activity and transformer host must have distinct, non-empty setting IDs.", command.ActivitySettingId);
+        }
+
+        if (!TryParseActions(command.ExpectedActionsJson, out var expectedActions))
+        {
+            return Rejected("command.variable.preimage.invalid", "ExpectedActionsJson must contain one JSON array whose entries are all objects.", command.TransformerHostSettingId);
+        }
+
+        if (!TryParseMutation(command.MutationJson, out var mutation) || mutation is null)
+        {
+            return Rejected("command.variable.mutation.invalid", "MutationJson must contain exactly one supported Set Variable add, addBatch, delete, move, or edit operation.", command.TransformerHostSettingId);
+        }
+
+        if (!state.Projection.TryResolveLogicalActivity(command.ActivitySettingId, false, out var activityEntry, out var activityDiagnostic) ||
+            activityEntry is null)
+        {
+            return new ActivityVariableMutationBuildResult(ActivityVariableMutationBuildStatus.Rejected, null, null, activityDiagnostic);
+        }
+
+        if (state.Document["WorkflowPattern"] is not JArray workflowPattern)
+        {
+            return Rejected("command.variable.document.invalid", "WorkflowPattern must be an array.", command.ActivitySettingId, "/WorkflowPattern");
+        }
+
+        // The host rules are shared with Mapping, so their diagnostics are reworded for this family.
+        if (!ActivityMappingMutationSemantics.TryResolvePrivateActivityTransformerHost(workflowPattern, activityEntry, command.TransformerHostSettingId, out var host, out var hostDiagnostic) ||
+            host is null)
+        {
+            return Rejected(TranslateSharedCode(hostDiagnostic.Code), TranslateSharedMessage(hostDiagnostic.Message), hostDiagnostic.SettingId, hostDiagnostic.JsonPointer);
+        }
+
+        var addsRows = mutation.Kind is ActivityVariableMutationKind.Add or ActivityVariableMutationKind.AddBatch;
+        if (host.CreateHost && !addsRows)
+        {
+            return Rejected("command.variable.host.create.invalid", "A missing transformer host can be created only by adding Set Variable actions.", command.ActivitySettingId, activityEntry.JsonPointer);
+        }
+
+        var hostPointer = host.CreateHost ? activityEntry.JsonPointer : $"/WorkflowPattern/{host.HostIndex}/Transformers";
+        var currentActions = host.CreateHost ? new JArray() : (JArray)host.Host["Transformers"]!;
+        // The caller's snapshot must still match, or the row and gap indexes could address other rows.
+        if (!JToken.DeepEquals(currentActions, expectedActions))
+        {
+            return Rejected("command.variable.preimage.stale", "The transformer actions changed after this Set Variable mutation was prepared.", command.TransformerHostSettingId, hostPointer);
+        }
+
+        if (!TryApplyMutation(state, activityEntry, currentActions, mutation, command.ActivitySettingId, out var desiredActions, out var description, out var noChange, out var mutationDiagnostic))
+        {
+            return new ActivityVariableMutationBuildResult(ActivityVariableMutationBuildStatus.Rejected, null, null, mutationDiagnostic);
+        }
+
+        if (noChange)
+        {
+            return new ActivityVariableMutationBuildResult(
+                ActivityVariableMutationBuildStatus.NoChange,
+                null,
+                null,
+                Diagnostic("command.variable.noChange", "The Set Variable mutation leaves the private transformer host unchanged.", command.ActivitySettingId, hostPointer));
+        }
+
+        try
+        {
+            var desiredDocument = (JObject)state.Document.DeepClone();
+            var desiredEditorState = (JObject)state.EditorState.DeepClone();
+            var desiredPattern = (JArray)desiredDocument["WorkflowPattern"]!;
+            if (host.CreateHost)
+            {
+                desiredPattern.Add(ActivityMappingMutationSemantics.CreatePrivateActivityTransformerHost(
+                    command.TransformerHostSettingId,
+                    ActivityMappingMutationSemantics.GetWorkflowDocumentVersion(workflowPattern),
+                    desiredActions));
+                WorkflowTemplateTextSemantics.GetPatternSetting(desiredDocument, activityEntry.PatternIndex)["Transformers"] = command.TransformerHostSettingId.ToString();
+            }
+            else
+            {
+                ((JObject)desiredPattern[host.HostIndex])["Transformers"] = desiredActions.DeepClone();
+            }
+
+            var desiredState = WorkflowDocumentState.Create(desiredDocument, desiredEditorState);
+            var diff = WorkflowLegacyMutation.BuildChangeSet(commandId, description, null, state.Document, state.EditorState, desiredState.Document, desiredState.EditorState);
+            // Replaying the diff on the untouched state must rebuild the desired state exactly.
+            if (diff.ForwardOperations.Count == 0 ||
+                !WorkflowChangeSetApplier.TryApplyAtomically(state.Document, state.EditorState, diff.ForwardOperations, out var replayedDocument, out var replayedEditorState, out var applyError))
+            {
+                return Rejected("command.variable.changeSet.invalid", "The Set Variable mutation did not produce an exact change set.", command.ActivitySettingId, activityEntry.JsonPointer);
+            }
+
+            var replayed = WorkflowDocumentState.Create(replayedDocument, replayedEditorState);
+            if (!JToken.DeepEquals(replayed.Document, desiredState.Document) ||
+                !JToken.DeepEquals(replayed.EditorState, desiredState.EditorState))
+            {
+                return Rejected("command.variable.replay.mismatch", "The Set Variable mutation could not reproduce its requested state exactly.", command.ActivitySettingId, activityEntry.JsonPointer);
+            }
+
+            var changeSet = new WorkflowChangeSet(
+                commandId,
+                commandKind,
+                CreatePublicPayload(command, expectedActions, mutation.Payload).ToString(Formatting.None),
+                description,
+                null,
+                diff.ForwardOperations,
+                diff.InverseOperations,
+                diff.AffectedSettingIds,
+                diff.AffectedJsonPointers);
+            return new ActivityVariableMutationBuildResult(
+                ActivityVariableMutationBuildStatus.Ready,
+                changeSet,
+                replayed,
+                Diagnostic("command.variable.ready", "The Set Variable mutation is ready to apply.", command.ActivitySettingId, activityEntry.JsonPointer));
+        }
+        catch (Exception exception) when (exception is JsonException or ArgumentException or InvalidOperationException)
+        {
+            return Rejected("command.variable.change.invalid", exception.Message, command.ActivitySettingId, activityEntry.JsonPointer);
+        }
+    }
+
     private static bool TryApplyMutation(
         WorkflowDocumentState state,
         WorkflowSettingEntry activityEntry,

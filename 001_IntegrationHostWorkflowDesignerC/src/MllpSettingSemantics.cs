@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using System;
@@ -13,6 +14,14 @@ namespace IntegrationHost.WorkflowDesigner.Core;
 internal static class MllpSettingSemantics
 {
     /// <summary>
+    /// The designer's name mode ("auto"/"custom"); it is stored under editorState.nameModes keyed
+    /// by setting id, never on the setting itself.
+    /// </summary>
+    private const string NameModeChangeProperty = "WorkflowDesignerNameMode";
+    private const string ReceiverType = "DravaZo.Functions.Settings.Receivers.MLLPReceiverSetting";
+    private const string SenderType = "DravaZo.Functions.Settings.Senders.MLLPSenderSetting";
+
+    /// <summary>
     /// Keys every setting accepts whichever side it is; lookups are ordinal, so property names are
     /// case-sensitive.
     /// </summary>
@@ -20,7 +29,7 @@ internal static class MllpSettingSemantics
         new Dictionary<string, JTokenType[]>(StringComparer.Ordinal)
         {
             ["Name"] = [JTokenType.String],
-            ["WorkflowDesignerNameMode"] = [JTokenType.String],
+            [NameModeChangeProperty] = [JTokenType.String],
             ["Server"] = [JTokenType.String],
             ["Port"] = [JTokenType.Integer],
             ["MessageType"] = [JTokenType.Integer],
@@ -106,6 +115,166 @@ internal static class MllpSettingSemantics
         // Cloned so later edits to the changes never alter the caller's payload.
         changes = (JObject)changesObject.DeepClone();
         return true;
+    }
+
+    internal static MllpSettingBuildResult Build(
+        WorkflowDocumentState state,
+        Guid commandId,
+        string commandKind,
+        string commandPayloadJson,
+        Guid? historyGroupId,
+        Guid settingId,
+        JObject changes)
+    {
+        ArgumentNullException.ThrowIfNull(state);
+        ArgumentNullException.ThrowIfNull(changes);
+        // An MLLP edit is always its own undo step, so any group id is refused.
+        if (historyGroupId is not null)
+        {
+            return Rejected("command.mllp.group.invalid", "An MLLP setting edit is one discrete history item and cannot join a history group.", settingId);
+        }
+
+        if (!state.Projection.TryResolveLogicalActivity(settingId, false, out var entry, out var lookup) || entry is null)
+        {
+            return new MllpSettingBuildResult(MllpSettingBuildStatus.Rejected, null, null, lookup);
+        }
+
+        var isReceiver = IsExactSettingType(entry.TypeName, ReceiverType);
+        if (!isReceiver && !IsExactSettingType(entry.TypeName, SenderType))
+        {
+            return Rejected("command.mllp.target.unsupported", $"Setting '{settingId:D}' is not an MLLP receiver or sender.", settingId, entry.JsonPointer);
+        }
+
+        // Every change is checked before anything is applied, so one bad key rejects the whole edit.
+        foreach (var change in changes.Properties())
+        {
+            if (!TryGetAllowedTypes(change.Name, isReceiver, out var allowedTypes) || !allowedTypes.Contains(change.Value.Type))
+            {
+                return Rejected(
+                    "command.mllp.change.invalid",
+                    $"MLLP {(isReceiver ? "receiver" : "sender")} property '{change.Name}' is not editable by this command or has an invalid JSON type.",
+                    settingId,
+                    entry.JsonPointer + "/" + change.Name);
+            }
+        }
+
+        if (changes[NameModeChangeProperty]?.Value<string>() is { } nameMode && nameMode is not ("auto" or "custom"))
+        {
+            return Rejected("command.mllp.nameMode.invalid", NameModeChangeProperty + " must be 'auto' or 'custom'.", settingId, entry.JsonPointer);
+        }
+
+        if (changes["Port"] is { } port && (!TryReadInt(port, out var portValue) || portValue is < 1 or > 65535))
+        {
+            return Rejected("command.mllp.port.invalid", "Port must be between 1 and 65535.", settingId, entry.JsonPointer + "/Port");
+        }
+
+        if (changes["ReponsePriority"] is { } priority && (!TryReadInt(priority, out var priorityValue) || priorityValue is < 0 or > 2))
+        {
+            return Rejected("command.mllp.priority.invalid", "ReponsePriority must be between 0 and 2.", settingId, entry.JsonPointer + "/ReponsePriority");
+        }
+
+        var document = (JObject)state.Document.DeepClone();
+        var editorState = (JObject)state.EditorState.DeepClone();
+        var setting = WorkflowTemplateTextSemantics.GetPatternSetting(document, entry.PatternIndex);
+        var changed = false;
+        foreach (var change in changes.Properties())
+        {
+            if (change.Name != NameModeChangeProperty)
+            {
+                changed |= SetIfDifferent(setting, change.Name, change.Value);
+            }
+        }
+
+        if (changes[NameModeChangeProperty] is { } nameModeToken)
+        {
+            if (editorState["nameModes"] is not JObject nameModes)
+            {
+                nameModes = new JObject();
+                editorState["nameModes"] = nameModes;
+            }
+
+            changed |= SetIfDifferent(nameModes, settingId.ToString("D"), nameModeToken);
+        }
+
+        // Runs after the edits so generated names follow the new server or port.
+        if (isReceiver)
+        {
+            changed |= WorkflowReceiverNameSemantics.SynchronizeGeneratedNamesAfterReceiverChange(entry.Setting, setting, document);
+        }
+
+        if (!changed)
+        {
+            return new MllpSettingBuildResult(MllpSettingBuildStatus.NoChange, null, null, Diagnostic("command.mllp.noChange", string.Empty, settingId, entry.JsonPointer));
+        }
+
+        return FinalizeChange(state, commandId, commandKind, commandPayloadJson, historyGroupId, settingId, entry, document, editorState);
+    }
+
+    /// <summary>
+    /// The change set is replayed on the untouched state and must rebuild the candidate exactly.
+    /// </summary>
+    private static MllpSettingBuildResult FinalizeChange(
+        WorkflowDocumentState state,
+        Guid commandId,
+        string commandKind,
+        string commandPayloadJson,
+        Guid? historyGroupId,
+        Guid settingId,
+        WorkflowSettingEntry entry,
+        JObject document,
+        JObject editorState)
+    {
+        try
+        {
+            var requested = WorkflowDocumentState.Create(document, editorState);
+            var forward = WorkflowLegacyMutation.BuildChangeSet(commandId, "Update MLLP setting", historyGroupId, state.Document, state.EditorState, document, editorState);
+            if (forward.ForwardOperations.Count == 0 ||
+                !WorkflowChangeSetApplier.TryApplyAtomically(state.Document, state.EditorState, forward.ForwardOperations, out var appliedDocument, out var appliedEditorState, out var error))
+            {
+                return Rejected("command.mllp.changeSet.invalid", "The MLLP setting command did not produce an exact change set.", settingId, entry.JsonPointer);
+            }
+
+            var applied = WorkflowDocumentState.Create(appliedDocument, appliedEditorState);
+            if (!JToken.DeepEquals(applied.Document, requested.Document) || !JToken.DeepEquals(applied.EditorState, requested.EditorState))
+            {
+                return Rejected("command.mllp.replay.mismatch", "The MLLP setting command could not reproduce its requested state exactly.", settingId, entry.JsonPointer);
+            }
+
+            var changeSet = new WorkflowChangeSet(commandId, commandKind, commandPayloadJson, "Update MLLP setting", historyGroupId, forward.ForwardOperations, forward.InverseOperations, [settingId], forward.AffectedJsonPointers);
+            return new MllpSettingBuildResult(MllpSettingBuildStatus.Ready, changeSet, applied, Diagnostic("command.mllp.ready", string.Empty, settingId, entry.JsonPointer));
+        }
+        catch (Exception exception) when (exception is JsonException or ArgumentException or InvalidOperationException)
+        {
+            return Rejected("command.mllp.change.invalid", exception.Message, settingId, entry.JsonPointer);
+        }
+    }
+
+    private static bool SetIfDifferent(JObject target, string propertyName, JToken value)
+    {
+        if (target[propertyName] is { } current && JToken.DeepEquals(current, value))
+        {
+            return false;
+        }
+
+        target[propertyName] = value.DeepClone();
+        return true;
+    }
+
+    /// <summary>
+    /// Integer tokens outside the int range fail instead of wrapping.
+    /// </summary>
+    private static bool TryReadInt(JToken token, out int value)
+    {
+        value = 0;
+        return token.Type == JTokenType.Integer &&
+            int.TryParse(token.ToString(Formatting.None), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out value);
+    }
+
+    private static bool IsExactSettingType(string typeName, string expectedFullName)
+    {
+        var comma = typeName.IndexOf(',');
+        var fullName = (comma < 0 ? typeName : typeName[..comma]).Trim();
+        return string.Equals(fullName, expectedFullName, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
