@@ -1174,7 +1174,7 @@ internal static class ActivityPairedTransformerMutationSemantics
     /// Canonical shape is enforced only for newly added rows. Edited rows keep whatever extra
     /// fields they already had.
     /// </summary>
-    private static bool TryValidateSupportedFilter(
+    internal static bool TryValidateSupportedFilter(
         JObject filter,
         bool isString,
         bool isGroup,
@@ -1424,7 +1424,7 @@ internal static class ActivityPairedTransformerMutationSemantics
     /// Only exact Group rows count. A Group may not be the first row, the last row, or directly
     /// follow another Group. For example, [Group, S] and [S, Group, Group, S] both fail.
     /// </summary>
-    private static bool TryValidateGroupLayout(JArray filters, out string error)
+    internal static bool TryValidateGroupLayout(JArray filters, out string error)
     {
         error = string.Empty;
         for (var index = 0; index < filters.Count; index++)
