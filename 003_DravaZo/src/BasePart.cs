@@ -327,7 +327,7 @@ namespace DravaZo
 				if (istimerrunning)
 					return;
 				istimerrunning = true;
-				Timer myTimer = new Timer(200);
+				System.Timers.Timer myTimer = new System.Timers.Timer(200);
 				myTimer.AutoReset = true;
 				myTimer.Elapsed += new ElapsedEventHandler((a, b) =>
 				{
@@ -353,7 +353,7 @@ namespace DravaZo
 				if (istimer1running)
 					return;
 				istimer1running = true;
-				Timer myTimer = new Timer(200);
+				System.Timers.Timer myTimer = new System.Timers.Timer(200);
 				myTimer.AutoReset = true;
 				myTimer.Elapsed += new ElapsedEventHandler((a, b) =>
 				{

@@ -542,21 +542,21 @@ namespace DravaZo
 						allChildParts.Clear();
 						if (ChildParts != null)
 						{
-							foreach (var field in ChildParts)
+							foreach (var fieldPart in ChildParts)
 							{
-								if (field != null)
+								if (fieldPart != null)
 								{
 									// Fields with a negative Index are skipped. The header, at
 									// fieldIndex 0, is created with Index -1.
-									if (field.Index > -1)
+									if (fieldPart.Index > -1)
 									{
-										if (includeEmptyParts || !String.IsNullOrEmpty(field.Text))
-											allChildParts.Add(field);
+										if (includeEmptyParts || !String.IsNullOrEmpty(fieldPart.Text))
+											allChildParts.Add(fieldPart);
 
-										field.Load();
-										if (field.ChildParts != null)
+										fieldPart.Load();
+										if (fieldPart.ChildParts != null)
 										{
-											foreach (var component in field.ChildParts)
+											foreach (var component in fieldPart.ChildParts)
 											{
 												if (includeEmptyParts || !String.IsNullOrEmpty(component.Text))
 													allChildParts.Add(component);

@@ -213,7 +213,7 @@ namespace DravaZo
                 // so it may be null there.
                 var segmentName = forValidation ? seg.Header : HL7Descriptions.GetNameByPath(seg.Header, message.HL7Version).Name;
                 segmentDescription = segmentName;
-                segmentField = new StructureFieldUI(EnsureNameIsUnique(CleanName(segmentName), structureFields), segmentDescription, "", MessageTypes.HL7, seg.Header);
+                segmentField = new StructureFieldUI(EnsureNameIsUnique(CleanName(segmentName), structureFields), segmentDescription, "", MessageTypes.HL7V2, seg.Header);
 
                 if (seg.Fields != null)
                 {
@@ -250,7 +250,7 @@ namespace DravaZo
                             StructureFieldUI childField;
                             if (field.HasChildren)
                             {
-                                childField = new StructureFieldUI(fieldRealName, field.Description, "", fieldPath, MessageTypes.HL7, fieldPath);
+                                childField = new StructureFieldUI(fieldRealName, field.Description, "", fieldPath, MessageTypes.HL7V2, fieldPath);
                                 foreach (Component component in field.Components.Values)
                                 {
                                     if (!(component.Text != "" | forValidation))
@@ -265,7 +265,7 @@ namespace DravaZo
 
                                     if (component.HasChildren)
                                     {
-                                        StructureFieldUI childComponent = new StructureFieldUI(componentName, component.Description, "", componentPath, MessageTypes.HL7, componentPath);
+                                        StructureFieldUI childComponent = new StructureFieldUI(componentName, component.Description, "", componentPath, MessageTypes.HL7V2, componentPath);
                                         foreach (SubComponent subComponent in component.SubComponents.Values)
                                         {
                                             if (!(subComponent.Text != "" | forValidation))
@@ -274,7 +274,7 @@ namespace DravaZo
                                             }
 
                                             string subComponentPath = componentPath + "." + subComponent.LocationCode;
-                                            StructureFieldUI childSubComponent = new StructureFieldUI(EnsureNameIsUnique(CleanName(forValidation ? subComponentPath : HL7Descriptions.GetNameByPath(subComponentPath, message.HL7Version).Name), childComponent.Children), subComponent.Description, subComponent.Text, subComponentPath, MessageTypes.HL7, subComponentPath);
+                                            StructureFieldUI childSubComponent = new StructureFieldUI(EnsureNameIsUnique(CleanName(forValidation ? subComponentPath : HL7Descriptions.GetNameByPath(subComponentPath, message.HL7Version).Name), childComponent.Children), subComponent.Description, subComponent.Text, subComponentPath, MessageTypes.HL7V2, subComponentPath);
                                             childSubComponent.RuntimeValueAdd(subComponent.Text, subComponent.GetPath());
                                             DeterminCommonField(childSubComponent, subComponentPath, commonFields);
                                             childComponent.Children.Add(childSubComponent);
@@ -284,7 +284,7 @@ namespace DravaZo
                                     }
                                     else
                                     {
-                                        StructureFieldUI childComponent = new StructureFieldUI(componentName, component.Description, component.Text, componentPath, MessageTypes.HL7, componentPath);
+                                        StructureFieldUI childComponent = new StructureFieldUI(componentName, component.Description, component.Text, componentPath, MessageTypes.HL7V2, componentPath);
                                         childComponent.RuntimeValueAdd(component.Text, component.GetPath());
                                         DeterminCommonField(childComponent, componentPath, commonFields);
                                         childField.Children.Add(childComponent);
@@ -293,7 +293,7 @@ namespace DravaZo
                             }
                             else
                             {
-                                childField = new StructureFieldUI(fieldRealName, field.Description, field.Text, fieldPath, MessageTypes.HL7, fieldPath);
+                                childField = new StructureFieldUI(fieldRealName, field.Description, field.Text, fieldPath, MessageTypes.HL7V2, fieldPath);
                                 childField.RuntimeValueAdd(field.Text, field.GetPath());
                             }
 
@@ -320,7 +320,7 @@ namespace DravaZo
                 {
                     // Adjacent segments with the same path (e.g. OBX then OBX) merge into the
                     // earlier entry and mark it repeatable. Non-adjacent duplicates stay separate.
-                    if (structureFields.Last().MessageTypePath(MessageTypes.HL7) == segmentField.MessageTypePath(MessageTypes.HL7))
+                    if (structureFields.Last().MessageTypePath(MessageTypes.HL7V2) == segmentField.MessageTypePath(MessageTypes.HL7V2))
                     {
                         structureFields.Last().IsRepeatable = true;
                         structureFields.Last().SampleRepeatCount++;
@@ -392,7 +392,7 @@ namespace DravaZo
                             }
                             parent = groupField;
                         }
-                        var existingSegmentGroup = parent.Children.FirstOrDefault(existingfield => existingfield.MessageTypePath(MessageTypes.HL7) == field.MessageTypePath(MessageTypes.HL7));
+                        var existingSegmentGroup = parent.Children.FirstOrDefault(existingfield => existingfield.MessageTypePath(MessageTypes.HL7V2) == field.MessageTypePath(MessageTypes.HL7V2));
                         if (existingSegmentGroup == null)
                         {
                             parent.Children.Add(field);
@@ -416,7 +416,7 @@ namespace DravaZo
             }
 
 
-            return new InterfaceStructure(structureFields, MessageTypes.HL7, options);
+            return new InterfaceStructure(structureFields, MessageTypes.HL7V2, options);
         }
 
         /// <summary>
@@ -468,7 +468,7 @@ namespace DravaZo
                     for (int index = structureFieldsIndex; index < structureFields.Count; index++)
                     {
                         var field = structureFields[index];
-                        if (groupNode.Segments.Contains(field.MessageTypePath(MessageTypes.HL7)))
+                        if (groupNode.Segments.Contains(field.MessageTypePath(MessageTypes.HL7V2)))
                         {
                             string jointGroupName = groupNode.FullPath;
                             fieldToGroupNameMap[field] = jointGroupName;
@@ -630,10 +630,10 @@ namespace DravaZo
             foreach (StructureField mergeField in mergeFields)
             {
                 StructureField foundField = null;
-                var mergeFieldPath = mergeField.MessageTypePath(MessageTypes.HL7);
+                var mergeFieldPath = mergeField.MessageTypePath(MessageTypes.HL7V2);
                 foreach (var field in fields)
                 {
-                    if (field.MessageTypePath(MessageTypes.HL7) == mergeFieldPath)
+                    if (field.MessageTypePath(MessageTypes.HL7V2) == mergeFieldPath)
                     {
                         foundField = field;
                     }
@@ -648,7 +648,7 @@ namespace DravaZo
                     {
                         var field = fields[insertIndex];
 
-                        if (PathSplitter.Compare(mergePath, new PathSplitter(field.MessageTypePath(MessageTypes.HL7))) < 0)
+                        if (PathSplitter.Compare(mergePath, new PathSplitter(field.MessageTypePath(MessageTypes.HL7V2))) < 0)
                         {
                             break;
                         }
@@ -693,7 +693,7 @@ namespace DravaZo
                 BuildSample(fields, message);
             }
 
-            return new Message(message.Text, MessageTypes.HL7);
+            return new Message(message.Text, MessageTypes.HL7V2);
         }
 
         private static void ClearDefaultHeaderValuesForDefinedFields(IEnumerable<StructureField> fields, HL7Message message)
@@ -705,7 +705,7 @@ namespace DravaZo
 
             foreach (var field in FlattenFields(fields))
             {
-                var messageTypePath = field?.MessageTypePath(MessageTypes.HL7);
+                var messageTypePath = field?.MessageTypePath(MessageTypes.HL7V2);
                 if (string.IsNullOrWhiteSpace(messageTypePath))
                 {
                     continue;
@@ -774,7 +774,7 @@ namespace DravaZo
             foreach (var field in fields)
             {
                 int fieldIndex = parentFieldIndex;
-                var path = field.MessageTypePath(MessageTypes.HL7);
+                var path = field.MessageTypePath(MessageTypes.HL7V2);
                 PathSplitter pathSplitter = null;
                 if (!string.IsNullOrEmpty(path))
                 {
@@ -914,7 +914,7 @@ namespace DravaZo
             {
                 foreach (var repeatField in field.GetRelatedRepeatFields(true))
                 {
-                    ((Segment)field.Parent).Fields.Remove(repeatField);
+                    ((Segment)field.Parent).Fields.Remove((Field)repeatField);
                 }
             }
 

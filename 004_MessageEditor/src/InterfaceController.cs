@@ -77,7 +77,7 @@ namespace MessageEditor
 
             // The parser builds text from the fields, and that text is fed back in and loaded so
             // its internal state matches currentMessage.
-            currentMessage = new Message(messageStructureParser.Text, MessageTypes.TextSoup);
+            currentMessage = new Message(messageStructureParser.Text, MessageTypes.MessageStructure);
             messageStructureParser.SetMessage(currentMessage.Text);
             messageStructureParser.Load();
 
@@ -140,17 +140,17 @@ namespace MessageEditor
             // otherwise.
             if (Hightlighter != null && pathsToHighlight.Count > 0)
             {
-                await Hightlighter.PathChanged(this, pathsToHighlight, MessageTypes.TextSoup, HighlighterType.Selected);
+                await Hightlighter.PathChanged(this, pathsToHighlight, MessageTypes.MessageStructure, HighlighterType.Selected);
 
                 if (pathsToHighlight.Count == 1)
                 {
-                    await Hightlighter.PathChanged(this, pathsToHighlight, MessageTypes.TextSoup, HighlighterType.Navigational);
+                    await Hightlighter.PathChanged(this, pathsToHighlight, MessageTypes.MessageStructure, HighlighterType.Navigational);
                 }
             }
         }
         /// <summary>
         /// An option set is created lazily for each message type and cached, so switching back to a
-        /// type keeps its edited options. XMLFile caches null, and Unknown shares the JSON options.
+        /// type keeps its edited options. Unknown shares the JSON options.
         /// </summary>
         public IMessageTypeOptions MessageTypeOptions
         {
@@ -165,20 +165,18 @@ namespace MessageEditor
                 {
                     switch (MessageType)
                     {
-                        case MessageTypes.DravaZo:
+                        case MessageTypes.HL7V2:
                             output = new HL7MessageTypeOptions();
                             break;
-                        case MessageTypes.XMLSoup:
+                        case MessageTypes.XML:
                             output = new XMLMessageTypeOptions();
                             break;
-                        case MessageTypes.CSVSoup:
+                        case MessageTypes.CSV:
                             output = new CsvMessageTypeOptions();
                             break;
-                        case MessageTypes.JSONSoup:
+                        case MessageTypes.JSON:
                         case MessageTypes.Unknown:
                             output = new JsonMessageTypeOptions();
-                            break;
-                        case MessageTypes.XMLFile:
                             break;
 
                     }
@@ -349,35 +347,23 @@ namespace MessageEditor
                 {
                     default:
                         break;
-                    case MessageTypes.DravaZo:
+                    case MessageTypes.HL7V2:
                         currentSampleMessage = HL7Message.BuildSample(messageStructureParser.Fields, MessageTypeOptions);
                         break;
 
-                    case MessageTypes.XMLSoup:
-                    case MessageTypes.XMLFile:
+                    case MessageTypes.XML:
                         currentSampleMessage = XMLParser.BuildSample(messageStructureParser.Fields, MessageTypeOptions);
                         break;
 
-                    case MessageTypes.CSVSoup:
+                    case MessageTypes.CSV:
                         currentSampleMessage = CSVParser.BuildSample(messageStructureParser.FieldsFlattened(), MessageTypeOptions);
                         break;
-                    case MessageTypes.JSONSoup:
+                    case MessageTypes.JSON:
                     case MessageTypes.Unknown:
                         currentSampleMessage = JSONParser.BuildSample(messageStructureParser.Fields, MessageTypeOptions);
                         break;
-                    case MessageTypes.TextSoup:
-                    case MessageTypes.DecsoftSoup:
-                    case MessageTypes.EDISoup:
-                    case MessageTypes.EDISegmented:
-                    case MessageTypes.DBaseSoup:
-                    case MessageTypes.ImageSoup:
-                    case MessageTypes.MSHeaderSoup:
-                    case MessageTypes.FixedWidth:
-                    case MessageTypes.Multi:
+                    case MessageTypes.MessageStructure:
                         currentSampleMessage = new Message("not converting message structure yet", MessageType);
-                        break;
-                    case MessageTypes.None:
-                        currentSampleMessage = new Message("Unknown message format", MessageType);
                         break;
 
                 }
@@ -408,7 +394,7 @@ namespace MessageEditor
         {
             if (messageStructureParser != null)
             {
-                if (fromPathMessageType == MessageTypes.TextSoup)
+                if (fromPathMessageType == MessageTypes.MessageStructure)
                 {
                     foreach (var field in messageStructureParser.FieldsFlattened())
                     {
@@ -442,7 +428,7 @@ namespace MessageEditor
         {
             List<StructureField> fields = messageStructureParser.Fields;
             messageStructureParser.SetFromFields(fields);
-            currentMessage = new Message(messageStructureParser.Text, MessageTypes.TextSoup);
+            currentMessage = new Message(messageStructureParser.Text, MessageTypes.MessageStructure);
 
             await UpdateControls(immediate: true);
             await Hightlighter.UpdateSelectionPathControlsMultiSelect();
@@ -461,7 +447,7 @@ namespace MessageEditor
         public async Task HighlightPath(List<string> paths, MessageTypes pathMessageType, HighlighterType highlighterType)
         {
             List<string> newPaths = new List<string>();
-            if (pathMessageType != MessageTypes.CSVSoup)
+            if (pathMessageType != MessageTypes.CSV)
             {
                 foreach (string p in paths)
                 {
@@ -522,7 +508,7 @@ namespace MessageEditor
                                 {
                                     // Unreachable under the Selected branch that encloses it. It
                                     // mirrors the Highlighted handling below.
-                                    if (pathMessageType != MessageTypes.TextSoup)
+                                    if (pathMessageType != MessageTypes.MessageStructure)
                                     {
                                         field.IsHighlighted = false;
                                     }
@@ -555,7 +541,7 @@ namespace MessageEditor
                     CallDataChanged();
 
                 }
-                else if (highlighterType == HighlighterType.Highlighted)
+                else if (highlighterType == HighlighterType.MouseMove)
                 {
                     // Only the first path is used for hover highlighting. An empty path list would
                     // throw here.
@@ -565,7 +551,7 @@ namespace MessageEditor
                         // A hover that comes from the structure view itself (TextSoup) clears
                         // every highlight instead of setting one, because that view shows its own
                         // hover.
-                        if (pathMessageType != MessageTypes.TextSoup)
+                        if (pathMessageType != MessageTypes.MessageStructure)
                         {
                             foreach (StructureField item in MessageStructureParser.FlattenFields(messageStructureParser.Fields))
                             {
@@ -1072,12 +1058,12 @@ namespace MessageEditor
         {
             groups = new List<List<(string name, string path)>>();
 
-            if (MessageType != MessageTypes.DravaZo || field?.RuntimeValues == null || field.RuntimeValues.Count == 0 || messageStructureParser?.Fields == null)
+            if (MessageType != MessageTypes.HL7V2 || field?.RuntimeValues == null || field.RuntimeValues.Count == 0 || messageStructureParser?.Fields == null)
             {
                 return false;
             }
 
-            var targetSegment = GetHl7SegmentName(field.MessageTypePath(MessageTypes.DravaZo));
+            var targetSegment = GetHl7SegmentName(field.MessageTypePath(MessageTypes.HL7V2));
             if (String.IsNullOrWhiteSpace(targetSegment))
             {
                 return false;
@@ -1140,7 +1126,7 @@ namespace MessageEditor
                     continue;
                 }
 
-                if (String.Equals(GetHl7SegmentName(candidate.MessageTypePath(MessageTypes.DravaZo)), targetSegment, StringComparison.OrdinalIgnoreCase))
+                if (String.Equals(GetHl7SegmentName(candidate.MessageTypePath(MessageTypes.HL7V2)), targetSegment, StringComparison.OrdinalIgnoreCase))
                 {
                     return candidate;
                 }
@@ -1233,7 +1219,7 @@ namespace MessageEditor
                 return null;
             }
 
-            if (root.RuntimeValues != null && root.RuntimeValues.Count > 0 && !String.IsNullOrWhiteSpace(GetHl7SegmentName(root.MessageTypePath(MessageTypes.DravaZo))))
+            if (root.RuntimeValues != null && root.RuntimeValues.Count > 0 && !String.IsNullOrWhiteSpace(GetHl7SegmentName(root.MessageTypePath(MessageTypes.HL7V2))))
             {
                 return root;
             }
@@ -2357,16 +2343,12 @@ namespace MessageEditor
         {
             switch (MessageType)
             {
-                case MessageTypes.DravaZo:
-                case MessageTypes.MSHeaderSoup:
+                case MessageTypes.HL7V2:
                     return "yyyyMMddHHmmss";
 
-                case MessageTypes.XMLSoup:
-                case MessageTypes.JSONSoup:
-                case MessageTypes.ImageSoup:
-                case MessageTypes.XMLFile:
+                case MessageTypes.XML:
+                case MessageTypes.JSON:
                 case MessageTypes.Unknown:
-                case MessageTypes.DecsoftSoup:
                     return "yyyy-MM-ddTHH:mm:ss";
 
                 default:
@@ -2460,32 +2442,23 @@ namespace MessageEditor
             IMessageTypeOptions messageTypeOptions = null;
             switch (messageType)
             {
-                case MessageTypes.DravaZo:
+                case MessageTypes.HL7V2:
                     messageTypeOptions = new HL7MessageTypeOptions();
                     ((HL7MessageTypeOptions)messageTypeOptions).UseHL7Groups = true;
                     ((HL7MessageTypeOptions)messageTypeOptions).MshToHeader = false;
                     break;
-                case MessageTypes.XMLSoup:
-                case MessageTypes.XMLFile:
+                case MessageTypes.XML:
                     messageTypeOptions = new XMLMessageTypeOptions();
                     break;
-                case MessageTypes.CSVSoup:
+                case MessageTypes.CSV:
                     messageTypeOptions = new CsvMessageTypeOptions();
                     ((CsvMessageTypeOptions)messageTypeOptions).HasHeader = true;
                     break;
-                case MessageTypes.JSONSoup:
+                case MessageTypes.JSON:
                 case MessageTypes.Unknown:
                     messageTypeOptions = new JsonMessageTypeOptions();
                     break;
-                case MessageTypes.None:
-                    break;
-                case MessageTypes.TextSoup:
-                    break;
-                case MessageTypes.DecsoftSoup:
-                    break;
-                case MessageTypes.EDISoup:
-                    break;
-                case MessageTypes.EDISegmented:
+                case MessageTypes.MessageStructure:
                     break;
             }
 
@@ -2540,7 +2513,7 @@ namespace MessageEditor
                 : InterfaceStructureValidationRules.NormalizeMaxSampleValuesPerField(validationRules.MaxSampleValuesPerField.Value);
             switch (messageType)
             {
-                case MessageTypes.DravaZo:
+                case MessageTypes.HL7V2:
 
                     var hl7Message = new HL7Message(message, true);
                     hl7Version = hl7Message.HL7Version;
@@ -2566,8 +2539,7 @@ namespace MessageEditor
                     messageStructure = HL7Message.GetInterfaceStructure(hl7Message, (HL7MessageTypeOptions)messageTypeOptions, CommonFields, HL7Descriptions, forValidation, maxSampleValuesPerField);
 
                     break;
-                case MessageTypes.XMLSoup:
-                case MessageTypes.XMLFile:
+                case MessageTypes.XML:
                     try
                     {
                         XmlDocument xmlDoc = new XmlDocument();
@@ -2586,24 +2558,16 @@ namespace MessageEditor
                     }
 
                     break;
-                case MessageTypes.CSVSoup:
+                case MessageTypes.CSV:
                     messageStructure = CSVParser.GetInterfaceStructure(message, (CsvMessageTypeOptions)messageTypeOptions, CommonFields, forValidation, maxSampleValuesPerField);
 
                     break;
 
-                case MessageTypes.JSONSoup:
+                case MessageTypes.JSON:
                 case MessageTypes.Unknown:
                     messageStructure = JSONParser.GetInterfaceStructure(message, (JsonMessageTypeOptions) messageTypeOptions, CommonFields, forValidation, maxSampleValuesPerField);
                     break;
-                case MessageTypes.None:
-                    break;
-                case MessageTypes.TextSoup:
-                    break;
-                case MessageTypes.DecsoftSoup:
-                    break;
-                case MessageTypes.EDISoup:
-                    break;
-                case MessageTypes.EDISegmented:
+                case MessageTypes.MessageStructure:
                     break;
             }
 
@@ -2763,7 +2727,7 @@ namespace MessageEditor
                     EnsureRequiredValidator(field, messageType, parentLookup, hl7SegmentRowCache);
                 }
 
-                if (messageType == MessageTypes.DravaZo && IsHl7SetIdField(field, hl7Descriptions, hl7Version))
+                if (messageType == MessageTypes.HL7V2 && IsHl7SetIdField(field, hl7Descriptions, hl7Version))
                 {
                     EnsureSequentialFromOneValidator(field);
                 }
@@ -2806,7 +2770,7 @@ namespace MessageEditor
                 return;
             }
 
-            if (messageType == MessageTypes.DravaZo && !ShouldAddHl7RequiredValidator(field, parentLookup, hl7SegmentRowCache))
+            if (messageType == MessageTypes.HL7V2 && !ShouldAddHl7RequiredValidator(field, parentLookup, hl7SegmentRowCache))
             {
                 return;
             }
@@ -2894,7 +2858,7 @@ namespace MessageEditor
         /// </summary>
         private static bool IsHl7SegmentField(StructureField field)
         {
-            var messageTypePath = field?.MessageTypePath(MessageTypes.DravaZo);
+            var messageTypePath = field?.MessageTypePath(MessageTypes.HL7V2);
             return !string.IsNullOrWhiteSpace(messageTypePath) &&
                 messageTypePath.Length == 3 &&
                 messageTypePath.IndexOf('-') == -1 &&
@@ -2935,7 +2899,7 @@ namespace MessageEditor
 
             foreach (var runtimeValue in field.RuntimeValues ?? Enumerable.Empty<(string name, string path)>())
             {
-                if (onlyMeaningfulValues && !IsMeaningfulValue(runtimeValue.name, MessageTypes.DravaZo))
+                if (onlyMeaningfulValues && !IsMeaningfulValue(runtimeValue.name, MessageTypes.HL7V2))
                 {
                     continue;
                 }
@@ -2977,7 +2941,7 @@ namespace MessageEditor
         {
             foreach (var runtimeValue in field.RuntimeValues ?? new List<(string name, string path)>())
             {
-                if (IsMeaningfulValue(runtimeValue.name, messageType))
+                if (IsMeaningfulValue(runtimeValue.Value, messageType))
                 {
                     return true;
                 }
@@ -3005,7 +2969,7 @@ namespace MessageEditor
                 return false;
             }
 
-            if (messageType != MessageTypes.DravaZo)
+            if (messageType != MessageTypes.HL7V2)
             {
                 return true;
             }
@@ -3036,7 +3000,7 @@ namespace MessageEditor
             field.Validators.Add(new ValueValidator
             {
                 Not = true,
-                Comparer = new DateComparer(DateComparerOperators.IsDate)
+                Comparer = new DateComparer(DateComparerOperators.InvalidDate)
             });
         }
 
@@ -3079,7 +3043,7 @@ namespace MessageEditor
             // and so on.
             field.Validators.Add(new ValueValidator
             {
-                Comparer = new DateComparer(DateComparerOperators.SequentialFrom, new NumericValuePart(1))
+                Comparer = new DateComparer(DateComparerOperators.Sequential, new NumericValuePart(1))
             });
         }
 
@@ -3091,19 +3055,19 @@ namespace MessageEditor
         /// </summary>
         private static bool ShouldAddDateValidation(StructureField field, MessageTypes messageType, HL7DescriptionManager hl7Descriptions, string hl7Version)
         {
-            if (field.DataType == DataTypes.Date)
+            if (field.DataType == DravaZo.Integrations.DataTypes.Date)
             {
                 return true;
             }
 
-            if (messageType == MessageTypes.DravaZo && IsHl7DateField(field, hl7Descriptions, hl7Version))
+            if (messageType == MessageTypes.HL7V2 && IsHl7DateField(field, hl7Descriptions, hl7Version))
             {
                 return true;
             }
 
             return HasDateLikeIdentity(field)
                 && TryGetRepresentativeValue(field, out var value)
-                && Condition.EvaluateDateCondition(value, string.Empty, true, DateComparerOperators.IsDate);
+                && Condition.EvaluateDateCondition(value, string.Empty, true, DateComparerOperators.InvalidDate);
         }
 
         private static bool TryGetDetectedDateFormat(string sampleValue, out string detectedFormat)
@@ -3115,7 +3079,7 @@ namespace MessageEditor
                 return false;
             }
 
-            if (!Condition.EvaluateDateCondition(sampleValue, string.Empty, true, DateComparerOperators.IsDate))
+            if (!Condition.EvaluateDateCondition(sampleValue, string.Empty, true, DateComparerOperators.InvalidDate))
             {
                 return false;
             }
@@ -3137,7 +3101,7 @@ namespace MessageEditor
                 return false;
             }
 
-            var path = field.MessageTypePath(MessageTypes.DravaZo);
+            var path = field.MessageTypePath(MessageTypes.HL7V2);
             if (string.IsNullOrWhiteSpace(path))
             {
                 path = field.StructurePath;
@@ -3176,7 +3140,7 @@ namespace MessageEditor
                 return false;
             }
 
-            var path = field.MessageTypePath(MessageTypes.DravaZo);
+            var path = field.MessageTypePath(MessageTypes.HL7V2);
             if (string.IsNullOrWhiteSpace(path))
             {
                 path = field.StructurePath;
@@ -3291,15 +3255,15 @@ namespace MessageEditor
         /// </summary>
         private static bool TryGetRepresentativeValue(StructureField field, out string value)
         {
-            var messageType = string.IsNullOrWhiteSpace(field.MessageTypePath(MessageTypes.DravaZo))
-                ? MessageTypes.None
-                : MessageTypes.DravaZo;
+            var messageType = string.IsNullOrWhiteSpace(field.MessageTypePath(MessageTypes.HL7V2))
+                ? MessageTypes.Unknown
+                : MessageTypes.HL7V2;
 
             foreach (var runtimeValue in field.RuntimeValues ?? new List<(string name, string path)>())
             {
-                if (IsMeaningfulValue(runtimeValue.name, messageType))
+                if (IsMeaningfulValue(runtimeValue.Value, messageType))
                 {
-                    value = runtimeValue.name;
+                    value = runtimeValue.Value;
                     return true;
                 }
             }
@@ -3323,7 +3287,7 @@ namespace MessageEditor
                 valueValidator.Not &&
                 string.IsNullOrWhiteSpace(valueValidator.InterfaceConditionGroup) &&
                 valueValidator.Comparer is DateComparer dateComparer &&
-                dateComparer.Operator == DateComparerOperators.IsDate &&
+                dateComparer.Operator == DateComparerOperators.InvalidDate &&
                 (dateComparer.To == null || dateComparer.To.Count == 0);
         }
 
@@ -3337,7 +3301,7 @@ namespace MessageEditor
                 valueValidator.Not ||
                 !string.IsNullOrWhiteSpace(valueValidator.InterfaceConditionGroup) ||
                 valueValidator.Comparer is not DateComparer dateComparer ||
-                dateComparer.Operator != DateComparerOperators.SequentialFrom)
+                dateComparer.Operator != DateComparerOperators.Sequential)
             {
                 return false;
             }

@@ -14,6 +14,10 @@ namespace DravaZo.Integrations
         Boolean,
         Date,
         Bytes,
-        Number
+        Number,
+        /// <summary>
+        /// Not known. Set apart from 0, so a field whose type was never set stays String.
+        /// </summary>
+        Unknown = -1
     }
 }

@@ -3,10 +3,10 @@ using System.Collections.Generic;
 namespace DravaZo.Integrations
 {
     /// <summary>
-    /// Each tuple pairs two strings for one runtime value.
+    /// Each tuple pairs a runtime value with the path it was read from.
     /// </summary>
     public interface IStructureField
     {
-        List<(string, string)> RuntimeValues { get; }
+        List<(string Value, string Path)> RuntimeValues { get; }
     }
 }

@@ -391,7 +391,6 @@ namespace DravaZo.CommonFields
                     pathSections = path.Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
                     break;
                 case MessageTypes.JSON:
-                case MessageTypes.YAML:
                     pathSections = path.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
                     break;
                 case MessageTypes.CSV:

@@ -1,5 +1,4 @@
 using DravaZo.CommonFields;
-using DravaZo.Fields;
 using DravaZo.Integrations.MessageTypeOptions;
 using MessageEditor;
 using System;

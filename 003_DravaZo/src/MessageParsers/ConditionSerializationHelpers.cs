@@ -276,14 +276,14 @@ namespace DravaZo.MessageParsers
                 case "Date":
                     comparer = new DateComparer
                     {
-                        Operator = ReadEnum(comparerObject["Operator"], DateComparerOperators.DateEquals),
+                        Operator = ReadEnum(comparerObject["Operator"], DateComparerOperators.Equals),
                         To = ReadValueParts(comparerObject["To"], serializer: null)
                     };
                     return true;
                 case "Numeric":
                     comparer = new NumericComparer
                     {
-                        Operator = ReadEnum(comparerObject["Operator"], DateComparerOperators.DateEquals),
+                        Operator = ReadEnum(comparerObject["Operator"], DateComparerOperators.Equals),
                         To = ReadValueParts(comparerObject["To"], serializer: null)
                     };
                     return true;

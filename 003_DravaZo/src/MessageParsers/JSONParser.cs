@@ -246,7 +246,7 @@ namespace DravaZo.MessageParsers
                 else
                 {
                     // With no fields the sample is empty text, with no header or footer.
-                    return new MessageEditor.Message("", MessageTypes.Json);
+                    return new MessageEditor.Message("", MessageTypes.JSON);
                 }
 
                 StringBuilder sb = new StringBuilder();
@@ -261,11 +261,11 @@ namespace DravaZo.MessageParsers
                 }
                 sb.Append(jsonMessageTypeOptions != null && !string.IsNullOrEmpty(jsonMessageTypeOptions.Footer) ? jsonMessageTypeOptions.Footer : "");
 
-                return new MessageEditor.Message(sb.ToString(), MessageTypes.Json);
+                return new MessageEditor.Message(sb.ToString(), MessageTypes.JSON);
             }
             catch (Exception ex)
             {
-                return new MessageEditor.Message(ex.Message, MessageTypes.Json);
+                return new MessageEditor.Message(ex.Message, MessageTypes.JSON);
             }
         }
 
@@ -283,7 +283,7 @@ namespace DravaZo.MessageParsers
                 {
                     string path = AppendPath(rootpath, item.Name);
 
-                    item.MessageTypePathSet(path, MessageTypes.Json);
+                    item.MessageTypePathSet(path, MessageTypes.JSON);
 
                     if (item.Children.Count == 0)
                     {
@@ -309,7 +309,7 @@ namespace DravaZo.MessageParsers
                 {
                     string path = AppendPath(rootpath, item.Name);
 
-                    item.MessageTypePathSet(path, MessageTypes.Json);
+                    item.MessageTypePathSet(path, MessageTypes.JSON);
 
                     obj.Add(new JProperty(JsonFieldMessageTypeOptions.NameWithSpacesGet(item), BuildSampleGet(item.Children, path)));
                 }
@@ -317,7 +317,7 @@ namespace DravaZo.MessageParsers
                 {
                     string path = AppendPath(rootpath, item.Name);
 
-                    item.MessageTypePathSet(path, MessageTypes.Json);
+                    item.MessageTypePathSet(path, MessageTypes.JSON);
 
                     //get the sample                    
                     string sampleValue = item.SampleValueGet(0);
@@ -354,7 +354,7 @@ namespace DravaZo.MessageParsers
                         {
                             string path = AppendPath(rootpath, item.Name, 0);
 
-                            item.MessageTypePathSet(path, MessageTypes.Json);
+                            item.MessageTypePathSet(path, MessageTypes.JSON);
 
                             if (item.Children.Count == 0)
                             {
@@ -379,7 +379,7 @@ namespace DravaZo.MessageParsers
                         {
                             string path = AppendPath(rootpath, item.Name, 0);
 
-                            item.MessageTypePathSet(path, MessageTypes.Json);
+                            item.MessageTypePathSet(path, MessageTypes.JSON);
 
                             obj.Add(new JProperty(JsonFieldMessageTypeOptions.NameWithSpacesGet(item), BuildSampleGet(item.Children, path)));
                         }
@@ -387,7 +387,7 @@ namespace DravaZo.MessageParsers
                         {
                             string path = AppendPath(rootpath, item.Name, 0);
 
-                            item.MessageTypePathSet(path, MessageTypes.Json);
+                            item.MessageTypePathSet(path, MessageTypes.JSON);
 
                             //get the sample                        
                             string sampleValue = item.SampleValueGet(sampleIteration);
@@ -474,7 +474,7 @@ namespace DravaZo.MessageParsers
                     {
                         return JValue.CreateNull();
                     }
-                case DataTypes.DateTime:
+                case DataTypes.Date:
                     if (!string.IsNullOrEmpty(sampleValue))
                     {
                         return new JValue(DateTime.Parse(sampleValue));
@@ -483,7 +483,7 @@ namespace DravaZo.MessageParsers
                     {
                         return JValue.CreateNull();
                     }
-                case DataTypes.Decimal:
+                case DataTypes.Number:
                     if (!string.IsNullOrEmpty(sampleValue))
                     {
                         // Decimal samples go through double, so digits beyond double precision are
@@ -546,7 +546,7 @@ namespace DravaZo.MessageParsers
             //convert JSON into structure fields
             GetInterfaceStructureFromReader(reader, fields, null, jsonMessageTypeOptions, forValidation, maxSampleValuesPerField);
 
-            InterfaceStructure inter = new InterfaceStructure(fields, MessageTypes.Json, jsonMessageTypeOptions);
+            InterfaceStructure inter = new InterfaceStructure(fields, MessageTypes.JSON, jsonMessageTypeOptions);
 
             XMLParser.DeterminCommonFields(inter, commonFields);
             
@@ -644,7 +644,7 @@ namespace DravaZo.MessageParsers
                                 break;
                             }
                             
-                            tempNodeField = new StructureFieldUI(value, "", null, "", MessageTypes.Json, path);
+                            tempNodeField = new StructureFieldUI(value, "", null, "", MessageTypes.JSON, path);
                             JsonFieldMessageTypeOptions.NameWithSpacesSet(tempNodeField, value);
 
                             Fields.Add(tempNodeField);
@@ -833,7 +833,7 @@ namespace DravaZo.MessageParsers
                     case JsonToken.PropertyName:
                         {
                             JsonFieldMessageTypeOptions msgTypeOptions = null;
-                            tempNodeField = new StructureFieldUI(value, "", null, "", MessageTypes.Json, path, msgTypeOptions);
+                            tempNodeField = new StructureFieldUI(value, "", null, "", MessageTypes.JSON, path, msgTypeOptions);
                             tempNodeField.RuntimeValueAdd(value, path);
                             fieldLookup.Add(path, tempNodeField);
 
@@ -878,7 +878,7 @@ namespace DravaZo.MessageParsers
                 }
             }
 
-            InterfaceStructure inter = new InterfaceStructure(Fields, MessageTypes.Json, jsonMessageTypeOptions);
+            InterfaceStructure inter = new InterfaceStructure(Fields, MessageTypes.JSON, jsonMessageTypeOptions);
 
             XMLParser.DeterminCommonFields(inter, commonFields);
 

@@ -13,30 +13,23 @@ namespace DravaZo.MessageParsers
 
             switch (message.MessageType)
             {
-                case BaseTypes.MessageTypes.Hl7:
+                case BaseTypes.MessageTypes.HL7V2:
                     parser = new HL7Message(message.Text, true);
                     break;
-                case BaseTypes.MessageTypes.Xml:
-                case BaseTypes.MessageTypes.SOAP:
+                case BaseTypes.MessageTypes.XML:
                     parser = new XMLParser(message.Text);
                     break;
-                case BaseTypes.MessageTypes.Csv:
+                case BaseTypes.MessageTypes.CSV:
                     parser = new CSVParser(message.Text);
                     break;
-                case BaseTypes.MessageTypes.Json:
-                case BaseTypes.MessageTypes.ClassicDefinition:
-                case BaseTypes.MessageTypes.AdtA01:
+                case BaseTypes.MessageTypes.JSON:
+                case BaseTypes.MessageTypes.FHIR:
+                case BaseTypes.MessageTypes.DICOM:
                     parser = new JSONParser(message.Text);
                     break;
-                case BaseTypes.MessageTypes.Fhir:
-                case BaseTypes.MessageTypes.ChCdaR1:
-                case BaseTypes.MessageTypes.ChCdaR2:
-                case BaseTypes.MessageTypes.Rawtext:
-                case BaseTypes.MessageTypes.JsonSchema:
-                case BaseTypes.MessageTypes.P5:
-                case BaseTypes.MessageTypes.P2:
-                case BaseTypes.MessageTypes.Kopiefiles:
-                case BaseTypes.MessageTypes.SoupLink:  
+                default:
+                    // The structure outline and every other type are read as an indented outline,
+                    // so a caller always gets a parser.
                     parser = new MessageStructureParser(message.Text);
                     break;
                 case BaseTypes.MessageTypes.Unknown:

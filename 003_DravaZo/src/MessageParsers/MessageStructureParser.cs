@@ -5,7 +5,6 @@ using System.Text;
 using DravaZo.BaseTypes;
 using DravaZo.Integrations.Condition;
 using DravaZo.Integrations.MessageTypeOptions;
-using DravaZo.Integrations.Message;
 
 namespace DravaZo.MessageParsers
 {

@@ -1,6 +1,5 @@
 using System;
 using DravaZo.BaseTypes;
-using DravaZo.Integrations.Message;
 
 namespace DravaZo.MessageParsers
 {

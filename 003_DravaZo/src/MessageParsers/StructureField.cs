@@ -81,8 +81,8 @@ namespace DravaZo.MessageParsers
         /// <summary>
         /// the DataType of the field
         /// </summary>
-        [DefaultValue(DataTypes.Unknown)]
-        public DataTypes DataType { get; set; }
+        [DefaultValue(Integrations.DataTypes.Unknown)]
+        public Integrations.DataTypes DataType { get; set; }
         public override string ToString() { return Name; }
 
 
@@ -389,19 +389,16 @@ namespace DravaZo.MessageParsers
         /// </summary>
         public IFieldMessageTypeOptions MessageTypeOptionsCreateIfNotExist(MessageTypes messageType)
         {
-            // Throws NotSupportedException for CAYUSE837 and for any type without a JSON, XML or
-            // CSV options class, including HL7v2.
+            // Throws NotSupportedException for any type without a JSON, XML or CSV options class,
+            // including HL7v2.
             IFieldMessageTypeOptions options = MessageTypeOption(messageType);
             if (options == null)
             {
                 switch (messageType)
                 {
                     case MessageTypes.JSON:
-                    case MessageTypes.JSONInHL7v2:
                         options = MessageTypeOptionSet(new JsonFieldMessageTypeOptions(), messageType);
                         break;
-                    case MessageTypes.CAYUSE837:
-                        throw new NotSupportedException();
                     case MessageTypes.XML:
                         options = MessageTypeOptionSet(new XMLFieldMessageTypeOptions(), messageType);
                         break;
@@ -538,17 +535,14 @@ namespace DravaZo.MessageParsers
                 // Names that are not MessageTypes members are ignored. Numeric names also parse.
                 // Duplicate keys in one object are already merged by JObject, so Add does not hit
                 // duplicates.
-                if (Enum.TryParse(property.Name, out MessageTypes messageType))
+                if (Enum.TryParse(property.Name, true, out MessageTypes messageType))
                 {
                     switch (messageType)
                     {
                         case MessageTypes.JSON:
-                        case MessageTypes.JSONInHL7v2:
                             options.Add(messageType, property.Value.ToObject<JsonFieldMessageTypeOptions>(serializer));
                             break;
-                        case MessageTypes.CAYUSE837:
-                            throw new NotSupportedException();
-                        case MessageTypes.HL7v2:
+                        case MessageTypes.HL7V2:
                         // HL7v2 options are read as XML options. Note that
                         // MessageTypeOptionsCreateIfNotExist cannot create options for HL7v2.
                         case MessageTypes.XML:
@@ -804,9 +798,9 @@ namespace DravaZo.MessageParsers
 
                 if (reader.TokenType == JsonToken.PropertyName)
                 {
-                    // Unknown message type names throw here rather than being skipped. Enum.Parse
-                    // is case-sensitive.
-                    var messageType = (MessageTypes)Enum.Parse(typeof(MessageTypes), (string)reader.Value);
+                    // Unknown message type names throw here rather than being skipped. Case is
+                    // ignored, so saved "HL7v2" keys read as HL7V2.
+                    var messageType = (MessageTypes)Enum.Parse(typeof(MessageTypes), (string)reader.Value, true);
                     var xPath = reader.ReadAsString();
                     // A repeated message type name throws at Add.
                     pathsDictionary.Add(messageType, xPath);

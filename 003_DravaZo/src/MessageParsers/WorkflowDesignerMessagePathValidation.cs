@@ -29,8 +29,7 @@ namespace DravaZo.MessageParsers
             MessageTypes resolvedMessageType = (MessageTypes)messageType;
             switch (resolvedMessageType)
             {
-                case MessageTypes.HL7_v2x:
-                case MessageTypes.FHIR:
+                case MessageTypes.HL7V2:
                     // Both an invalid result and a parse exception give the same hint.
                     try
                     {
@@ -42,14 +41,12 @@ namespace DravaZo.MessageParsers
                     }
 
                 case MessageTypes.CSV:
-                case MessageTypes.Fixed:
                     // Only the surrounding brackets are checked, not what is inside.
                     return path.StartsWith("[", StringComparison.Ordinal) && path.EndsWith("]", StringComparison.Ordinal)
                         ? string.Empty
                         : "CSV paths look like [1].";
 
                 case MessageTypes.XML:
-                case MessageTypes.XLIFF:
                     // Backslashes, or a segment-like prefix such as PID-3, mark a path as not an
                     // XML path.
                     return path.Contains("\\") || LooksLikeHl7MessagePath(path)
@@ -57,7 +54,7 @@ namespace DravaZo.MessageParsers
                         : string.Empty;
 
                 case MessageTypes.JSON:
-                case MessageTypes.JSON_FHIR:
+                case MessageTypes.FHIR:
                     return path.Contains("\\") || LooksLikeHl7MessagePath(path)
                         ? "JSON paths look like rootnode/node[1]."
                         : string.Empty;

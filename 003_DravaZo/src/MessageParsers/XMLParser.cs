@@ -762,11 +762,11 @@ namespace DravaZo.MessageParsers
             DeterminCommonField(interfaceStructure.Fields, null, null, commonFields, usesHL7, interfaceStructure.MessageType);
         }
 
-        private static void DeterminCommonField(List<StructureField> fields, CommonField parentCommonField, StructureField parent, CommonFieldsManager commonFields, bool usesHL7, MessageTypes messageType)
+        private static void DeterminCommonField(List<StructureField> fields, CommonFields.CommonField parentCommonField, StructureField parent, CommonFieldsManager commonFields, bool usesHL7, MessageTypes messageType)
         {
             foreach (StructureField structureField in fields)
             {
-                CommonField newParentCommonField = DeterminCommonField(structureField, parentCommonField, parent, commonFields, usesHL7, messageType);
+                CommonFields.CommonField newParentCommonField = DeterminCommonField(structureField, parentCommonField, parent, commonFields, usesHL7, messageType);
 
                 if (structureField.HasChildren)
                 {
@@ -775,9 +775,9 @@ namespace DravaZo.MessageParsers
             }
         }
 
-        public static CommonField DeterminCommonField(StructureField structureField, CommonField parentCommonField, StructureField parent, CommonFieldsManager commonFields, bool usesHL7, MessageTypes messageType)
+        public static CommonFields.CommonField DeterminCommonField(StructureField structureField, CommonFields.CommonField parentCommonField, StructureField parent, CommonFieldsManager commonFields, bool usesHL7, MessageTypes messageType)
         {
-            CommonField commonField = null;
+            CommonFields.CommonField commonField = null;
             if (usesHL7)
             {
                 // HL7-named nodes are first looked up directly by name.
