@@ -1,4 +1,3 @@
-using DravaZo.WorkflowConditionSets.Validation;
 using IntegrationHost.WorkflowDesigner.Core.Commands;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -781,14 +780,14 @@ internal static class WorkflowActivityRailSemantics
                 activity["Password"] = string.Empty;
                 activity["OAuthSettings"] = new JObject
                 {
-                    ["GrantType"] = (int)WorkflowOAuthGrantType.ClientCredentials,
+                    ["GrantType"] = 0, // client credentials
                     ["TokenEndpoint"] = string.Empty,
                     ["ClientId"] = string.Empty,
                     ["ClientSecret"] = string.Empty,
                     ["Scope"] = string.Empty,
                     ["ResourceOrAudience"] = string.Empty,
-                    ["ResourceParameterType"] = (int)WorkflowOAuthResourceParameterType.None,
-                    ["ClientAuthenticationStyle"] = (int)WorkflowOAuthClientAuthenticationStyle.AuthorizationHeader,
+                    ["ResourceParameterType"] = 0, // no resource parameter
+                    ["ClientAuthenticationStyle"] = 0, // client authentication in the authorization header
                     ["ExpirySkewSeconds"] = 60
                 };
                 activity["UseAuthenticationCertificate"] = false;
@@ -845,7 +844,7 @@ internal static class WorkflowActivityRailSemantics
 
             case WorkflowBuiltInActivityKind.AzureServiceBusSender:
                 activity["ConnectionString"] = string.Empty;
-                activity["TargetType"] = (int)WorkflowAzureServiceBusTargetType.Queue;
+                activity["TargetType"] = 0; // a queue
                 activity["EntityName"] = string.Empty;
                 activity["ContentType"] = "text/plain";
                 activity["Encoding"] = "utf-8";
@@ -1066,16 +1065,16 @@ internal static class WorkflowActivityRailSemantics
         ApplyTargetPropertyOrRemove(merged, target, "MessageType", ownedByTarget: true);
         ApplyTargetPropertyOrRemove(merged, target, "MessageTemplate", ownedByTarget: true);
         ApplyTargetPropertyOrRemove(merged, target, "MessageTypeOptions", ownedByTarget: isFileWriter);
-        ApplyTargetPropertyOrRemove(merged, target, nameof(WorkflowActivityUiProjection.ResponseMessageTemplate), ownedByTarget: isMllp || isHttp || isDatabase || isWebService);
-        ApplyTargetPropertyOrRemove(merged, target, nameof(WorkflowActivityUiProjection.ResponseMessageType), ownedByTarget: isDatabase || isWebService);
-        ApplyTargetPropertyOrRemove(merged, target, nameof(WorkflowActivityUiProjection.DifferentResponseMessageType), ownedByTarget: isDatabase || isWebService);
-        ApplyTargetPropertyOrRemove(merged, target, nameof(WorkflowActivityUiProjection.ResponseNotAvailable), ownedByTarget: isMllp || isHttp || isDatabase || isWebService);
-        ApplyTargetPropertyOrRemove(merged, target, nameof(WorkflowActivityUiProjection.InboundMessageNotAvailable), ownedByTarget: isDatabase);
-        ApplyTargetPropertyOrRemove(merged, target, nameof(WorkflowActivityUiProjection.UserCanEditTemplate), ownedByTarget: false);
+        ApplyTargetPropertyOrRemove(merged, target, "ResponseMessageTemplate", ownedByTarget: isMllp || isHttp || isDatabase || isWebService);
+        ApplyTargetPropertyOrRemove(merged, target, "ResponseMessageType", ownedByTarget: isDatabase || isWebService);
+        ApplyTargetPropertyOrRemove(merged, target, "DifferentResponseMessageType", ownedByTarget: isDatabase || isWebService);
+        ApplyTargetPropertyOrRemove(merged, target, "ResponseNotAvailable", ownedByTarget: isMllp || isHttp || isDatabase || isWebService);
+        ApplyTargetPropertyOrRemove(merged, target, "InboundMessageNotAvailable", ownedByTarget: isDatabase);
+        ApplyTargetPropertyOrRemove(merged, target, "UserCanEditTemplate", ownedByTarget: false);
 
         // WCF WebService has WaitForResponse but no UseResponse. Keep/remove exactly what the adapter owns.
-        ApplyTargetPropertyOrRemove(merged, target, nameof(WorkflowActivityUiProjection.WaitForResponse), ownedByTarget: isMllp || isHttp || isWebService);
-        ApplyTargetPropertyOrRemove(merged, target, nameof(WorkflowActivityUiProjection.UseResponse), ownedByTarget: isMllp);
+        ApplyTargetPropertyOrRemove(merged, target, "WaitForResponse", ownedByTarget: isMllp || isHttp || isWebService);
+        ApplyTargetPropertyOrRemove(merged, target, "UseResponse", ownedByTarget: isMllp);
     }
 
     /// <summary>
@@ -1389,7 +1388,7 @@ internal static class WorkflowActivityRailSemantics
         ICollection<string> affectedPointers)
     {
         var desiredJson = value.ToString(Formatting.None);
-        forward.Add(new WorkflowChangeOperation(WorkflowChangeScope.Document, WorkflowChangeKind.Add, pointer, desiredJson));
+        forward.Add(new WorkflowChangeOperation(WorkflowChangeScope.Document, WorkflowChangeKind.Add, pointer, desiredJson, null));
         inverse.Add(new WorkflowChangeOperation(WorkflowChangeScope.Document, WorkflowChangeKind.Remove, pointer, null, desiredJson));
         affectedPointers.Add(pointer);
     }
@@ -1411,7 +1410,7 @@ internal static class WorkflowActivityRailSemantics
         var desiredJson = desired!.ToString(Formatting.None);
         if (current is null)
         {
-            forward.Add(new WorkflowChangeOperation(scope, WorkflowChangeKind.Add, pointer, desiredJson));
+            forward.Add(new WorkflowChangeOperation(scope, WorkflowChangeKind.Add, pointer, desiredJson, null));
             inverse.Add(new WorkflowChangeOperation(scope, WorkflowChangeKind.Remove, pointer, null, desiredJson));
             affectedPointers.Add(pointer);
             return;
@@ -1438,7 +1437,7 @@ internal static class WorkflowActivityRailSemantics
     {
         var currentJson = current.ToString(Formatting.None);
         forward.Add(new WorkflowChangeOperation(scope, WorkflowChangeKind.Remove, pointer, null, currentJson));
-        inverse.Add(new WorkflowChangeOperation(scope, WorkflowChangeKind.Add, pointer, currentJson));
+        inverse.Add(new WorkflowChangeOperation(scope, WorkflowChangeKind.Add, pointer, currentJson, null));
         affectedPointers.Add(pointer);
     }
 

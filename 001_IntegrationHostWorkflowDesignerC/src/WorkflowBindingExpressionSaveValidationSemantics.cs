@@ -89,7 +89,7 @@ public static class WorkflowBindingExpressionSaveValidationSemantics
             var settingId = entry.SettingId.Value;
             // A support linked by two or more owners is skipped entirely. Its bindings could
             // resolve differently under each owner, so no single owner can judge them.
-            Guid? ownerActivityId = entry.Role is WorkflowSettingRole.Receiver or WorkflowSettingRole.Owner
+            Guid? ownerActivityId = entry.Role is WorkflowSettingRole.RootActivity or WorkflowSettingRole.ChildActivity
                 ? settingId
                 : entry.Role is WorkflowSettingRole.Support
                   && ownerIndex.TryGetValue(settingId, out var owners)
@@ -134,7 +134,7 @@ public static class WorkflowBindingExpressionSaveValidationSemantics
         supportsWhoseRowsRun = [];
         foreach (var ownerEntry in state.Projection.Settings.Where(entry =>
                      entry.SettingId.HasValue
-                     && (entry.Role is WorkflowSettingRole.Receiver or WorkflowSettingRole.Owner)))
+                     && (entry.Role is WorkflowSettingRole.RootActivity or WorkflowSettingRole.ChildActivity)))
         {
             var ownerId = ownerEntry.SettingId!.Value;
             foreach (var propertyName in SupportLinkPropertyNames)

@@ -9,4 +9,4 @@ public sealed record WorkflowBindingSaveValidationIssue(
     string Code,
     string Message,
     string JsonPointer,
-    bool IsStructuredBinding);
+    bool IsStructuredBinding = false);

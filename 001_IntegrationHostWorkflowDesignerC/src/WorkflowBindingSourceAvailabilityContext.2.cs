@@ -37,7 +37,7 @@ public sealed class WorkflowBindingSourceAvailabilityContext
             // An omitted source means the receiver root, so exactly one Activity-role entry with
             // an id must exist; zero or several roots are rejected rather than picking one.
             WorkflowSettingEntry[] roots = state.Projection.Settings
-                .Where(entry => entry.Role == WorkflowSettingRole.Activity && entry.SettingId.HasValue)
+                .Where(entry => entry.Role == WorkflowSettingRole.RootActivity && entry.SettingId.HasValue)
                 .ToArray();
             if (roots.Length != 1)
                 return WorkflowBindingSourceValidationResult.Invalid("binding.source.rootAmbiguous", "The Binding expression omits its source, but the workflow does not have one unambiguous receiver root.");
@@ -92,7 +92,7 @@ public sealed class WorkflowBindingSourceAvailabilityContext
             TryGetRootChildReferenceIndex(rootEntry, definingActivityId, out int childIndex) &&
             childIndex < childBoundary)
         {
-            return WorkflowBindingSourceValidationResult.Valid(definingActivityId);
+            return WorkflowBindingSourceValidationResult.Valid(definingActivityId, BindingMessageRole.Auto);
         }
 
         return WorkflowBindingSourceValidationResult.Invalid(
@@ -222,7 +222,7 @@ public sealed class WorkflowBindingSourceAvailabilityContext
         rootEntry = null;
         childBoundary = 0;
 
-        if (ownerEntry.Role == WorkflowSettingRole.Activity)
+        if (ownerEntry.Role == WorkflowSettingRole.RootActivity)
         {
             rootEntry = ownerEntry;
             if (ShouldContinuePastReceiver(ownerEntry.Setting))
@@ -235,7 +235,7 @@ public sealed class WorkflowBindingSourceAvailabilityContext
         if (ownerEntry.SettingId.HasValue &&
             state.Projection.TryGetSingleReference(ownerEntry.SettingId.Value, out WorkflowActivityReference? reference) &&
             reference is not null &&
-            reference.Parent.Role == WorkflowSettingRole.Activity)
+            reference.Parent.Role == WorkflowSettingRole.RootActivity)
         {
             rootEntry = reference.Parent;
             childBoundary = reference.ReferenceIndex;

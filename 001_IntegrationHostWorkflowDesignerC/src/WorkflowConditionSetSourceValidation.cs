@@ -196,8 +196,8 @@ public static class WorkflowConditionSetSourceValidation
                 // VariableTransformers setting holds, at any depth, a
                 // CreateVariableTransformerAction with this name, ignoring case.
                 definitions = state.Projection.Settings
-                    .Where(definition => definition.Role is WorkflowSettingRole.SenderActivity or
-                           WorkflowSettingRole.ReceiverActivity)
+                    .Where(definition => definition.Role is WorkflowSettingRole.ChildActivity or
+                           WorkflowSettingRole.RootActivity)
                     .Where(definition => new[] { "Filters", "Transformers", "VariableTransformers" }
                         .Any(link => state.Projection.Settings.Any(host =>
                             host.SettingId?.ToString().Equals(definition.Setting[link]?.ToString(),
@@ -270,7 +270,7 @@ public static class WorkflowConditionSetSourceValidation
         // host id, ignoring case.
         var activities = candidate.Projection.Settings
             .Where(entry =>
-                entry.Role is WorkflowSettingRole.SenderActivity or WorkflowSettingRole.ReceiverActivity
+                entry.Role is WorkflowSettingRole.ChildActivity or WorkflowSettingRole.RootActivity
                 && new[] { "Filters", "Transformers", "VariableTransformers" }
                     .Any(property => string.Equals(entry.Setting[property]?.ToString(), hostId, StringComparison.OrdinalIgnoreCase)))
             .ToArray();

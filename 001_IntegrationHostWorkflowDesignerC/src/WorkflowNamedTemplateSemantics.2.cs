@@ -26,7 +26,7 @@ internal static class WorkflowNamedTemplateSemantics
         // when false is returned.
         role = WorkflowInboundTemplateRole.ReceiverInputMessage;
         var type = setting["$type"]?.Value<string>() ?? string.Empty;
-        if (settingRole == WorkflowSettingRole.Receiver)
+        if (settingRole == WorkflowSettingRole.RootActivity)
         {
             if (setting["ReceivedMessageTemplate"]?.Type != JTokenType.String
                 || type.Contains("TimerReceiverSetting", StringComparison.OrdinalIgnoreCase))

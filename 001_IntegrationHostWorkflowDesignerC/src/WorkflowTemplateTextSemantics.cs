@@ -72,7 +72,7 @@ internal static class WorkflowTemplateTextSemantics
             return false;
         }
 
-        if (!state.Projection.TryResolveLogicalActivity(settingId, includeHistory: false, out WorkflowSettingEntry? resolved, out diagnostic) || resolved is null)
+        if (!state.Projection.TryResolveLogicalActivity(settingId, false, out WorkflowSettingEntry? resolved, out diagnostic) || resolved is null)
         {
             return false;
         }
