@@ -338,8 +338,8 @@ public static class WorkflowConditionSetSemantics
         {
             return term;
         }
-        var value = row["ToPath"] is JValue { Type: JTokenType.String } toPath && toPath.ToString().Length > 0
-            && ReadEnum(row["ToDirection"], ["inbound", "outbound", "variable"], 2) != 2
+        // As the documentation reads a comparison: ToPath wins when it holds a value, else Value.
+        var value = row["ToPath"] is JValue { Value: not null } toPath
             ? toPath.ToString()
             : row["Value"] is JArray list ? string.Join(", ", list.Select(item => item.ToString())) : row["Value"]?.ToString() ?? string.Empty;
         return term + " " + value;
