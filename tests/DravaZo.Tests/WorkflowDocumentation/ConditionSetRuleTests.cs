@@ -79,6 +79,20 @@ public class ConditionSetRuleTests
     }
 
     [Fact]
+    public void Editing_a_use_that_already_differed_from_its_set_leaves_the_set_and_the_other_uses_alone()
+    {
+        var before = Document();
+        before["WorkflowPattern"]![1]!["Filters"]![0]!["Value"] = "ORU";
+        var after = (JObject)before.DeepClone();
+        after["WorkflowPattern"]![1]!["Filters"]![0]!["Value"] = "ORM";
+
+        WorkflowConditionSetSemantics.SynchronizeDocumentEdits(before, after, Guid.NewGuid());
+
+        Assert.Equal("ADT", (string?)after["WorkflowPattern"]![2]!["Filters"]![0]!["Value"]);
+        Assert.Equal("ADT", (string?)after["WorkflowPattern"]![0]!["WorkflowConditionSets"]!["Sets"]![0]!["Criteria"]![0]!["Value"]);
+    }
+
+    [Fact]
     public void A_new_group_in_a_registered_owner_gets_its_own_set_with_an_id_from_the_command()
     {
         var before = Document();
