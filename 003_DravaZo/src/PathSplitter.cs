@@ -624,7 +624,7 @@ namespace DravaZo
                         InvalidReason = "The Field must be a number for path '" + OriginalPath + "'";
                     }
                 }
-                field = value;
+                this.field = value;
                 }
         }
 

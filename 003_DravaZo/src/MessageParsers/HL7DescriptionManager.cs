@@ -56,7 +56,7 @@ namespace DravaZo.MessageParsers
         /// </summary>
         public HL7Description GetNameByPath(string path, string hl7Version)
         {
-            var splitter = new PathSplitter(path);
+            var splitter = new PathSplitter(path, true);
             if (!splitter.IsValid)
             {
                 return new HL7Description(path, "");
