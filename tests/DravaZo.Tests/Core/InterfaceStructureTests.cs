@@ -47,6 +47,16 @@ public class InterfaceStructureTests
     }
 
     [Fact]
+    public async Task Json_values_keep_their_types_in_the_sample()
+    {
+        var text = "{\"seen\":\"2024-01-15T10:30:00\",\"count\":2,\"rate\":1.5,\"ok\":true,\"name\":\"\"}";
+
+        var (controller, _) = await LoadAsync(text, MessageTypes.JSON, new JsonMessageTypeOptions { FormatJson = false });
+
+        Assert.Equal(text, controller.GetSampleMessage().Text);
+    }
+
+    [Fact]
     public async Task An_hl7_sample_gives_named_fields_merged_repeats_and_the_same_message_back()
     {
         var (controller, structure) = await LoadAsync(Hl7MessageTests.Oru, MessageTypes.HL7V2, new HL7MessageTypeOptions());
