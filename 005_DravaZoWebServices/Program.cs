@@ -12,6 +12,8 @@ builder.RootComponents.Add<HeadOutlet>("head::after");
 
 var settings = DravaZoWebSettings.FromConfiguration(builder.Configuration, builder.HostEnvironment.BaseAddress);
 builder.Services.AddSingleton(settings);
+// CommonFieldsManager reads its known-types files from the copy this app serves under data/.
+DravaZo.MessageParsers.Helpers.StorageAddress = new Uri(new Uri(builder.HostEnvironment.BaseAddress), "data/").ToString();
 builder.Services.AddSingleton<DravaZoFeedbackState>();
 builder.Services.AddScoped(_ => new HttpClient { BaseAddress = new Uri(settings.ApiBaseAddress) });
 
