@@ -180,6 +180,7 @@ public sealed partial class WorkflowDocumentSession
             // metadata is extracted into the same editor state.
             CarrySubmittedNameModes(state.Document, editorState);
             WorkflowJsonSemantics.ExtractReservedMetadata(persistedDocument, editorState);
+            JavaScriptWorkflowFileCompatibility.RestoreForEditor(persistedDocument);
             var adoptedState = WorkflowDocumentState.Create(persistedDocument, editorState);
             var submittedPattern = state.Document["WorkflowPattern"];
             var adoptedPattern = adoptedState.Document["WorkflowPattern"];

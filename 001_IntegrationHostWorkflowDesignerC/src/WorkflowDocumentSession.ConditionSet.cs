@@ -69,7 +69,7 @@ public sealed partial class WorkflowDocumentSession
                     var rows = ReadSetCriteria(reused?["Criteria"] ?? payload["criteria"]);
                     WorkflowConditionSetSourceValidation.ValidateNewCriteria(candidate, owner, rows);
                     if (filters.Count > 0)
-                        filters.Add(new JObject { ["$type"] = FilterGroupTypeName, ["Conjunction"] = Number("conjunction") ?? 0 });
+                        filters.Add(new JObject { ["$type"] = FilterGroupTypeName, ["Conjunction"] = Number("conjunction") ?? 0, ["IsValid"] = true });
                     foreach (var row in rows) filters.Add(row.DeepClone());
                     if (reused is null)
                     {

@@ -359,6 +359,7 @@ public sealed partial class WorkflowDocumentSession
         var document = WorkflowJsonSemantics.ParseObject(documentJson);
         var editorState = WorkflowJsonSemantics.NormalizeEditorState(options.EditorStateJson);
         WorkflowJsonSemantics.ExtractReservedMetadata(document, editorState);
+        JavaScriptWorkflowFileCompatibility.RestoreForEditor(document);
         // The baseline fingerprint is taken from the loaded state. A freshly loaded session is
         // therefore clean unless a save note is pending.
         var loadedState = WorkflowDocumentState.Create(document, editorState);

@@ -233,7 +233,8 @@ public static class WorkflowJsonSemantics
             editorState["nameModes"] = nameModes;
         }
 
-        ExtractReservedMetadata(document, nameModes);
+        // The cast picks the walker below; the JObject overload would call itself.
+        ExtractReservedMetadata((JToken)document, nameModes);
     }
 
     private static void ExtractReservedMetadata(JToken token, JObject nameModes)
