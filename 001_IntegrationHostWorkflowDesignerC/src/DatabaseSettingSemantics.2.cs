@@ -18,6 +18,7 @@ internal static class DatabaseSettingSemantics
     private static readonly IReadOnlyDictionary<string, JTokenType[]> SharedPropertyTypes =
         new Dictionary<string, JTokenType[]>(StringComparer.Ordinal)
         {
+            ["Name"] = [JTokenType.String],
             ["ConnectionString"] = [JTokenType.String],
             ["DataProvider"] = [JTokenType.Integer],
             ["Parameters"] = [JTokenType.Array],
