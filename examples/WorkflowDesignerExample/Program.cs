@@ -1,7 +1,8 @@
 using IntegrationHost.WorkflowDesigner.Core;
 using IntegrationHost.WorkflowDesigner.Core.Commands;
+using IntegrationHost.WorkflowDesigner.Core.Documentation;
 
-// Usage: dotnet run --project examples/WorkflowDesignerExample -- <workflow.json>
+// Usage: dotnet run --project examples/WorkflowDesignerExample -- <workflow.json> [documentation.html]
 if (args.Length < 1)
 {
     Console.Error.WriteLine("usage: WorkflowDesignerExample <workflow.json>");
@@ -33,4 +34,5 @@ var undone = session.Undo();
 Console.Error.WriteLine($"undo: {undone.Status} ({undone.ChangeSet?.Description}); dirty: {session.IsDirty}");
 
 Console.WriteLine(session.ExportJson());
+if (args.Length > 1) File.WriteAllText(args[1], WorkflowDocumentationHtmlRenderer.Render(WorkflowDocumentationGenerator.Build(Newtonsoft.Json.Linq.JObject.Parse(session.ExportJson())), new WorkflowDocumentationRenderOptions()));
 return 0;
