@@ -149,6 +149,8 @@ namespace MessageEditor
             = TextExpressionContextAction.Menu;
         public TextExpressionFormatterBucket? RequestedTextExpressionFormatterBucket { get; init; }
         public TextExpressionProfile ExpressionBehaviorProfile { get; init; }
+        /// <summary>A menu opened while typing an opener stays active when the user clicks outside it.</summary>
+        public bool ShouldStateRemainActiveOnOutsideClick { get; init; }
     }
 
     public sealed class EditorHoverAdornerLine

@@ -702,7 +702,7 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
             {
                 return await CreateRangeFromOffsetsAsync(location.Start, location.Length);
             }
-            case MessageLocationTypes.LineAndStartColumnAndLength:
+            case MessageLocationTypes.LineAndColumnAndLength:
             {
                 int startOffset = await editorx.GetOffsetAt(new Position
                 {
@@ -712,11 +712,11 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
 
                 return await CreateRangeFromOffsetsAsync(startOffset, location.Length);
             }
-            case MessageLocationTypes.LineAndStartColumnAndLineAndLength:
+            case MessageLocationTypes.LineColumnAndEndLineColumn:
             {
                 return new Range(location.Line, location.Column, location.EndLine, location.EndColumn);
             }
-            case MessageLocationTypes.LineAndStartColumnAndLineAndEndColumn:
+            case MessageLocationTypes.LineColumnAndEndLineColumnAndLengthAfterEndPosition:
             {
                 int endOffset = await editorx.GetOffsetAt(new Position
                 {
@@ -1051,7 +1051,7 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
 
         RegisterMouseExit(e);
 
-        await PublishTextVariableRangeAsync(null, HighlighterType.None);
+        await PublishTextVariableRangeAsync(null, HighlighterType.MouseMove);
 
         // Checked again after the second await, since another hover event may have started in the
         // meantime.
@@ -1060,7 +1060,7 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
             return;
         }
 
-        await ClearMouseHoverAsync(queueRefresh: true);
+        await ClearMouseHoverAsync(fadeHoverAdorner: true);
     }
 
     private async Task HoverAdornerMouseEntered(MouseEventArgs e)

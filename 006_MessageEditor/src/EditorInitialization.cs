@@ -1,6 +1,5 @@
 using System;
 using MessageEditor.Bridge;
-using DravaZo.MessageStructure;
 
 namespace MessageEditor;
 

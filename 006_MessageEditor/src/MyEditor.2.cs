@@ -1,4 +1,3 @@
-using DravaZo.MessageStructure;
 using DravaZo.MessageParsers;
 using DravaZo.WorkflowExpressions;
 using Microsoft.AspNetCore.Components;
@@ -87,6 +86,8 @@ namespace MessageEditor
             public int EndOffset { get; set; }
 
             public string Placement { get; set; } = string.Empty;
+
+            public TextVariablePillTokenRange Token => new() { StartOffset = StartOffset, EndOffset = EndOffset };
         }
 
         /// <summary>

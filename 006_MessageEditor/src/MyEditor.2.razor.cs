@@ -1,14 +1,10 @@
 using MessageEditor.Bridge;
 using DravaZo.BaseTypes;
 using DravaZo.MessageParsers;
-using DravaZo.MessageStructure;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using DravaZo.WorkflowExpressions;
-using DravaZo.WorkflowAssistant;
-using SoupLinkIntegrations.BaseTypes;
-using SoupLinkIntegrations.Helpers;
 using System.Globalization;
 using System.Numerics;
 using System.Text;
@@ -106,10 +102,10 @@ namespace MessageEditor
 
         private string appliedEditorTheme = "myCustomTheme";
 
-        protected IMessage CurrentMessage { get; set; } = new Message("", DravaZo.BaseTypes.MessageTypes.SIU_S12);
+        protected IMessage CurrentMessage { get; set; } = new Message("", DravaZo.BaseTypes.MessageTypes.HL7V2);
         public Guid ControlId { get; private set; } = Guid.NewGuid();
         public string NameControlId = "MainEditor" + Guid.NewGuid().ToString();
-        IMessageParser messageParser = MessageParser.GetMessageParser(new Message("", MessageTypes.OML_O21));
+        IMessageParser messageParser = MessageParser.GetMessageParser(new Message("", MessageTypes.HL7V2));
         
         
         List<string> currentSelectionHighlightPaths = new List<string>();
@@ -555,7 +551,7 @@ namespace MessageEditor
             if (MessageHighlighter != null)
             {
                 // A single empty path tells the highlighter that the mouse highlight is cleared.
-                await MessageHighlighter.PathChanged(this, new List<string> { string.Empty }, CurrentMessage.MessageType, HighlighterType.MouseMovedHighlighter);
+                await MessageHighlighter.PathChanged(this, new List<string> { string.Empty }, CurrentMessage.MessageType, HighlighterType.MouseMove);
             }
 
             currentMouseHighlightPath = string.Empty;

@@ -1,10 +1,6 @@
 using DravaZo.BaseTypes;
 using DravaZo.MessageParsers;
-using DravaZo.MessageStructure.Definitions;
-using DravaZo.MessageStructure;
-using DravaZo.Workflows.Expressions;
 using MessageEditor.Bridge;
-using MessageEditor.JsInterop;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using System.Net.Http.Json;
@@ -68,8 +64,8 @@ namespace MessageEditor
                 var pointIntent = await PrepareWorkflowTemplateBindingDropAtClientPointAsync(
                     mouseEventClientX,
                     mouseEventClientY,
-                    focusOnSuccess: false,
-                    forceNavigation: forceNavigation);
+                    updateSelection: false,
+                    usePreciseCharacterTarget: forceNavigation);
                 // A non-null intent means the point resolved to a pill, so the caret-based
                 // fallback below must not run and prepare a second drop.
                 if (pointIntent != null)
@@ -246,7 +242,7 @@ namespace MessageEditor
 
             switch (highlighterType)
             {
-                case HighlighterType.MouseHighlight:
+                case HighlighterType.MouseMove:
                     {
                         // Mouse highlight uses only the first path. A blank path means remove the
                         // hover highlight.
@@ -276,7 +272,7 @@ namespace MessageEditor
                         QueueMouseHighlightUpdate(new List<string> { mouseHighlightPath }, pathMessageType);
                         return;
                     }
-                case HighlighterType.SelectionHighlight:
+                case HighlighterType.Selected:
                     if (PathsEqual(currentSelectionHighlightPaths, paths) && currentSelectionHighlightMessageType == pathMessageType)
                     {
                         return;

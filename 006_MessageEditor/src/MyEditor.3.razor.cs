@@ -280,7 +280,7 @@ namespace MessageEditor
             return TryReplaceDocumentTextAsAtomicActionAsync(text, null);
         }
 
-        public async Task<bool> TryReplaceDocumentTextAsAtomicActionAsync(string text, System.Func<(int Line, int Column), (int Line, int Column)> mapPosition)
+        public async Task<bool> TryReplaceDocumentTextAsAtomicActionAsync(string text, System.Func<(int Line, int Offset), (int Line, int Column)> mapPosition)
         {
             if (isDisposed || editorx == null) {
                 return false;
@@ -378,7 +378,7 @@ namespace MessageEditor
                         nonFocusLifecycleId,
                         lifecycleTextEdited,
                         legacyTextChanged,
-                        allowMissingBeforeSnapshot: true);
+                        invokeMutationCallbacks: true);
                 }
                 catch {
                 }
@@ -558,13 +558,7 @@ namespace MessageEditor
             string returnValue = "";
 
             switch (messageType) {
-                case MessageTypes.Hl7Er7:
-                case MessageTypes.Hl7Xml:
-                case MessageTypes.Hl7Json:
-                case MessageTypes.Hl7Structure:
-                case MessageTypes.Hl7MessageSpecification:
-                case MessageTypes.Hl7Hl7messagelite:
-                case MessageTypes.Hl7Baseapplyatline:
+                case MessageTypes.HL7V2:
                     returnValue = "";
                     break;
                 case MessageTypes.TextWithVariables:
@@ -573,22 +567,19 @@ namespace MessageEditor
                 case MessageTypes.Text:
                     returnValue = "hl7";
                     break;
-                case MessageTypes.Xml:
-                case MessageTypes.HL7xml:
+                case MessageTypes.XML:
                     returnValue = XmlSemanticWrapProfile;
                     break;
-                case MessageTypes.Json:
-                case MessageTypes.NewtonsoftJson:
-                case MessageTypes.JavascriptObjectNotation:
+                case MessageTypes.JSON:
                     returnValue = JsonSemanticWrapProfile;
                     break;
-                case MessageTypes.Csv:
+                case MessageTypes.CSV:
                     returnValue = CsvSemanticWrapProfile;
                     break;
-                case MessageTypes.Sql:
+                case MessageTypes.SQL:
                     returnValue = "sql";
                     break;
-                case MessageTypes.Structure:
+                case MessageTypes.MessageStructure:
                     returnValue = "structure";
                     break;
             }
@@ -600,26 +591,26 @@ namespace MessageEditor
         {
             // Unrecognized language ids fall back to Hl7Er7. Their string is still passed through
             // to Monaco unchanged.
-            MessageTypes messageTypeParsed = MessageTypes.Hl7Er7;
+            MessageTypes messageTypeParsed = MessageTypes.HL7V2;
 
             switch (messageType) {
                 case "hl7":
                     messageTypeParsed = MessageTypes.Text;
                     break;
                 case XmlSemanticWrapProfile:
-                    messageTypeParsed = MessageTypes.HL7xml;
+                    messageTypeParsed = MessageTypes.XML;
                     break;
                 case JsonSemanticWrapProfile:
-                    messageTypeParsed = MessageTypes.NewtonsoftJson;
+                    messageTypeParsed = MessageTypes.JSON;
                     break;
                 case CsvSemanticWrapProfile:
-                    messageTypeParsed = MessageTypes.Csv;
+                    messageTypeParsed = MessageTypes.CSV;
                     break;
                 case "sql":
-                    messageTypeParsed = MessageTypes.Sql;
+                    messageTypeParsed = MessageTypes.SQL;
                     break;
                 case "structure":
-                    messageTypeParsed = MessageTypes.Structure;
+                    messageTypeParsed = MessageTypes.MessageStructure;
                     break;
                 case "textwithvariables":
                     messageTypeParsed = MessageTypes.TextWithVariables;

@@ -21,7 +21,7 @@ namespace MessageEditor
             {
 
                 var inMessage = editorInitialization.Message();
-                CurrentMessage = new DravaZo.BaseTypes.Message(inMessage.Text, inMessage.MessageType);
+                CurrentMessage = new Message(inMessage.Text, inMessage.MessageType);
                 // The parser is created from an empty message of the same type, so only the type
                 // selects the parser; the text is set on it afterwards.
                 messageParser = MessageParser.GetMessageParser(new Message("", inMessage.MessageType));
@@ -29,7 +29,7 @@ namespace MessageEditor
                 {
                     messageParser.SetMessage(inMessage.Text);
                     language = GetMessageTypeStringFromMessageType(inMessage.MessageType);
-                    isJson = (inMessage.MessageType == MessageTypes.Json);
+                    isJson = (inMessage.MessageType == MessageTypes.JSON);
                     isMasterContainer = editorInitialization.IsMasterContainer;
                 }
                 else
@@ -225,7 +225,7 @@ namespace MessageEditor
 
             var semanticWrapProfile = GetEffectiveSemanticWrapProfile(CurrentMessage.MessageType);
             var semanticWrapDelimiter = GetEffectiveSemanticWrapDelimiter(semanticWrapProfile);
-            var semanticWordWrap = GetSemanticWordWrapMode(semanticWrapProfile, CurrentMessage.MessageType == MessageTypes.Json);
+            var semanticWordWrap = GetSemanticWordWrapMode(semanticWrapProfile, CurrentMessage.MessageType == MessageTypes.JSON);
 
             // Unless forced, the update is skipped when profile, delimiter and wrap mode all match
             // what was last applied. These are stored only when JS reports the update took effect.
@@ -363,11 +363,11 @@ namespace MessageEditor
             }
             catch (JSException ex) when (IsMissingEditorException(ex))
             {
-                ResetCompletionAutoTriggerState(logChange: true);
+                ResetCompletionAutoTriggerState(clearSuggestWidget: true);
             }
             catch
             {
-                ResetCompletionAutoTriggerState(logChange: true);
+                ResetCompletionAutoTriggerState(clearSuggestWidget: true);
             }
         }
 
@@ -419,7 +419,7 @@ namespace MessageEditor
                     // is sent to the highlighter only once.
                     if (mouseLocationDecorator.Range.StartColumn != 0 || mouseLocationDecorator.Range.EndColumn != 0 || mouseLocationDecorator.Range.StartLineNumber != 0 || mouseLocationDecorator.Range.EndLineNumber != 0)
                     {
-                        await this.MessageHighlighter.PathChanged(this, new List<string> { "" }, CurrentMessage.MessageType, HighlighterType.mouse);
+                        await this.MessageHighlighter.PathChanged(this, new List<string> { "" }, CurrentMessage.MessageType, HighlighterType.MouseMove);
                         mouseLocationDecorator.Range = new Bridge.Range(0, 0, 0, 0);
                     }
 
@@ -427,8 +427,8 @@ namespace MessageEditor
             }
             if (this.MessageHighlighter != null)
             {
-                await this.MessageHighlighter.PathChanged(this, new List<string>() { path }, CurrentMessage.MessageType, HighlighterType.selection);
-                await this.MessageHighlighter.PathChanged(this, new List<string>() { path }, CurrentMessage.MessageType, HighlighterType.activeIndicator);
+                await this.MessageHighlighter.PathChanged(this, new List<string>() { path }, CurrentMessage.MessageType, HighlighterType.Selected);
+                await this.MessageHighlighter.PathChanged(this, new List<string>() { path }, CurrentMessage.MessageType, HighlighterType.Navigational);
             }
             if (!string.IsNullOrWhiteSpace(path) && OnSemanticSelectionChanged.HasDelegate)
             {
@@ -467,7 +467,7 @@ namespace MessageEditor
 
             if (isSyntheticDragMouseMove && UsesWorkflowTemplateBindingDrop)
             {
-                await PrepareWorkflowTemplateBindingDropFromMouseMoveAsync(e);
+                await HandleExpressionPillEditorMouseUpAsync(this, e);
 
                 if (eventVersion != mouseHoverEventVersion)
                 {
@@ -518,7 +518,7 @@ namespace MessageEditor
                     var hoverToken = GetTextVariableHoverToken(hoverOffset);
                     await PublishTextVariableRangeAsync(
                         hoverToken,
-                        HighlighterType.mouse);
+                        HighlighterType.MouseMove);
 
                     if (eventVersion != mouseHoverEventVersion)
                     {
@@ -534,7 +534,7 @@ namespace MessageEditor
 
                 await PublishTextVariableRangeAsync(
                     null,
-                    HighlighterType.mouse);
+                    HighlighterType.MouseMove);
 
                 if (eventVersion != mouseHoverEventVersion)
                 {
@@ -549,7 +549,7 @@ namespace MessageEditor
             {
                 await PublishTextVariableRangeAsync(
                     null,
-                    HighlighterType.mouse);
+                    HighlighterType.MouseMove);
 
                 if (eventVersion != mouseHoverEventVersion)
                 {
@@ -559,7 +559,7 @@ namespace MessageEditor
                 RegisterMouseExit(e);
                 // A pending definition click is kept when the pointer leaves the editor, so a
                 // click started before the exit can still complete.
-                await ClearMouseHoverAsync(preservePendingDefinitionClick: true);
+                await ClearMouseHoverAsync(fadeHoverAdorner: true);
                 return;
             }
 
@@ -567,7 +567,7 @@ namespace MessageEditor
             {
                 await PublishTextVariableRangeAsync(
                     null,
-                    HighlighterType.mouse);
+                    HighlighterType.MouseMove);
 
                 if (eventVersion != mouseHoverEventVersion)
                 {
@@ -587,7 +587,7 @@ namespace MessageEditor
                 var hoverToken = GetTextVariableHoverToken(hoverOffset);
                 await PublishTextVariableRangeAsync(
                     hoverToken,
-                    HighlighterType.mouse);
+                    HighlighterType.MouseMove);
 
                 if (eventVersion != mouseHoverEventVersion)
                 {
@@ -609,7 +609,7 @@ namespace MessageEditor
                             this,
                             new List<string> { hoverPath },
                             CurrentMessage.MessageType,
-                            HighlighterType.mouse);
+                            HighlighterType.MouseMove);
 
                         if (eventVersion != mouseHoverEventVersion)
                         {
@@ -640,7 +640,7 @@ namespace MessageEditor
 
             await PublishTextVariableRangeAsync(
                 null,
-                HighlighterType.mouse);
+                HighlighterType.MouseMove);
 
             if (eventVersion != mouseHoverEventVersion)
             {
@@ -684,7 +684,7 @@ namespace MessageEditor
 
             if (SupportsTextVariableExpressions)
             {
-                var variableContextMenuRequest = await CreateTextWithVariablesContextMenuRequestAsync(
+                var variableContextMenuRequest = await TryBuildContextMenuRequestFromPositionAsync(
                     position,
                     clientX,
                     clientY);
@@ -724,7 +724,7 @@ namespace MessageEditor
                     this,
                     new List<string> { path },
                     CurrentMessage.MessageType,
-                    HighlighterType.selection);
+                    HighlighterType.Selected);
             }
 
             await OnFieldContextMenu.InvokeAsync(new EditorFieldContextMenuRequest

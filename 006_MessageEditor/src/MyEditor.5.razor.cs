@@ -340,7 +340,7 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
     {
         switch (part.MessageLocationType)
         {
-            case MessageLocationTypes.RelativeToText:
+            case MessageLocationTypes.StartAndLength:
             {
                 var (startLine, startColumn) = GetLineAndColumnAtOffset(text, Math.Max(part.Start, 0));
                 if (part.Length == 0)
@@ -379,10 +379,10 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
                 return new Range(part.Line, part.Column, endLine, endColumn);
             }
 
-            case MessageLocationTypes.LineAndColumnToEndLineAndEndColumn:
+            case MessageLocationTypes.LineColumnAndEndLineColumn:
                 return new Range(part.Line, part.Column, part.EndLine, part.EndColumn);
 
-            case MessageLocationTypes.LineAndColumnAndLengthAfterEndPosition:
+            case MessageLocationTypes.LineColumnAndEndLineColumnAndLengthAfterEndPosition:
             {
                 var endOffset = GetOffsetAtLineAndColumn(text, part.EndLine, part.EndColumn);
                 // If the end position cannot be found in the text, the reported positions are used
@@ -563,7 +563,7 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
     private async Task HandleMouseDownAsync(EditorMouseEvent mouseEvent)
     {
         if (!UseNativeTextVariableExpressionPointerActivation &&
-            await TryActivateTextVariableExpressionAsync(mouseEvent))
+            await HandleTextVariableExpressionMouseDownAsync(mouseEvent))
         {
             return;
         }
@@ -595,7 +595,7 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
         int endOffset;
         string expressionText;
 
-        if (mouseEvent.Target.Type == MouseTargetType.ContentText &&
+        if (mouseEvent.Target.Type == MouseTargetType.CONTENT_TEXT &&
             mouseEvent.Target.Range is not null &&
             mouseEvent.Target.Position is not null &&
             UsesSharedTextExpressionBehavior &&
@@ -632,7 +632,7 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
             }
             else
             {
-                var pillClientPoint = await GetClientPointFromEditorLocalPointAsync(mouseEvent.Event.Event.LocalX, mouseEvent.Event.Event.LocalY);
+                var pillClientPoint = await GetClientPointFromEditorLocalPointAsync(mouseEvent.Event.Posx, mouseEvent.Event.Posy);
                 if (pillClientPoint is not null &&
                     TryParseAtomicPillExpressionInRange(
                         text,
@@ -650,18 +650,18 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
                 {
                     startOffset = expression.ExpressionStartOffset;
                     endOffset = expression.EndOffset;
-                    expressionText = expression.Text;
+                    expressionText = expression.Expression;
                 }
-                else if (await IsPointerOverTextVariablePillAsync(pillClientPoint.X, pillClientPoint.Y))
+                else if (await IsPointerOverTextVariablePillAsync(pillClientPoint.ClientX, pillClientPoint.ClientY))
                 {
                     // Try the rendered pill under the pointer first, then a drop-activation target
                     // at the same point.
                     var pillToken = (await TryGetTextVariablePillTokenRangeAtClientPointAsync(
-                        pillClientPoint.X,
-                        pillClientPoint.Y))
+                        pillClientPoint.ClientX,
+                        pillClientPoint.ClientY))
                         ?? (await TryGetTextVariablePillDropActivationAtClientPointAsync(
-                            pillClientPoint.X,
-                            pillClientPoint.Y))?.Token;
+                            pillClientPoint.ClientX,
+                            pillClientPoint.ClientY))?.Token;
 
                     if (pillToken is not null &&
                         TryParsePillExpressionInRange(
@@ -672,7 +672,7 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
                     {
                         startOffset = expression.ExpressionStartOffset;
                         endOffset = expression.EndOffset;
-                        expressionText = expression.Text;
+                        expressionText = expression.Expression;
                     }
                     else
                     {
@@ -695,18 +695,18 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
         }
         else
         {
-            var pointClientPoint = await GetClientPointFromEditorLocalPointAsync(mouseEvent.Event.Event.LocalX, mouseEvent.Event.Event.LocalY);
+            var pointClientPoint = await GetClientPointFromEditorLocalPointAsync(mouseEvent.Event.Posx, mouseEvent.Event.Posy);
             if (pointClientPoint is null)
             {
                 return false;
             }
 
             var pillToken = await TryGetTextVariablePillTokenRangeAtClientPointAsync(
-                pointClientPoint.X,
-                pointClientPoint.Y);
+                pointClientPoint.ClientX,
+                pointClientPoint.ClientY);
             pillToken ??= (await TryGetTextVariablePillDropActivationAtClientPointAsync(
-                    pointClientPoint.X,
-                    pointClientPoint.Y))?.Token;
+                    pointClientPoint.ClientX,
+                    pointClientPoint.ClientY))?.Token;
 
             if (pillToken is not null &&
                 TryParsePillExpressionInRange(
@@ -717,7 +717,7 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
             {
                 startOffset = pillExpression.ExpressionStartOffset;
                 endOffset = pillExpression.EndOffset;
-                expressionText = pillExpression.Text;
+                expressionText = pillExpression.Expression;
             }
             else if (SupportsTextVariableExpressions &&
                      !UseNativeTextVariableExpressionPointerActivation)
@@ -735,7 +735,7 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
                     {
                         startOffset = pointerExpression.ExpressionStartOffset;
                         endOffset = pointerExpression.EndOffset;
-                        expressionText = pointerExpression.Text;
+                        expressionText = pointerExpression.Expression;
                     }
                     else
                     {
@@ -748,11 +748,11 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
 
                         await OnTextVariableExpressionActivated.InvokeAsync(new EditorFieldContextMenuRequest
                         {
-                            X = pointClientPoint.X,
-                            Y = pointClientPoint.Y,
+                            ClientX = pointClientPoint.ClientX,
+                            ClientY = pointClientPoint.ClientY,
                             Expression = string.Empty,
-                            ExpressionStartOffset = -1,
-                            ExpressionEndOffset = -1,
+                            StartOffset = -1,
+                            EndOffset = -1,
                             ShouldStateRemainActiveOnOutsideClick = false
                         });
                         return true;
@@ -774,8 +774,8 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
         if (UseNativeTextVariableExpressionPointerActivation)
         {
             var pointerPoint = await GetClientPointFromEditorLocalPointAsync(
-                mouseEvent.Event.Event.LocalX,
-                mouseEvent.Event.Event.LocalY);
+                mouseEvent.Event.Posx,
+                mouseEvent.Event.Posy);
             if (pointerPoint is null)
             {
                 return false;
@@ -785,8 +785,8 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
                 text,
                 startOffset,
                 endOffset,
-                pointerPoint.X,
-                pointerPoint.Y);
+                pointerPoint.ClientX,
+                pointerPoint.ClientY);
         }
 
         // endOffset - 1 targets the final character of the expression, since endOffset is
@@ -797,8 +797,8 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
             text,
             startOffset,
             endOffset,
-            menuClientPoint.X,
-            menuClientPoint.Y);
+            menuClientPoint.ClientX,
+            menuClientPoint.ClientY);
     }
 
     [JSInvokable]
@@ -872,10 +872,10 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
         // behavior also for expressions that do not resolve to a known variable.
         if (!TryParsePillExpressionInRange(text, startOffset, endOffset, out var pillExpression)
             || !pillExpression.HasExpression
-            || TextVariableExpressionParser.IsActivationOnlyBraceSyntax(pillExpression.Text)
+            || TextVariableExpressionParser.IsActivationOnlyBraceSyntax(pillExpression.Expression)
             || (UsesSharedTextExpressionBehavior &&
                 (pillExpression.Kind == TextVariableExpressionKind.Unknown ||
-                 !TextVariableExpressionParser.IsKnownVariableExpression(pillExpression.Text, TextVariableNames))))
+                 !TextVariableExpressionParser.IsKnownVariableExpression(pillExpression.Expression, TextVariableNames))))
         {
             return false;
         }
@@ -893,11 +893,11 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
 
         await OnTextVariableExpressionActivated.InvokeAsync(new EditorFieldContextMenuRequest
         {
-            X = clientX,
-            Y = clientY,
-            Expression = pillExpression.Text,
-            ExpressionStartOffset = pillExpression.ExpressionStartOffset,
-            ExpressionEndOffset = pillExpression.EndOffset,
+            ClientX = clientX,
+            ClientY = clientY,
+            Expression = pillExpression.Expression,
+            StartOffset = pillExpression.ExpressionStartOffset,
+            EndOffset = pillExpression.EndOffset,
             ShouldStateRemainActiveOnOutsideClick = false
         });
 
@@ -1121,11 +1121,11 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
             // Menus opened by clicking a pill do not.
             await OnTextVariableExpressionStarted.InvokeAsync(new EditorFieldContextMenuRequest
             {
-                X = menuClientPoint.X,
-                Y = menuClientPoint.Y,
+                ClientX = menuClientPoint.ClientX,
+                ClientY = menuClientPoint.ClientY,
                 Expression = expressionText,
-                ExpressionStartOffset = startOffset,
-                ExpressionEndOffset = endOffset,
+                StartOffset = startOffset,
+                EndOffset = endOffset,
                 ShouldStateRemainActiveOnOutsideClick = true
             });
         }
@@ -1136,11 +1136,11 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
                                   new TextVariableClientPoint();
             await OnTextVariableExpressionActivated.InvokeAsync(new EditorFieldContextMenuRequest
             {
-                X = menuClientPoint.X,
-                Y = menuClientPoint.Y,
+                ClientX = menuClientPoint.ClientX,
+                ClientY = menuClientPoint.ClientY,
                 Expression = expressionText,
-                ExpressionStartOffset = startOffset,
-                ExpressionEndOffset = endOffset,
+                StartOffset = startOffset,
+                EndOffset = endOffset,
                 ShouldStateRemainActiveOnOutsideClick = true
             });
         }

@@ -1,6 +1,4 @@
 using MessageEditor.Bridge;
-using MessageEditor.MessageStructure;
-using MessageEditor.Snippets;
 using Microsoft.AspNetCore.Components;
 
 namespace MessageEditor

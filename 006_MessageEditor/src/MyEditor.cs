@@ -6,11 +6,9 @@ using Microsoft.JSInterop;
 
 using DravaZo.BaseTypes;
 using DravaZo.MessageParsers;
-using DravaZo.MessageStructure;
 
 using DravaZo.WorkflowExpressions;
 
-using SoupLinkIntegrations;
 
 using System.Runtime.CompilerServices;
 
@@ -52,7 +50,7 @@ namespace MessageEditor
             }
             if (invokeMutationCallbacks)
             {
-                await TryStartTextVariableExpressionAsync(text);
+                await TryPublishTextVariableExpressionStartedAsync(text);
             }
             // Pills are refreshed even when mutation callbacks are suppressed, so they always
             // match the text that was just set.
@@ -136,7 +134,7 @@ namespace MessageEditor
 
             switch (highlighterType)
             {
-                case HighlighterType.MouseOver:
+                case HighlighterType.MouseMove:
                     // A new range with only scope, start and length is queued instead of the
                     // caller's object, so later changes to the caller's object cannot affect the
                     // queued highlight.
@@ -144,7 +142,7 @@ namespace MessageEditor
                         ? new MessageHighlightRange { ScopeId = range.ScopeId, Start = range.Start, Length = range.Length }
                         : MessageHighlightRange.Empty(""));
                     break;
-                case HighlighterType.Selection:
+                case HighlighterType.Selected:
                     List<MessageLocation> locations = targetsThisPane
                         ? [new MessageLocation(range.Start, range.Length)]
                         : [];
@@ -245,7 +243,7 @@ namespace MessageEditor
 
                     try
                     {
-                        await ApplyHighlightPathsAsync(paths, pathMessageType, HighlighterType.MouseOver);
+                        await ApplyHighlightPathsAsync(paths, pathMessageType, HighlighterType.MouseMove);
                     }
                     catch
                     {
@@ -281,7 +279,7 @@ namespace MessageEditor
                 {
                     // An unknown message type means the path is looked up without any type.
                     // Otherwise the type-specific lookup is used.
-                    if (pathMessageType == MessageTypes.unknown)
+                    if (pathMessageType == MessageTypes.Unknown)
                     {
                         StructureField? field = interfaceController.messageStructureParser.GetFieldByPath(path);
                         if (field != null)
@@ -336,7 +334,7 @@ namespace MessageEditor
                 CsvVisibleLineRange? visibleLineRange = null;
                 // Only mouse-over and selection are limited to the viewport. Navigation needs an
                 // exact location anywhere in the file.
-                if (useCsvHighlightViewport && (highlighterType == HighlighterType.MouseOver || highlighterType == HighlighterType.Selection))
+                if (useCsvHighlightViewport && (highlighterType == HighlighterType.MouseMove || highlighterType == HighlighterType.Selected))
                 {
                     visibleLineRange = await GetCsvVisibleLineRangeAsync();
                 }
@@ -373,10 +371,10 @@ namespace MessageEditor
             }
             switch (highlighterType)
             {
-                case HighlighterType.MouseOver:
+                case HighlighterType.MouseMove:
                     await AddMouseOverDeltas(parts);
                     return true;
-                case HighlighterType.Selection:
+                case HighlighterType.Selected:
                     await AddSelectionDeltas(parts);
                     return true;
                 case HighlighterType.Navigational:
@@ -400,8 +398,8 @@ namespace MessageEditor
             }
 
             bool lineSpecificCsvPath = IsCsvLineSpecificPath(path);
-            bool useViewportColumnHighlights = highlighterType == HighlighterType.MouseOver ||
-                highlighterType == HighlighterType.Selection;
+            bool useViewportColumnHighlights = highlighterType == HighlighterType.MouseMove ||
+                highlighterType == HighlighterType.Selected;
             // An exact cell is used for navigation. It is also used for a line-specific path with
             // mouse-over or selection when the visible lines are not known, so the highlight stays
             // on that single cell instead of the whole column.
@@ -443,7 +441,7 @@ namespace MessageEditor
 
             // The maximum number of locations is capped differently for mouse-over and for
             // selection. This bounds decorations on large files.
-            int maxHighlightLocations = highlighterType == HighlighterType.MouseOver
+            int maxHighlightLocations = highlighterType == HighlighterType.MouseMove
                 ? MaxCsvMouseHighlightLocations
                 : MaxCsvSelectionHighlightLocations;
 
@@ -578,13 +576,13 @@ namespace MessageEditor
             if (!string.IsNullOrWhiteSpace(currentMouseHighlightPath))
             {
                 List<string> mousePaths = new List<string> { currentMouseHighlightPath };
-                await ApplyHighlightPathsAsync(mousePaths, currentMouseHighlightMessageType ?? CurrentMessage.MessageType, HighlighterType.MouseOver);
+                await ApplyHighlightPathsAsync(mousePaths, currentMouseHighlightMessageType ?? CurrentMessage.MessageType, HighlighterType.MouseMove);
             }
 
             if (HasUsableHighlightPath(currentSelectionHighlightPaths))
             {
                 List<string> selectionPaths = new List<string>(currentSelectionHighlightPaths);
-                await ApplyHighlightPathsAsync(selectionPaths, currentSelectionHighlightMessageType ?? CurrentMessage.MessageType, HighlighterType.Selection);
+                await ApplyHighlightPathsAsync(selectionPaths, currentSelectionHighlightMessageType ?? CurrentMessage.MessageType, HighlighterType.Selected);
             }
         }
 
@@ -642,7 +640,7 @@ namespace MessageEditor
                     MessageLocation part = validationDecoration.Item1;
                     if (part != null)
                     {
-                        if (part.MessageLocationType == MessageLocationTypes.StartLength)
+                        if (part.MessageLocationType == MessageLocationTypes.StartAndLength)
                         {
                             Position pos = await editorx.GetPositionAt(part.Start);
                             part.Line = pos.LineNumber;
@@ -658,7 +656,7 @@ namespace MessageEditor
                                 part.Column--;
                             }
                         }
-                        else if (part.MessageLocationType == MessageLocationTypes.LineColumnWithIncludedLength)
+                        else if (part.MessageLocationType == MessageLocationTypes.LineAndColumnAndLength)
                         {
                             // For an included length, the end is found by moving Length characters
                             // forward from the start offset, so the range can continue onto later
@@ -669,7 +667,7 @@ namespace MessageEditor
                             part.EndColumn = pos.Column;
                             part.EndLine = pos.LineNumber;
                         }
-                        else if (part.MessageLocationType == MessageLocationTypes.LineColumnWithLengthAfter)
+                        else if (part.MessageLocationType == MessageLocationTypes.LineColumnAndEndLineColumnAndLengthAfterEndPosition)
                         {
                             // For a length after the end, the end moves LengthAfterEndPosition
                             // characters past the existing end position.
@@ -813,7 +811,7 @@ namespace MessageEditor
                             continue;
                         }
 
-                        if (part.MessageLocationType == MessageLocationTypes.StartLength)
+                        if (part.MessageLocationType == MessageLocationTypes.StartAndLength)
                         {
                             Position pos = await editorx.GetPositionAt(part.Start);
                             part.Line = pos.LineNumber;
@@ -828,7 +826,7 @@ namespace MessageEditor
                                 part.Column--;
                             }
                         }
-                        else if (part.MessageLocationType == MessageLocationTypes.LineColumnWithIncludedLength)
+                        else if (part.MessageLocationType == MessageLocationTypes.LineAndColumnAndLength)
                         {
                             int offset = await editorx.GetOffsetAt(new Position { Column = part.Column, LineNumber = part.Line });
                             Position pos = await editorx.GetPositionAt(offset + part.Length);
@@ -836,7 +834,7 @@ namespace MessageEditor
                             part.EndColumn = pos.Column;
                             part.EndLine = pos.LineNumber;
                         }
-                        else if (part.MessageLocationType == MessageLocationTypes.LineColumnWithLengthAfter)
+                        else if (part.MessageLocationType == MessageLocationTypes.LineColumnAndEndLineColumnAndLengthAfterEndPosition)
                         {
                             int offset = await editorx.GetOffsetAt(new Position { Column = part.EndColumn, LineNumber = part.EndLine });
                             Position pos = await editorx.GetPositionAt(offset + part.LengthAfterEndPosition);

@@ -1,12 +1,9 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using DravaZo.MessageStructure;
 using DravaZo.WorkflowExpressions;
 using DravaZo.BaseTypes;
-using DravaZo.Dtsx;
 using DravaZo.MessageParsers;
-using DravaZo.Models;
 using MessageEditor.Bridge;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
@@ -372,10 +369,10 @@ public partial class MyEditor
             // as no parser target; JSON-like types then fall back to a plain scan around the
             // pointer, all others give up.
             if (string.IsNullOrWhiteSpace(targetPath) ||
-                (messageType == MessageTypes.HL7v2 && !IsWorkflowTemplateBindingDropHl7Path(targetPath)))
+                (messageType == MessageTypes.HL7V2 && !IsWorkflowTemplateBindingDropHl7Path(targetPath)))
             {
                 targetPath = string.Empty;
-                if (messageType is MessageTypes.JSON or MessageTypes.FHIR_JSON or MessageTypes.VXUQuickEntry)
+                if (messageType is MessageTypes.JSON or MessageTypes.FHIR)
                 {
                     return TryGetJsonWorkflowTemplateBindingDropOffsets(
                         currentText,
@@ -399,7 +396,7 @@ public partial class MyEditor
             // type keeps the parser range as long as it is not inverted.
             var scopeValid = messageType switch
             {
-                MessageTypes.JSON or MessageTypes.FHIR_JSON or MessageTypes.VXUQuickEntry =>
+                MessageTypes.JSON or MessageTypes.FHIR =>
                     TryGetJsonWorkflowTemplateBindingDropOffsets(
                         currentText,
                         pointerOffset,
@@ -407,7 +404,7 @@ public partial class MyEditor
                         selectionEnd,
                         out selectionStart,
                         out selectionEnd),
-                MessageTypes.XML or MessageTypes.FHIR_XML =>
+                MessageTypes.XML =>
                     TryGetXmlWorkflowTemplateBindingDropOffsets(
                         currentText,
                         targetPath,
@@ -423,7 +420,7 @@ public partial class MyEditor
         {
             targetPath = string.Empty;
             var fallbackOffset = GetOffsetAtLineAndColumn(currentText, position.LineNumber, position.Column);
-            if (messageType is MessageTypes.JSON or MessageTypes.FHIR_JSON or MessageTypes.VXUQuickEntry)
+            if (messageType is MessageTypes.JSON or MessageTypes.FHIR)
             {
                 return TryGetJsonWorkflowTemplateBindingDropOffsets(
                     currentText,
@@ -441,15 +438,11 @@ public partial class MyEditor
     }
 
     private static bool SupportsWorkflowTemplateBindingDrop(MessageTypes messageType) =>
-        messageType is MessageTypes.HL7v2
+        messageType is MessageTypes.HL7V2
             or MessageTypes.JSON
-            or MessageTypes.FHIR_JSON
+            or MessageTypes.FHIR
             or MessageTypes.XML
-            or MessageTypes.FHIR_XML
-            or MessageTypes.DTSX
-            or MessageTypes.SSIS
             or MessageTypes.CSV
-            or MessageTypes.VXUQuickEntry
             or MessageTypes.Text;
 
     /// <summary>
@@ -457,13 +450,11 @@ public partial class MyEditor
     /// at the pointer rather than a field range.
     /// </summary>
     private static bool IsStructuredWorkflowTemplateBindingDropMessageType(MessageTypes messageType) =>
-        messageType is MessageTypes.HL7v2
+        messageType is MessageTypes.HL7V2
             or MessageTypes.JSON
-            or MessageTypes.FHIR_JSON
+            or MessageTypes.FHIR
             or MessageTypes.XML
-            or MessageTypes.FHIR_XML
-            or MessageTypes.CSV
-            or MessageTypes.VXUQuickEntry;
+            or MessageTypes.CSV;
 
     /// <summary>
     /// Accepts a three-character segment name of upper-case letters or digits, an optional
@@ -571,11 +562,11 @@ public partial class MyEditor
 
         switch (location.MessageLocationType)
         {
-            case MessageLocationTypes.Offset:
+            case MessageLocationTypes.StartAndLength:
                 start = Math.Clamp(location.Start, 0, text.Length);
                 end = Math.Clamp(start + Math.Max(location.Length, 0), start, text.Length);
                 return true;
-            case MessageLocationTypes.Location:
+            case MessageLocationTypes.LineAndColumnAndLength:
                 start = GetOffsetAtLineAndColumn(text, location.Line, location.Column);
                 if (start < 0)
                 {
@@ -584,11 +575,11 @@ public partial class MyEditor
 
                 end = Math.Clamp(start + Math.Max(location.Length, 0), start, text.Length);
                 return true;
-            case MessageLocationTypes.EndLocation:
+            case MessageLocationTypes.LineColumnAndEndLineColumn:
                 start = GetOffsetAtLineAndColumn(text, location.Line, location.Column);
                 end = GetOffsetAtLineAndColumn(text, location.EndLine, location.EndColumn);
                 return start >= 0 && !(end < start);
-            case MessageLocationTypes.EndLocationPlus:
+            case MessageLocationTypes.LineColumnAndEndLineColumnAndLengthAfterEndPosition:
                 start = GetOffsetAtLineAndColumn(text, location.Line, location.Column);
                 var endBase = GetOffsetAtLineAndColumn(text, location.EndLine, location.EndColumn);
                 if (start < 0 || endBase < start)

@@ -1,10 +1,8 @@
 using MessageEditor.Bridge;
-using MessageEditor.MessageStructure;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
-using static MessageEditor.Bridge.EditorRepositoryAccessor;
 
 namespace MessageEditor
 {

@@ -172,7 +172,7 @@ public static class TextExpressionSemanticKernel
                 TextExpressionActionChipKind.DataTableRowMode,
                 GetDataTableRowModeLabel(rowMode),
                 GetDataTableRowModeDetail(rowMode),
-                RowMode: rowMode));
+                DataTableRowMode: rowMode));
         }
 
         // Activity message tokens show only their Encoding formatters as chips. The add chip is

@@ -121,6 +121,47 @@ public static class TextVariableExpressionParser
     }
 
     /// <summary>
+    /// True for a bare opener typed to start an expression: "${", "{", or those closed with
+    /// nothing inside ("${}", "{ }"). Such text activates the menu, it is no expression to act on.
+    /// </summary>
+    public static bool IsActivationOnlyBraceSyntax(string? expression)
+    {
+        var value = (expression ?? string.Empty).Trim();
+        if (value.StartsWith("$", StringComparison.Ordinal))
+        {
+            value = value.Substring(1);
+        }
+
+        return value.StartsWith("{", StringComparison.Ordinal) &&
+               value.Substring(1).TrimEnd('}').Trim().Length == 0;
+    }
+
+    /// <summary>
+    /// True when a closed expression names something the editor knows: a binding, data table, HL7
+    /// or activity message reference, or a variable from the known names or the function catalog.
+    /// </summary>
+    public static bool IsKnownVariableExpression(string? expression, IReadOnlyList<string>? knownVariableNames)
+    {
+        var value = expression ?? string.Empty;
+        var parsed = ParseExpression(value, 0, value.Length, knownVariableNames);
+        if (!parsed.HasExpression || !parsed.HasClosingBrace)
+        {
+            return false;
+        }
+
+        if (parsed.Kind != TextVariableExpressionKind.Variable)
+        {
+            return parsed.Kind is TextVariableExpressionKind.Binding or TextVariableExpressionKind.DataTable
+                or TextVariableExpressionKind.HL7 or TextVariableExpressionKind.ActivityMessage;
+        }
+
+        var name = GetVariableName(parsed);
+        return (knownVariableNames ?? Array.Empty<string>()).Any(known =>
+                   string.Equals(known?.Trim(), name, StringComparison.OrdinalIgnoreCase)) ||
+               TextVariableFunctionCatalog.TryGetArgumentFunction(name, out _);
+    }
+
+    /// <summary>
     /// Unlike TryParseAtOffset, this matches only expressions that have a closing brace, and the
     /// cursor may sit on the "${" itself.
     /// </summary>
