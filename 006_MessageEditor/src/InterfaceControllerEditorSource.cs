@@ -1,0 +1,74 @@
+using DravaZo.BaseTypes;
+using DravaZo.MessageParsers;
+
+namespace MessageEditor;
+
+/// <summary>
+/// The hover card of an editor whose message an InterfaceController holds: the path under the
+/// pointer is found among the controller's structure fields (by structure path in the structure
+/// view, else by the field's path in the editor's message type), and the card names the field, its
+/// path in the other view and, for HL7 v2, its data type from the HL7 definitions.
+/// </summary>
+public sealed class InterfaceControllerEditorSource : IEditorHoverAdornerSource
+{
+    private readonly InterfaceController controller;
+    private readonly MessageTypes pathMessageType;
+    private readonly HL7DescriptionManager? hl7Descriptions;
+
+    public InterfaceControllerEditorSource(InterfaceController controller, MessageTypes pathMessageType, HL7DescriptionManager? hl7Descriptions = null)
+    {
+        this.controller = controller;
+        this.pathMessageType = pathMessageType;
+        this.hl7Descriptions = hl7Descriptions;
+    }
+
+    public StructureField? FindField(string path)
+    {
+        MessageStructureParser? parser = controller.messageStructureParser;
+        if (parser == null || string.IsNullOrWhiteSpace(path))
+        {
+            return null;
+        }
+
+        return pathMessageType == MessageTypes.MessageStructure
+            ? parser.GetFieldByPath(path)
+            : parser.GetFieldByMessageTypePath(path, pathMessageType);
+    }
+
+    public Task<EditorHoverAdornerModel?> GetHoverAdornerAsync(string path, CancellationToken cancellationToken)
+    {
+        StructureField? field = FindField(path);
+        if (field == null)
+        {
+            return Task.FromResult<EditorHoverAdornerModel?>(null);
+        }
+
+        var lines = new List<EditorHoverAdornerLine>
+        {
+            new() { Text = path, Role = EditorHoverAdornerLineRole.Path },
+            new() { Text = field.Name, Role = EditorHoverAdornerLineRole.Title }
+        };
+        if (!string.IsNullOrWhiteSpace(field.Description) && field.Description != field.Name)
+        {
+            lines.Add(new() { Text = EditorHoverAdornerTextPreview.Format(field.Description), Role = EditorHoverAdornerLineRole.Detail });
+        }
+
+        string messagePath = field.MessageTypePath(controller.MessageType);
+        string otherPath = pathMessageType == MessageTypes.MessageStructure ? messagePath : field.StructurePath;
+        if (!string.IsNullOrWhiteSpace(otherPath) && otherPath != path)
+        {
+            lines.Add(new() { Text = otherPath, Role = EditorHoverAdornerLineRole.Detail });
+        }
+
+        if (controller.MessageType == MessageTypes.HL7V2 && hl7Descriptions != null && !string.IsNullOrWhiteSpace(messagePath))
+        {
+            string dataType = hl7Descriptions.GetNameByPath(messagePath, string.Empty).Type;
+            if (!string.IsNullOrWhiteSpace(dataType))
+            {
+                lines.Add(new() { Text = "Data type " + dataType, Role = EditorHoverAdornerLineRole.Detail });
+            }
+        }
+
+        return Task.FromResult<EditorHoverAdornerModel?>(new EditorHoverAdornerModel { Lines = lines });
+    }
+}
