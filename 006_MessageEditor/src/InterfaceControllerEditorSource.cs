@@ -7,7 +7,7 @@ namespace MessageEditor;
 /// The hover card of an editor whose message an InterfaceController holds: the path under the
 /// pointer is found among the controller's structure fields (by structure path in the structure
 /// view, else by the field's path in the editor's message type), and the card names the field, its
-/// path in the other view and, for HL7 v2, its data type from the HL7 definitions.
+/// path in the other view and, for HL7 v2, its name and data type in the HL7 definitions.
 /// </summary>
 public sealed class InterfaceControllerEditorSource : IEditorHoverAdornerSource
 {
@@ -62,10 +62,10 @@ public sealed class InterfaceControllerEditorSource : IEditorHoverAdornerSource
 
         if (controller.MessageType == MessageTypes.HL7V2 && hl7Descriptions != null && !string.IsNullOrWhiteSpace(messagePath))
         {
-            string dataType = hl7Descriptions.GetNameByPath(messagePath, string.Empty).Type;
-            if (!string.IsNullOrWhiteSpace(dataType))
+            HL7Description definition = hl7Descriptions.GetNameByPath(messagePath, string.Empty);
+            if (!string.IsNullOrWhiteSpace(definition.Type))
             {
-                lines.Add(new() { Text = "Data type " + dataType, Role = EditorHoverAdornerLineRole.Detail });
+                lines.Add(new() { Text = definition.Name + " (" + definition.Type + ")", Role = EditorHoverAdornerLineRole.Detail });
             }
         }
 
