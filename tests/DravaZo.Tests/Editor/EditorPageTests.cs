@@ -52,7 +52,7 @@ public sealed class EditorPageTests : IDisposable
         string structure = monaco.Texts[Structure.NameControlId];
         string sample = monaco.Texts[Sample.NameControlId];
 
-        Assert.StartsWith("MSH", structure);
+        Assert.StartsWith("MessageHeader\n\tSendingApplication", structure);
         Assert.Contains("\tPatientName", structure);
         Assert.Equal(MessageTypes.MessageStructure, Structure.GetMessageFromMessageContainer().MessageType);
         Assert.Contains("PID|1||1000^^^Hospital^MR||Smith^John^A||19780429|M", sample);
