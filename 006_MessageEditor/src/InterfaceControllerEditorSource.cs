@@ -4,12 +4,13 @@ using DravaZo.MessageParsers;
 namespace MessageEditor;
 
 /// <summary>
-/// The hover card of an editor whose message an InterfaceController holds: the path under the
-/// pointer is found among the controller's structure fields (by structure path in the structure
-/// view, else by the field's path in the editor's message type), and the card names the field, its
-/// path in the other view and, for HL7 v2, its name and data type in the HL7 definitions.
+/// Hover card and value suggestions for an editor whose message an InterfaceController holds: the
+/// path under the pointer or caret is found among the controller's structure fields (by structure
+/// path in the structure view, else by the field's path in the editor's message type). The card
+/// names the field, its path in the other view and, for HL7 v2, its name and data type in the HL7
+/// definitions; the suggestions are the field's sample values.
 /// </summary>
-public sealed class InterfaceControllerEditorSource : IEditorHoverAdornerSource
+public sealed class InterfaceControllerEditorSource : IEditorHoverAdornerSource, IEditorCompletionSource
 {
     private readonly InterfaceController controller;
     private readonly MessageTypes pathMessageType;
@@ -70,5 +71,28 @@ public sealed class InterfaceControllerEditorSource : IEditorHoverAdornerSource
         }
 
         return Task.FromResult<EditorHoverAdornerModel?>(new EditorHoverAdornerModel { Lines = lines });
+    }
+
+    public EditorCompletionModel? GetCompletion(IMessage message, string path)
+    {
+        StructureField? field = FindField(path);
+        if (field?.SampleValues == null)
+        {
+            return null;
+        }
+
+        var items = field.SampleValues
+            .Where(value => !string.IsNullOrEmpty(value))
+            .Distinct(StringComparer.Ordinal)
+            .Select((value, index) => new EditorCompletionItem
+            {
+                Value = value,
+                Label = value,
+                Detail = field.Name,
+                Kind = "Value",
+                SortText = index.ToString("D4")
+            })
+            .ToList();
+        return new EditorCompletionModel { Path = path, Title = field.Name, Items = items };
     }
 }

@@ -50,7 +50,7 @@ namespace MessageEditor
             }
             if (invokeMutationCallbacks)
             {
-                await TryPublishTextVariableExpressionStartedAsync(text);
+                await TryStartTextVariableExpressionAsync(text);
             }
             // Pills are refreshed even when mutation callbacks are suppressed, so they always
             // match the text that was just set.

@@ -73,7 +73,7 @@
     function pillElementAt(id, clientX, clientY) {
         const editor = editorOf(id);
         const element = document.elementFromPoint(clientX, clientY);
-        const pill = element && element.closest ? element.closest('.text-variable-pill, .' + pillRemoveClass) : null;
+        const pill = element && element.closest ? element.closest('.text-variable-pill') : null;
         return pill && editor.getDomNode().contains(pill) ? pill : null;
     }
 
@@ -85,17 +85,16 @@
         return tokenAtOffset(stateOf(id).tokens, offset, true);
     }
 
-    function renderPills(id, tokens, activeStart, activeEnd) {
+    function renderPills(id, tokens) {
         const editor = editorOf(id), model = editor.getModel(), st = stateOf(id);
         st.tokens = (tokens || []).map(t => ({ startOffset: t.startOffset, endOffset: t.endOffset, cssClass: t.cssClass, expression: t.expression }));
         st.pills ??= editor.createDecorationsCollection();
         const removable = st.pointer != null && st.pointer.removeAffordance;
         st.pills.set(st.tokens.filter(t => t.endOffset > t.startOffset).map(t => {
-            const active = activeStart != null && activeStart >= 0 && activeStart < t.endOffset && activeEnd > t.startOffset;
             return {
                 range: offsetRange(model, t.startOffset, t.endOffset),
                 options: {
-                    inlineClassName: 'text-variable-pill text-variable-pill--' + (t.cssClass || 'unknown') + (active ? ' text-variable-pill--active' : ''),
+                    inlineClassName: 'text-variable-pill text-variable-pill--' + (t.cssClass || 'unknown'),
                     afterContentClassName: removable ? pillRemoveClass : null,
                     stickiness: monaco.editor.TrackedRangeStickiness.NeverGrowsWhenTypingAtEdges
                 }
@@ -174,9 +173,10 @@
                         });
                     }
                 };
-                container.addEventListener('dragover', de => { de.preventDefault(); drag('OnDragOver', de); });
-                container.addEventListener('dragleave', de => drag('OnDragLeave', de));
-                container.addEventListener('drop', de => { de.preventDefault(); drag('OnDrop', de); });
+                // Captured before Monaco's own drop handling, which would insert the dropped text itself.
+                container.addEventListener('dragover', de => { de.preventDefault(); de.stopPropagation(); drag('OnDragOver', de); }, true);
+                container.addEventListener('dragleave', de => drag('OnDragLeave', de), true);
+                container.addEventListener('drop', de => { de.preventDefault(); de.stopPropagation(); drag('OnDrop', de); }, true);
             }
             if (settings.semanticWrapProfile) {
                 bm.updateIntegrationSoupSemanticWrap(id, settings.semanticWrapProfile, settings.semanticWrapDelimiter, 'on', null, null);
@@ -244,11 +244,7 @@
         },
 
         applyExpressionPillStyles: function (id, tokens) {
-            renderPills(id, tokens, null, null);
-        },
-
-        setTextVariablePills: function (id, tokens, selectionStart, selectionEnd, hasFocus) {
-            renderPills(id, tokens, hasFocus ? selectionStart : null, hasFocus ? selectionEnd : null);
+            renderPills(id, tokens);
         },
 
         clearTextVariablePills: function (id) {
@@ -283,7 +279,7 @@
                 }
             });
             st.pointer = pointer;
-            if (st.tokens.length > 0) renderPills(id, st.tokens, null, null);
+            if (st.tokens.length > 0) renderPills(id, st.tokens);
         },
 
         isPointOverTextVariablePill: function (id, clientX, clientY) {
