@@ -26,7 +26,7 @@ public sealed class EditorPageTests : IDisposable
         context.Services.AddSingleton(new HttpClient(new SampleFiles()) { BaseAddress = new Uri(settings.BaseAddress) });
         context.Services.AddSingleton<IJSRuntime>(monaco);
         page = context.Render<App>();
-        page.WaitForAssertion(() => Assert.Equal(2, monaco.Texts.Count), TimeSpan.FromSeconds(10));
+        page.WaitForAssertion(() => Assert.Equal(3, monaco.Texts.Count), TimeSpan.FromSeconds(10));
     }
 
     public void Dispose() => context.Dispose();
@@ -138,6 +138,36 @@ public sealed class EditorPageTests : IDisposable
             Assert.Contains(card.Children, line => line.TextContent == "Given Name (ST)");
             Assert.Equal("left:300px; top:200px;", card.GetAttribute("style"));
         }, TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
+    public async Task Completion_offers_the_sample_values_of_the_field_at_the_caret()
+    {
+        string sample = monaco.Texts[Sample.NameControlId];
+        int start = sample.IndexOf("Smith^", StringComparison.Ordinal);
+        var caret = MonacoStandIn.PositionAt(sample, start + 2);
+
+        var result = await page.InvokeAsync(() => Sample.ProvideCompletionItemsAsync(caret.LineNumber, caret.Column).AsTask());
+
+        Assert.NotNull(result);
+        Assert.Equal("FamilyName", result.Title);
+        Assert.Equal(new[] { "Smith" }, result.Items.Select(item => item.Value));
+        var from = MonacoStandIn.PositionAt(sample, start);
+        Assert.Equal((from.LineNumber, from.Column, from.Column + 5), (result.ReplaceRange!.StartLineNumber, result.ReplaceRange.StartColumn, result.ReplaceRange.EndColumn));
+    }
+
+    [Fact]
+    public async Task Field_chosen_in_the_outline_and_dropped_on_the_template_is_bound_there()
+    {
+        string structure = monaco.Texts[Structure.NameControlId];
+        var caret = new { lineNumber = Line(structure, "PatientName"), column = 4 };
+        monaco.Carets[Structure.NameControlId] = new BlazorMonaco.Position { LineNumber = caret.lineNumber, Column = caret.column };
+        await RaiseAsync(0, "OnDidChangeCursorPosition", new { position = caret, reason = 3, source = "mouse" });
+        string templateId = page.FindComponents<MyEditor>()[2].Instance.NameControlId;
+
+        await RaiseAsync(2, "OnDrop", new { clientX = 80, clientY = 40, editorPosition = new { lineNumber = 2, column = 9 } });
+
+        await Eventually(() => monaco.Texts[templateId].Contains("\nMessage ${Binding:PID-5}${MessageID}, visit"));
     }
 
     /// <summary>Serves the app's static files (the sample message) from 005_DravaZoWebServices/wwwroot.</summary>

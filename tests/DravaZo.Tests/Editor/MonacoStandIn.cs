@@ -12,9 +12,14 @@ namespace DravaZo.Tests.Editor;
 /// </summary>
 public sealed class MonacoStandIn : IJSRuntime
 {
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
     public Dictionary<string, string> Texts { get; } = new();
     public Dictionary<string, Position> Carets { get; } = new();
     public List<(string Identifier, object?[] Args)> Calls { get; } = new();
+
+    /// <summary>Answers for the editor script's own functions, by identifier.</summary>
+    public Dictionary<string, Func<object?[], object?>> Answers { get; } = new();
 
     public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args) =>
         InvokeAsync<TValue>(identifier, CancellationToken.None, args);
@@ -39,9 +44,12 @@ public sealed class MonacoStandIn : IJSRuntime
             "blazorMonaco.editor.model.getPositionAt" => PositionAt(Texts[id], (int)args[1]!),
             "blazorMonaco.editor.deltaDecorations" => new[] { "decoration" },
             "blazorMonaco.editor.hasTextFocus" => true,
-            _ => null
+            "blazorMonaco.editor.getTextSelectionOffsets" => new { start = CaretOffset(id), end = CaretOffset(id) },
+            _ => Answers.TryGetValue(identifier, out var answer) ? answer(args) : null
         };
-        return new ValueTask<TValue>(result is TValue value ? value : default!);
+        // Answers of the editor's own (often private) result types go through their JSON shape.
+        return new ValueTask<TValue>(result is TValue value ? value
+            : result is null || typeof(TValue) == typeof(Microsoft.JSInterop.Infrastructure.IJSVoidResult) ? default! : JsonSerializer.Deserialize<TValue>(JsonSerializer.Serialize(result), Json)!);
     }
 
     public IEnumerable<object?[]> CallsTo(string identifier, string editorId)
@@ -51,6 +59,8 @@ public sealed class MonacoStandIn : IJSRuntime
             return Calls.Where(c => c.Identifier == identifier && Equals(c.Args.FirstOrDefault(), editorId)).Select(c => c.Args).ToList();
         }
     }
+
+    private int CaretOffset(string id) => OffsetAt(Texts[id], Carets.GetValueOrDefault(id) ?? new Position { LineNumber = 1, Column = 1 });
 
     private Selection Caret(string id)
     {
