@@ -28,7 +28,7 @@
         if (t == null) return null;
         return {
             type: t.type, position: t.position, range: t.range, mouseColumn: t.mouseColumn,
-            detail: typeof t.detail === 'object' ? t.detail : null,
+            detail: t.detail && typeof t.detail === 'object' ? { isAfterLines: !!t.detail.isAfterLines } : null,
             outsidePosition: t.outsidePosition, outsideDistance: t.outsideDistance
         };
     }
@@ -151,6 +151,9 @@
                 if (mouseEvents.includes(name)) {
                     const subscribe = { OnMouseDown: 'onMouseDown', OnMouseMove: 'onMouseMove', OnMouseLeave: 'onMouseLeave', OnContextMenu: 'onContextMenu' }[name];
                     editor[subscribe](e => send(id, name, serializeMouse(e)));
+                } else if (name === 'OnDidDispose') {
+                    // Sent through the bridge, which does not fail when the page is already gone.
+                    editor.onDidDispose(() => send(id, name, {}));
                 } else if (name === 'OnPasteText') {
                     editor.onDidPaste(e => send(id, name, { text: editor.getModel().getValueInRange(e.range), range: e.range }));
                 } else {
