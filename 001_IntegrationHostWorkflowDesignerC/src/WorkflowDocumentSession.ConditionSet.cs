@@ -84,9 +84,8 @@ public sealed partial class WorkflowDocumentSession
                         });
                     }
                     // Uses are positional, one per group, so the groups before get an empty entry.
-                    uses ??= [];
+                    if (uses is null) owner[WorkflowConditionSetSemantics.UsesPropertyName] = uses = [];
                     while (uses.Count < views.Count) uses.Add(JValue.CreateNull());
-                    owner[WorkflowConditionSetSemantics.UsesPropertyName] = uses;
                     uses.Add(new JObject { ["SetId"] = reused?["Id"]?.ToString() ?? envelope.CommandId.ToString("D") });
                     break;
                 }
