@@ -166,9 +166,10 @@ internal sealed class WorkflowDocumentState
         Document = document;
         EditorState = editorState;
         // The projection and fingerprint are computed once from the cloned document; they stay
-        // consistent with Document only while nothing mutates that JObject.
+        // consistent with Document only while nothing mutates that JObject. The fingerprint is
+        // that of the saved projection, whose automatic names follow the editor state.
         Projection = WorkflowDocumentProjection.Build(document);
-        SaveFingerprint = WorkflowJsonSemantics.GetSaveFingerprint(document);
+        SaveFingerprint = WorkflowJsonSemantics.GetSaveFingerprint(document, editorState);
     }
 
     internal JObject Document { get; }

@@ -126,4 +126,18 @@ public class WorkflowSaveAndDraftTests
         broken["mcpApplicationAudit"]!["receipts"]![0]!["receiptId"] = "wdmcp_audit_receipt_v1_x";
         Assert.Equal(WorkflowDraftReadStatus.Invalid, WorkflowDocumentSession.RestoreDraftEnvelope(broken.ToString()).Status);
     }
+
+    [Fact]
+    public void A_name_mode_change_alters_the_export_so_it_makes_the_session_dirty()
+    {
+        var session = Load();
+        var result = session.Execute(WorkflowCommandEnvelope.Create(
+            new UpdateMllpSettingV1(Lab, "{\"WorkflowDesignerNameMode\":\"auto\"}"), 0));
+        Assert.Equal(WorkflowOperationStatus.Applied, result.Status);
+
+        var exported = WorkflowJsonSemantics.ParseObject(session.ExportJson());
+        Assert.NotEqual("Send to the lab", exported.SelectToken($"$.WorkflowPattern[?(@.Id == '{Lab}')].Name")!.ToString());
+        Assert.True(session.IsDirty);
+        Assert.Equal(WorkflowJsonSemantics.GetSaveFingerprint(exported), session.CurrentSaveFingerprint);
+    }
 }
