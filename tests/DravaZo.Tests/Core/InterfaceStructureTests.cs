@@ -9,6 +9,7 @@ using Newtonsoft.Json;
 
 namespace DravaZo.Tests.Core;
 
+[Collection("Helpers.StorageAddress")] // sets the static storage address the page reads too
 public class InterfaceStructureTests
 {
     private static async Task<(InterfaceController Controller, InterfaceStructure Structure)> LoadAsync(string text, MessageTypes type, IMessageTypeOptions options, CommonFieldsManager commonFields = null)

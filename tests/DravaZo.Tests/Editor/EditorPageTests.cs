@@ -12,6 +12,7 @@ using Microsoft.JSInterop;
 namespace DravaZo.Tests.Editor;
 
 /// <summary>The program's page (App) rendered with the editor's browser side stood in.</summary>
+[Collection("Helpers.StorageAddress")]
 public sealed class EditorPageTests : IDisposable
 {
     private readonly BunitContext context = new();
