@@ -1,5 +1,3 @@
-using IntegrationHost.WorkflowDesigner.Core.Json;
-using IntegrationHost.WorkflowDesigner.Core.Mcp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -182,6 +180,7 @@ public sealed partial class WorkflowDocumentSession
             // metadata is extracted into the same editor state.
             CarrySubmittedNameModes(state.Document, editorState);
             WorkflowJsonSemantics.ExtractReservedMetadata(persistedDocument, editorState);
+            JavaScriptWorkflowFileCompatibility.RestoreForEditor(persistedDocument);
             var adoptedState = WorkflowDocumentState.Create(persistedDocument, editorState);
             var submittedPattern = state.Document["WorkflowPattern"];
             var adoptedPattern = adoptedState.Document["WorkflowPattern"];
@@ -428,8 +427,7 @@ public sealed partial class WorkflowDocumentSession
                     new[] { Diagnostic("draft.mcpSaveDispatch.invalid", exception.Message) });
             }
 
-            // resetVersions is false, so the restored session keeps the draft's version and
-            // cursor.
+            // The restored session keeps the draft's version and cursor.
             var restored = new WorkflowDocumentSession(
                 state,
                 envelope.BaselineSaveFingerprint,
@@ -438,7 +436,7 @@ public sealed partial class WorkflowDocumentSession
                 envelope.HistoryCursor,
                 envelope.HistoryLimit,
                 envelope.SessionVersion,
-                resetVersions: false,
+                allowHistoricalCustomTransformerCatalogReplay: false,
                 draftEnvelopeExtensionData: extensionData);
             return new WorkflowDraftRestoreResult(
                 WorkflowDraftReadStatus.Success,
@@ -511,8 +509,8 @@ public sealed partial class WorkflowDocumentSession
             return false;
         }
 
-        // Starts at version 0 with no history and resetVersions set, so replay versions are
-        // independent of the draft's SessionVersion.
+        // Starts at version 0 with no history, so replay versions are independent of the draft's
+        // SessionVersion; historical custom transformer catalog entries may be replayed.
         var replaySession = new WorkflowDocumentSession(
             firstState,
             firstState.SaveFingerprint,
@@ -521,7 +519,7 @@ public sealed partial class WorkflowDocumentSession
             0,
             envelope.HistoryLimit,
             0,
-            resetVersions: true);
+            allowHistoricalCustomTransformerCatalogReplay: true);
         var validated = new List<WorkflowChangeSet>(envelope.History.Count);
         for (int index = 0; index < envelope.History.Count; index++)
         {
@@ -576,7 +574,7 @@ public sealed partial class WorkflowDocumentSession
                 preview = replaySession.Preview(command, options);
             }
 
-            if (preview.Status != WorkflowOperationStatus.ReadyToApply || preview.ChangeSet is null)
+            if (preview.Status != WorkflowCommandPreviewStatus.Ready || preview.ChangeSet is null)
             {
                 var reason = preview.Diagnostics.FirstOrDefault()?.Message ?? "The command was not ready.";
                 diagnostic = DraftDiagnostic(
