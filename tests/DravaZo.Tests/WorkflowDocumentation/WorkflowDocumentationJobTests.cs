@@ -24,7 +24,7 @@ public class WorkflowDocumentationJobTests
         {
             directory = Path.GetDirectoryName(directory)!;
         }
-        return File.ReadAllText(Path.Combine(directory, "tests/DravaZo.Tests/Data/lab-orders.workflow.json"));
+        return File.ReadAllText(Path.Combine(directory, "examples/WorkflowDesignerExample/sample-workflow.json"));
     }
 
     internal static JObject Setting(WorkflowDocumentSession session, Guid id) =>
