@@ -1,5 +1,6 @@
 using DravaZo.BaseTypes;
 using DravaZo.MessageParsers;
+using Range = MessageEditor.Bridge.Range;
 
 namespace MessageEditor;
 
@@ -8,9 +9,10 @@ namespace MessageEditor;
 /// path under the pointer or caret is found among the controller's structure fields (by structure
 /// path in the structure view, else by the field's path in the editor's message type). The card
 /// names the field, its path in the other view and, for HL7 v2, its name and data type in the HL7
-/// definitions; the suggestions are the field's sample values.
+/// definitions; the suggestions are the field's sample values. In a text-with-variables editor the
+/// suggestions for a ${...} being typed are the controller's variable names.
 /// </summary>
-public sealed class InterfaceControllerEditorSource : IEditorHoverAdornerSource, IEditorCompletionSource
+public sealed class InterfaceControllerEditorSource : IEditorHoverAdornerSource, IEditorCompletionSource, IEditorTextCompletionSource
 {
     private readonly InterfaceController controller;
     private readonly MessageTypes pathMessageType;
@@ -94,5 +96,32 @@ public sealed class InterfaceControllerEditorSource : IEditorHoverAdornerSource,
             })
             .ToList();
         return new EditorCompletionModel { Path = path, Title = field.Name, Items = items };
+    }
+
+    public Task<EditorCompletionModel?> GetCompletionAsync(EditorCompletionRequest request, CancellationToken cancellationToken)
+    {
+        if (!TextVariableExpressionParser.TryParseAtOffset(request.Text, request.Offset, out TextVariableExpression expression))
+        {
+            return Task.FromResult<EditorCompletionModel?>(null);
+        }
+
+        // The typed body is replaced by the whole name; an expression still without its brace is closed.
+        string typed = expression.BodyToCursor;
+        var items = controller.GetVaraibles()
+            .Where(name => name.StartsWith(typed, StringComparison.OrdinalIgnoreCase))
+            .Select((name, index) => new EditorCompletionItem
+            {
+                Value = expression.HasClosingBrace ? name : name + "}",
+                Label = name,
+                Kind = "Variable",
+                SortText = index.ToString("D4")
+            })
+            .ToList();
+        return Task.FromResult<EditorCompletionModel?>(new EditorCompletionModel
+        {
+            Title = "Variable",
+            Items = items,
+            ReplaceRange = new Range(request.LineNumber, request.Column - typed.Length, request.LineNumber, request.Column)
+        });
     }
 }

@@ -116,10 +116,12 @@
                     if (result == null || result.replaceRange == null || !result.items || result.items.length === 0) return { suggestions: [] };
                     const r = result.replaceRange;
                     const range = new monaco.Range(r.startLineNumber, r.startColumn, r.endLineNumber, r.endColumn);
-                    // Every item matches what is already typed in the range, so the list shows whole.
+                    // Every item matches what is already typed in the range, so the list shows whole; being
+                    // incomplete, it is asked for again as the user types on.
                     const typed = model.getValueInRange(new monaco.Range(range.startLineNumber, range.startColumn, position.lineNumber, position.column));
                     const kinds = monaco.languages.CompletionItemKind;
                     return {
+                        incomplete: true,
                         suggestions: result.items.map(item => ({
                             label: { label: item.label || item.value, description: item.description || undefined },
                             kind: kinds[item.kind] ?? kinds.Value,

@@ -158,6 +158,23 @@ public sealed class EditorPageTests : IDisposable
     }
 
     [Fact]
+    public async Task Template_suggests_the_variable_names_for_the_expression_being_typed()
+    {
+        MyEditor template = page.FindComponents<MyEditor>()[2].Instance;
+        string text = monaco.Texts[template.NameControlId];
+        int end = text.TrimEnd().Length;
+        monaco.Texts[template.NameControlId] = text = text.Insert(end, " ${Mes");
+        var caret = MonacoStandIn.PositionAt(text, end + 6);
+
+        var result = await page.InvokeAsync(() => template.ProvideCompletionItemsAsync(caret.LineNumber, caret.Column).AsTask());
+
+        Assert.Equal(new[] { "MessageID}" }, result!.Items.Select(item => item.Value));
+        var range = result.ReplaceRange!;
+        Assert.Equal((caret.LineNumber, caret.Column - 3, caret.LineNumber, caret.Column), (range.StartLineNumber, range.StartColumn, range.EndLineNumber, range.EndColumn));
+        Assert.Null(await page.InvokeAsync(() => template.ProvideCompletionItemsAsync(1, 3).AsTask()));
+    }
+
+    [Fact]
     public async Task Field_chosen_in_the_outline_and_dropped_on_the_template_is_bound_there()
     {
         string structure = monaco.Texts[Structure.NameControlId];
