@@ -164,10 +164,11 @@ public static partial class WorkflowDocumentationGenerator
                 if (!Hl7SegmentLine.IsMatch(line)) continue;
                 string location = line[..3];
                 // Field numbers count from 1 after the segment name, so the first field of PID is
-                // PID-1. Only fields holding a token are reported.
+                // PID-1; the MSH field separator itself is MSH-1, so the first split field of MSH is
+                // MSH-2. Only fields holding a token are reported.
                 foreach (var component in SplitOutsideTokens(line, '|').Skip(1).Select((value, index) => (value, index)))
                     if (component.value.Contains("${", StringComparison.Ordinal))
-                        yield return (location + "-" + (component.index + 1), null, component.value);
+                        yield return (location + "-" + (component.index + (location == "MSH" ? 2 : 1)), null, component.value);
             }
         }
 

@@ -20,6 +20,17 @@ public class DocumentationRuleTests
     }
 
     [Fact]
+    public void A_template_variable_in_msh_10_is_listed_at_msh_10()
+    {
+        var workflow = JObject.Parse(WorkflowJson());
+        Pattern(workflow, LabSender)["MessageTemplate"] = "MSH|^~\\&|HIS|HOSP|LAB|HOSP|20240101120000||ORM^O01|${PatientId}|P|2.5";
+        var document = WorkflowDocumentationGenerator.Build(workflow);
+
+        var contents = document.Sections.Single(section => section.SettingId == LabSender).Blocks.OfType<WorkflowDocumentContentsBlock>().Single();
+        Assert.Contains(contents.Rows, row => row.Location == "MSH-10");
+    }
+
+    [Fact]
     public void A_condition_set_used_twice_is_listed_with_both_uses_and_a_changed_use_shows_drift()
     {
         var workflow = JObject.Parse(WorkflowJson());
