@@ -132,6 +132,8 @@ public sealed partial class WorkflowDocumentSession
                     }
                     filters.RemoveAt(from);
                     filters.Insert(gap > from ? gap - 1 : gap, moved);
+                    if (!ActivityPairedTransformerMutationSemantics.TryValidateGroupLayout(filters, out var layoutError))
+                        throw new InvalidOperationException(layoutError);
                     WorkflowConditionSetSemantics.SynchronizeDocumentEdits(state.Document, candidate, envelope.CommandId);
                     break;
                 }

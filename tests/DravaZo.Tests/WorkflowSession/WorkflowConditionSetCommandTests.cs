@@ -56,6 +56,17 @@ public class WorkflowConditionSetCommandTests
     }
 
     [Fact]
+    public void A_criterion_move_that_leaves_a_group_separator_first_is_refused()
+    {
+        var session = Load();
+        var labFilterHost = Guid.Parse("6b1f4c1e-0000-4000-8000-0000000000f2");
+        var move = WorkflowCommandEnvelope.Create(new MutateWorkflowConditionSetV1(labFilterHost, Setting(session, labFilterHost).ToString(),
+            "moveCriterion", CriterionIndex: 0, TargetGapIndex: 4), 0);
+
+        Assert.Equal(WorkflowOperationStatus.Rejected, session.Execute(move).Status);
+    }
+
+    [Fact]
     public void A_stale_owner_or_an_unsupported_criterion_is_refused()
     {
         var session = Load();
