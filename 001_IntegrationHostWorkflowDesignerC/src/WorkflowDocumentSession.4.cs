@@ -179,6 +179,10 @@ public sealed partial class WorkflowDocumentSession
             // Name modes come from the submitted document before the persisted document's reserved
             // metadata is extracted into the same editor state.
             CarrySubmittedNameModes(state.Document, editorState);
+            // The save projection leaves out a pending save note, so it is carried from the
+            // submitted document too; the kept history then still chains to the adopted state.
+            if (state.Document[WorkflowJsonSemantics.DesignerSaveNotePropertyName] is { } saveNote)
+                persistedDocument[WorkflowJsonSemantics.DesignerSaveNotePropertyName] = saveNote.DeepClone();
             WorkflowJsonSemantics.ExtractReservedMetadata(persistedDocument, editorState);
             JavaScriptWorkflowFileCompatibility.RestoreForEditor(persistedDocument);
             var adoptedState = WorkflowDocumentState.Create(persistedDocument, editorState);

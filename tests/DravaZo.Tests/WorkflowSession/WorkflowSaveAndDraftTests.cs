@@ -44,6 +44,20 @@ public class WorkflowSaveAndDraftTests
     }
 
     [Fact]
+    public void A_server_save_with_a_pending_note_keeps_undo_and_drafts_working()
+    {
+        var session = WorkflowDocumentSession.Load(SampleJson(), new WorkflowSessionLoadOptions { BaseServerRevision = "rev-1" });
+        session.Execute(WorkflowCommandEnvelope.Create(new SetActivityDisabledV1(Lab, true), 0));
+        session.Execute(WorkflowCommandEnvelope.Create(new SetWorkflowSaveNoteV1("Routed to lab"), 1));
+
+        Assert.Equal(WorkflowServerSaveAdoptionStatus.Accepted,
+            session.TryAdoptServerSave(session.ExportJson(), 2, session.CurrentSaveFingerprint, "rev-1", "rev-2"));
+        var draft = session.CreateDraftEnvelope(DateTimeOffset.UtcNow).Serialize();
+        Assert.Equal(WorkflowDraftReadStatus.Success, WorkflowDocumentSession.RestoreDraftEnvelope(draft).Status);
+        Assert.Equal(WorkflowOperationStatus.Applied, session.Undo().Status);
+    }
+
+    [Fact]
     public void A_server_copy_that_differs_rebases_the_session()
     {
         var session = WorkflowDocumentSession.Load(SampleJson(), new WorkflowSessionLoadOptions { BaseServerRevision = "rev-1" });
