@@ -121,6 +121,18 @@ public class WorkflowDocumentationJobTests
     }
 
     [Fact]
+    public void A_filter_criteria_edit_applies_on_the_example_workflow()
+    {
+        var session = WorkflowDocumentSession.Load(WorkflowJson());
+        var host = Setting(session, LabFilterHost);
+        var edited = host["Filters"]![3]!.ToString(Formatting.None).Replace("\"M\"", "\"U\"");
+
+        Applied(session.Execute(WorkflowCommandEnvelope.Create(new MutateActivityFilterCriteriaV1(LabSender, LabFilterHost,
+            host["Filters"]!.ToString(), "[]", $"{{\"kind\":\"editString\",\"rowIndex\":3,\"filter\":{edited}}}"), session.Version)));
+        Assert.Equal("U", (string?)Setting(session, LabFilterHost)["Filters"]![3]!["ToPath"]);
+    }
+
+    [Fact]
     public void Save_validation_reports_a_binding_to_a_message_not_sent_yet_and_accepts_one_to_the_receiver()
     {
         var workflow = JObject.Parse(WorkflowJson());
