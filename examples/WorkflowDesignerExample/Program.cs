@@ -11,7 +11,12 @@ if (args.Length < 1)
 
 var session = WorkflowDocumentSession.Load(File.ReadAllText(args[0]));
 var index = session.GetSnapshot().Index;
-var root = index.Settings.First(setting => setting.Role == WorkflowSettingRole.RootActivity);
+var root = index.Settings.FirstOrDefault(setting => setting.Role == WorkflowSettingRole.RootActivity);
+if (root is null)
+{
+    Console.Error.WriteLine($"{args[0]} holds no receiver.");
+    return 1;
+}
 var activities = index.ActivityReferences.Where(reference => reference.ParentSettingId == root.SettingId).ToArray();
 Console.Error.WriteLine($"Loaded {session.WorkflowId}: {index.Settings.Count} settings, {activities.Length} activities.");
 
