@@ -239,11 +239,12 @@ namespace DravaZo
                             continue;
                         }
 
-                        if (!field.IsRepeatField)
+                        if (!field.IsRepeatField || lastRepeatField != null)
                         {
 
-                            // Example: segment "PID" with location code "3" gives path "PID-3".
-                            var fieldPath = segmentPath + "-" + field.LocationCode;
+                            // Example: segment "PID" with location code "3" gives path "PID-3". A
+                            // repeat ("3[2]") is built on the same path and merged below.
+                            var fieldPath = segmentPath + "-" + field.LocationCode.Split('[')[0];
                             var fieldRealName = CleanName(forValidation ? fieldPath : HL7Descriptions.GetNameByPath(fieldPath, message.HL7Version).Name);
                             fieldRealName = EnsureNameIsUnique(fieldRealName, segmentField.Children);
                             field.Load();
@@ -298,20 +299,22 @@ namespace DravaZo
                             }
 
                             DeterminCommonField(childField, fieldPath, commonFields);
+                            if (field.IsRepeatField)
+                            {
+                                lastRepeatField.IsRepeatable = true;
+                                lastRepeatField.SampleRepeatCount++;
+                                // Repeat occurrences add their sample and runtime values, and
+                                // those of their components, to the first occurrence and raise its
+                                // repeat count. No child entries are made for them.
+                                lastRepeatField.SampleValueAdd(childField.SampleValue, maxSampleValuesPerField);
+                                lastRepeatField.RuntimeValueAddRange(childField.RuntimeValues);
+                                MergeStructureField(lastRepeatField, childField, maxSampleValuesPerField);
+                                continue;
+                            }
                             segmentField.Children.Add(childField);
                             // Remembers the field so that its following repeat occurrences (the ~
                             // values) are folded into it rather than added as new children.
                             lastRepeatField = childField;
-                        }
-                        else if (lastRepeatField != null)
-                        {
-                            lastRepeatField.IsRepeatable = true;
-                            lastRepeatField.SampleRepeatCount++;
-                            // Repeat occurrences add sample and runtime values to the first
-                            // occurrence and raise its repeat count. No child entries are made for
-                            // them.
-                            lastRepeatField.SampleValueAdd(field.Text, maxSampleValuesPerField);
-                            lastRepeatField.RuntimeValueAdd(field.Text, field.GetPath());
                         }
 
                     }
@@ -846,6 +849,8 @@ namespace DravaZo
                     pathSplitter.FieldRepeatIndex = $"[{fieldIndex}]";
                 }
 
+                // Written by the path text, because a splitter parsed from "PID-3" keeps ending at
+                // the field and would ignore the repeat index set on it.
                 var pathToEdit = pathSplitter.ToString();
 
                 // Picks the sample for this occurrence. Example: segment index 2 with field repeat
@@ -856,7 +861,7 @@ namespace DravaZo
                 // Empty samples are skipped, so the placeholder is left as it is.
                 if (!string.IsNullOrEmpty(fieldValue))
                 {
-                    message.SetValueAtPath(message, pathSplitter, fieldValue);
+                    message.SetValueAtPath(message, pathToEdit, fieldValue);
                 }
             }
 

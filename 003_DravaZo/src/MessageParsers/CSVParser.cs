@@ -67,6 +67,9 @@ namespace DravaZo.MessageParsers
 
             var lineText = lines[line - 1];
             CSVPart? bestPart = null;
+            // The caller's column is zero-based while part starts are one-based, so the column is
+            // shifted by one before comparing.
+            column++;
             foreach (var part in GetLineParts(lineText, line))
             {
                 // Parts come in ascending start order. The last part that starts at or before the

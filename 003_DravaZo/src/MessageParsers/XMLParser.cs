@@ -486,7 +486,9 @@ namespace DravaZo.MessageParsers
 
 
                     //setValue
-                    string value = item.SampleValueGet(repeatCount);
+                    // The outer repeat index plus this field's own repeat index, so a repeated
+                    // leaf gives each repeat its own sample.
+                    string value = item.SampleValueGet(repeatCount + i);
                     if (!string.IsNullOrEmpty(value))
                     {
                         newNode.InnerText = value;

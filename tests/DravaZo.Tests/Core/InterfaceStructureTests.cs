@@ -1,6 +1,7 @@
 using System.Net;
 using DravaZo.BaseTypes;
 using DravaZo.CommonFields;
+using DravaZo.Integrations.Condition;
 using DravaZo.Integrations.MessageTypeOptions;
 using DravaZo.Integrations.Validation;
 using DravaZo.MessageParsers;
@@ -71,6 +72,20 @@ public class InterfaceStructureTests
         var sample = controller.GetSampleMessage().Text.Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
         Assert.Equal(Hl7MessageTests.Oru.Split('\r', StringSplitOptions.RemoveEmptyEntries).Skip(1), sample.Skip(1));
         Assert.StartsWith("MSH|^~\\&|LAB|HOSP|EHR|CLINIC|20091102102200||ORU^R01^ORU_R01|64322|P|2.5.1", sample[0]);
+    }
+
+    [Theory]
+    [InlineData(MessageTypes.XML, "<tags><tag>x</tag><tag>y</tag><tag>z</tag></tags>", "tags/tag", "y")]
+    [InlineData(MessageTypes.HL7V2, "MSH|^~\\&|A|B|C|D|20240101||ADT^A01^ADT_A01|1|P|2.5.1\r\nPID|1||X1~X2~X3\r\n", "PatientIdentification/PatientIdentifierList", "X2")]
+    [InlineData(MessageTypes.HL7V2, "MSH|^~\\&|A|B|C|D|20240101||ADT^A01^ADT_A01|1|P|2.5.1\r\nPID|1||A111^^^SiteA^MR~B222^^^SiteB^PI\r\n", "PatientIdentification/PatientIdentifierList/IDNumber", "B222")]
+    public async Task Each_repeat_keeps_its_own_values_in_the_sample_and_for_conditions(MessageTypes type, string text, string path, string secondRepeat)
+    {
+        IMessageTypeOptions options = type == MessageTypes.XML ? new XMLMessageTypeOptions { FormatXml = false } : new HL7MessageTypeOptions { MshToHeader = true };
+
+        var (controller, _) = await LoadAsync(text, type, options);
+
+        Assert.Equal(text, controller.GetSampleMessage().Text);
+        Assert.True(new Condition(new BindingValuePart(path, path)) { Comparer = new TextComparer(StringComparerOperators.Equals, new StringValuePart(secondRepeat)) }.Evaluate(controller));
     }
 
     [Fact]

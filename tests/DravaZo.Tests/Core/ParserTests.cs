@@ -22,6 +22,18 @@ public class ParserTests
     }
 
     [Fact]
+    public void The_caret_on_each_csv_cell_gives_the_path_of_that_cell()
+    {
+        var parser = MessageParser.GetMessageParser(new Message("sku,\"name, long\"\r\nA1,3", MessageTypes.CSV));
+
+        foreach (var path in new[] { "[0]", "[1]", "[0 2]", "[1 2]" })
+        {
+            var location = parser.GetLocationByPath(path);
+            Assert.Equal(path, parser.GetPathAtLocation(location.Column - 1, location.Line));
+        }
+    }
+
+    [Fact]
     public void Json_objects_and_arrays_are_located_from_their_start_to_their_end()
     {
         var parser = new JSONParser("{\n  \"patient\": {\n    \"name\": \"Jim\",\n    \"phones\": [\"1\", \"2\"]\n  }\n}");
