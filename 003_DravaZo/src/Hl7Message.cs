@@ -299,7 +299,7 @@ namespace DravaZo
                             }
 
                             DeterminCommonField(childField, fieldPath, commonFields);
-                            if (field.IsRepeatField)
+                            if (field.IsRepeatField && lastRepeatField.MessageTypePath(MessageTypes.HL7V2) == fieldPath)
                             {
                                 lastRepeatField.IsRepeatable = true;
                                 lastRepeatField.SampleRepeatCount++;
@@ -313,7 +313,8 @@ namespace DravaZo
                             }
                             segmentField.Children.Add(childField);
                             // Remembers the field so that its following repeat occurrences (the ~
-                            // values) are folded into it rather than added as new children.
+                            // values) are folded into it rather than added as new children. A repeat
+                            // whose first occurrence was empty (skipped) gets its own entry here.
                             lastRepeatField = childField;
                         }
 

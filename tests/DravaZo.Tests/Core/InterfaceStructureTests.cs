@@ -89,6 +89,14 @@ public class InterfaceStructureTests
     }
 
     [Fact]
+    public async Task An_hl7_repeat_whose_first_occurrence_is_empty_stays_in_its_own_field()
+    {
+        var (controller, _) = await LoadAsync("MSH|^~\\&|A|B|C|D|20240301||ADT^A01|1|P|2.5\rPID|1||~X2||Doe^Jo\r", MessageTypes.HL7V2, new HL7MessageTypeOptions { MshToHeader = true });
+
+        Assert.Contains("PID|1||X2||Doe^Jo", controller.GetSampleMessage().Text.Split("\r\n"));
+    }
+
+    [Fact]
     public async Task Hl7_segments_are_nested_in_the_segment_groups_of_their_message_structure()
     {
         var text = Hl7MessageTests.Oru + "OBR|2||556|LFT\rOBX|1|NM|ALT||30|U/L\r";
