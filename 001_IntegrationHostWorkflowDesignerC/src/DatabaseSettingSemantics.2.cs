@@ -766,7 +766,7 @@ internal static class DatabaseSettingSemantics
                 return false;
             }
         }
-        else if (!double.TryParse(token.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out seconds))
+        else if (!double.TryParse(token.ToString(Formatting.None), NumberStyles.Float, CultureInfo.InvariantCulture, out seconds))
         {
             return false;
         }

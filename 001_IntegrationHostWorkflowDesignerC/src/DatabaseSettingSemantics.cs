@@ -36,7 +36,8 @@ internal static class DatabaseSettingSemantics
             ["CommandTimeout"] = new[] { JTokenType.Integer },
             ["SqlQuery"] = new[] { JTokenType.String },
             ["Parameters"] = new[] { JTokenType.Array, JTokenType.Null },
-            ["MessageQueueId"] = new[] { JTokenType.Integer }
+            ["MessageQueueId"] = new[] { JTokenType.Integer },
+            [NameModeChangeProperty] = new[] { JTokenType.String }
         };
 
     private static readonly IReadOnlyDictionary<string, JTokenType[]> SenderPropertyTypes =
@@ -833,7 +834,7 @@ internal static class DatabaseSettingSemantics
                 return false;
             }
         }
-        else if (!double.TryParse(token.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out totalSeconds))
+        else if (!double.TryParse(token.ToString(Formatting.None), NumberStyles.Float, CultureInfo.InvariantCulture, out totalSeconds))
         {
             return false;
         }
