@@ -308,10 +308,15 @@ namespace IntegrationHost.WorkflowDesigner.Core.Documentation
                     previousBottom = y + height;
                     y += height + DetailHeight;
 
-                    // An Otherwise node gets only its own shape: no children, frame or skip elbow
-                    // are drawn for it.
+                    // An Otherwise node gets its own shape and its children: no frame or skip
+                    // elbow are drawn for it.
                     if (node.Kind == WorkflowDocumentLogicKind.Otherwise)
                     {
+                        if (node.Children.Count > 0)
+                        {
+                            RenderLogicNodes(node.Children, x + 16, width - 32);
+                        }
+
                         continue;
                     }
 
