@@ -189,10 +189,10 @@ public sealed class WorkflowCommandEnvelope
         // unlike the placement edges of a move.
         if (command.CustomActivitySettingJson is { } customSettingJson)
         {
-            // JObject.Parse throws JsonReaderException on malformed JSON and also rejects valid
+            // ParseObject throws on malformed JSON and also rejects valid
             // JSON whose root is not an object, so a bad custom setting fails here before any
             // envelope exists.
-            payload["customActivitySetting"] = Newtonsoft.Json.Linq.JObject.Parse(customSettingJson);
+            payload["customActivitySetting"] = WorkflowJsonSemantics.ParseObject(customSettingJson);
         }
         return new WorkflowCommandEnvelope(
             CurrentSchemaVersion, AddActivityAfterKind, commandId ?? Guid.NewGuid(),

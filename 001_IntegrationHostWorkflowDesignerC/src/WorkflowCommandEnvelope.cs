@@ -258,10 +258,10 @@ public sealed class WorkflowCommandEnvelope
             payload["initialMessageType"] = command.InitialMessageType.Value;
         }
         // A present CustomActivitySettingJson must be a JSON object; an array, a scalar or
-        // malformed text makes JObject.Parse throw. A null one leaves the key out of the payload.
+        // malformed text makes ParseObject throw. A null one leaves the key out of the payload.
         if (command.CustomActivitySettingJson is not null)
         {
-            payload["customActivitySetting"] = JObject.Parse(command.CustomActivitySettingJson);
+            payload["customActivitySetting"] = WorkflowJsonSemantics.ParseObject(command.CustomActivitySettingJson);
         }
         return new WorkflowCommandEnvelope(
             CurrentSchemaVersion,
