@@ -525,6 +525,10 @@ namespace IntegrationHost.WorkflowDesigner.Core
                     return Result(WorkflowOperationStatus.Rejected, null,
                         Diagnostic("aiHistoryBatch.active",
                             "Complete the active AI history batch before beginning a template gesture."));
+                if (activeTypingStretch != null)
+                    return Result(WorkflowOperationStatus.Rejected, null,
+                        Diagnostic("typingStretch.active",
+                            "Close the active typing stretch before beginning a template gesture."));
                 if (gestureId == Guid.Empty)
                     return Result(WorkflowOperationStatus.Rejected, null,
                         Diagnostic("templateGesture.id.invalid", "A template gesture ID cannot be empty."));
