@@ -701,7 +701,7 @@ public sealed partial class WorkflowDocumentSession
         // A missing or null property counts as an empty string, so setting empty text on an empty
         // slot is reported as NoChange. The comparison is ordinal.
         if (string.Equals(
-                setting.Setting[propertyName]!.Value<string>() ?? string.Empty,
+                setting.Setting[propertyName]?.Value<string>() ?? string.Empty,
                 value,
                 StringComparison.Ordinal))
         {
