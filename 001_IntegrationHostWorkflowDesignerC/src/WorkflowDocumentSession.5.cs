@@ -516,7 +516,7 @@ namespace IntegrationHost.WorkflowDesigner.Core
             var property = WorkflowTemplateTextSemantics.GetPropertyName(slot);
             // A missing or null property counts as empty. Setting empty text on it is reported as
             // no change.
-            var current = target.Setting[property].Value<string?>() ?? string.Empty;
+            var current = target.Setting[property]?.Value<string?>() ?? string.Empty;
             // The comparison is ordinal, so a difference only in case or in Unicode form still
             // counts as an edit.
             if (string.Equals(current, text, StringComparison.Ordinal))
