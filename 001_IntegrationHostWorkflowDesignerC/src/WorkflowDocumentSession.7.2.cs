@@ -17,7 +17,7 @@ public sealed partial class WorkflowDocumentSession
         if (envelope.GetPayloadClone() is not JObject payload || payload.Count < 2 || payload.Count > 5
             || payload.Properties().Any(property => property.Name is not ("anchorSettingId" or "newActivitySettingId"
                 or "activityKind" or "initialMessageType" or "customActivitySetting"))
-            || payload["customActivitySetting"] is not (null or JObject)
+            || payload["customActivitySetting"] is not (null or JObject or JValue { Type: JTokenType.Null })
             || !TryReadGuid(payload, "anchorSettingId", required: true, out var anchorSettingId)
             || !TryReadGuid(payload, "newActivitySettingId", required: true, out var newActivitySettingId)
             || anchorSettingId is null || newActivitySettingId is null
