@@ -535,7 +535,7 @@ internal static class WorkflowInboundTemplatePeers
             // Columns missing from the stored row become empty strings, and stored keys that are
             // no longer configured are dropped. Example: stored {"b":1,"x":2} with fields "a,b"
             // gives {"a":"","b":1}.
-            reordered.Add(field, existing?.DeepClone() ?? string.Empty);
+            if (reordered.Property(field, StringComparison.Ordinal) == null) reordered.Add(field, existing?.DeepClone() ?? string.Empty);
         }
 
         return reordered.ToString(Formatting.Indented);
@@ -682,7 +682,7 @@ internal static class WorkflowInboundTemplatePeers
     /// Throws on input that is not a JSON object, so it may only run after TryProjectDatabaseRow
     /// has succeeded.
     /// </summary>
-    private static string NormalizeDatabaseRow(string payload) => JObject.Parse(payload).ToString(Formatting.Indented);
+    private static string NormalizeDatabaseRow(string payload) => JObject.Parse(string.IsNullOrWhiteSpace(payload) ? "{}" : payload).ToString(Formatting.Indented);
     private static bool TryParseDatabaseRow(string payload, out JObject row)
     {
         row = null!;
