@@ -863,7 +863,7 @@ internal static class WorkflowInboundTemplatePeers
     };
 
     private static string NormalizeDatabaseRow(string payload)
-        => JObject.Parse(payload).ToString(Formatting.Indented);
+        => JObject.Parse(string.IsNullOrWhiteSpace(payload) ? "{}" : payload).ToString(Formatting.Indented);
 
     private static bool TryParseDatabaseRow(string? payload, out JObject? row)
     {
@@ -1065,6 +1065,7 @@ internal static class WorkflowInboundTemplatePeers
         JTokenType.Boolean => value.Value<bool>() ? "true" : "false",
         JTokenType.Integer => Convert.ToString(((JValue)value).Value, CultureInfo.InvariantCulture) ?? string.Empty,
         JTokenType.Float => Convert.ToString(((JValue)value).Value, CultureInfo.InvariantCulture) ?? string.Empty,
+        JTokenType.Date => value.ToString(Formatting.None).Trim('"'),
         _ => value.ToString(Formatting.None)
     };
 
