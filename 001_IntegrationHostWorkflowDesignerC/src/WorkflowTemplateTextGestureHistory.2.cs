@@ -122,7 +122,8 @@ internal static class WorkflowTemplateTextGestureHistory
 
         // Beyond matching, the effects must be ones the text could reach: a marker in the text
         // forces its message type, and type 5 requires normalized CSV options.
-        if (!ValidateReachableEffectSequence(baseEntry, finalEntry, text, messageTypeEffect,
+        if (slot == WorkflowTemplateSlot.ReceivedMessageTemplate &&
+            !ValidateReachableEffectSequence(baseEntry, finalEntry, text, messageTypeEffect,
                 normalizeCsvMessageTypeOptions, out error))
         {
             return false;
