@@ -114,7 +114,8 @@ internal static class WorkflowTemplateTextGestureHistory
             return false;
         }
 
-        if (!ValidateReachableEffectSequence(baseEntry, finalEntry, text, messageTypeEffect, normalizeCsvMessageTypeOptions, out error))
+        if (WorkflowTemplateTextSemantics.IsDirectoryReceivedTarget(baseEntry, slot) &&
+            !ValidateReachableEffectSequence(baseEntry, finalEntry, text, messageTypeEffect, normalizeCsvMessageTypeOptions, out error))
         {
             return false;
         }
