@@ -40,7 +40,7 @@ namespace DravaZo
 						var temp = Parent.GetPart(new PathSplitter(SegmentsEnum.MSH, 9, 2));
 						if (temp != null)
 						{
-							temp.PropertyChanged(temp, new PropertyChangedEventArgs("GetCurrentAdjustedDataTable"));
+							temp.RaisePropertyChanged("GetCurrentAdjustedDataTable");
 						}
 					}
 				}
