@@ -654,7 +654,7 @@ namespace DravaZo.CommonFields
         {
             // Only the first AKA whose use matches counts. If it has no preferred name, the search
             // stops and returns null.
-            if(this.Aka.Count > 0)
+            if(this.Aka != null && this.Aka.Count > 0)
             {
                 foreach (AKA aka in this.Aka)
                 {
