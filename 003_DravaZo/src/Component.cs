@@ -159,7 +159,7 @@ namespace DravaZo
         public override string ToString()
 		{
 			string text = "";
-			if (SubComponents != null)
+			if (SubComponents != null && SubComponents.Count > 0)
 			{
 				foreach (BasePart part in ChildParts)
 				{
