@@ -268,7 +268,7 @@ namespace DravaZo
         {
             var returnValue = "";
             // Before Load runs, Components is null and the raw text is returned unchanged.
-            if (Components != null)
+            if (Components != null && Components.Count > 0)
             {
                 foreach (var component in this.ChildParts)
                 {
