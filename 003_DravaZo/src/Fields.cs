@@ -23,9 +23,9 @@ namespace DravaZo
 
         public override string ToString()
         {
-            // Items are joined with the letter "I" between them, so an empty collection gives an
+            // Items are joined with the HL7 field separator "|" between them, so an empty collection gives an
             // empty string.
-            return string.Join("I",Items);
+            return string.Join("|",Items);
         }
     }
 }
