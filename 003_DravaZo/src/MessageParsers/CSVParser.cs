@@ -542,7 +542,7 @@ namespace DravaZo.MessageParsers
                     Fields[row].RuntimeValueAdd(value, $"[{row}{ln}]");
                 }
             }
-            else
+            else if (row < Fields.Count)
             {
                 Fields[row].SampleValueAdd(value, maxSampleValuesPerField);
                 Fields[row].RuntimeValueAdd(value, $"[{row}{ln}]");
@@ -572,7 +572,7 @@ namespace DravaZo.MessageParsers
         {
             List<StructureField> Fields = new List<StructureField>();
 
-            var delimiter = csvMessageTypeOptions.Delimiter;
+            var delimiter = string.IsNullOrEmpty(csvMessageTypeOptions.Delimiter) ? "," : csvMessageTypeOptions.Delimiter;
 
             var lines = SplitCsvRows(text);
             bool containsQuotes = (text ?? string.Empty).Contains("\"");
