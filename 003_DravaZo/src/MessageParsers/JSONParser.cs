@@ -511,7 +511,7 @@ namespace DravaZo.MessageParsers
 
         private static string AppendPath(string path, string name, int index)
         {
-            return path == "" ? $"name[{index}]" : $"{path}[{index}].{name}";
+            return path == "" ? $"[{index}].{name}" : $"{path}[{index}].{name}";
         }
 
         public static InterfaceStructure GetInterfaceStructure(string text, JsonMessageTypeOptions jsonMessageTypeOptions, CommonFields.CommonFieldsManager commonFields)
