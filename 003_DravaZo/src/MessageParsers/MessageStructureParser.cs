@@ -152,7 +152,7 @@ namespace DravaZo.MessageParsers
         #region anyone can use
 
         /// <summary>
-        /// returns the structure path at a line and column in the message. line and columns start at 0.
+        /// returns the structure path at a line and column in the message. lines start at 1 and columns at 0.
         /// </summary>
         /// <param name="column">the column to look at</param>
         /// <param name="line">the line to look at</param>
@@ -380,8 +380,8 @@ namespace DravaZo.MessageParsers
             if (!string.IsNullOrEmpty(text))
             {
                 int lineNumber = 0;
-                // Text from another platform with different line endings stays on one line here.
-                foreach (string line in text.ToString().Split(Environment.NewLine, StringSplitOptions.None))
+                // Both carriage return plus line feed and bare line feed endings start a new line.
+                foreach (string line in text.ToString().Split(new[] { "\r\n", "\n" }, StringSplitOptions.None))
                 {
                     lineNumber += 1;
                     int wordPosition = 1;
