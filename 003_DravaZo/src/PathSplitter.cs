@@ -72,10 +72,11 @@ namespace DravaZo
         /// </summary>
         /// <param name="segment"></param>
         /// <param name="field"></param>
-		public PathSplitter( String segment, int field): this(segment)
+		public PathSplitter( String segment, int field): this(segment, true)
 		{
 			// The int is converted to text and passes through the Field setter, so a negative
 			// number fails the IsNumeric check and marks the path invalid.
+			ReturnWholeSegments = false;
 			this.Field = field.ToString();
 			PathTerminationPoint = PathTypes.Field;
 		}
@@ -191,9 +192,14 @@ namespace DravaZo
 		/// </summary>
 		public void Split(String path)
 		{
-			// Re-splits into this instance without clearing Segment, SegmentIndex, Field,
-			// Component or SubComponent, so values from an earlier path remain when the new path
-			// stops sooner.
+			// Clears Segment, SegmentIndex, Field, Component and SubComponent first, so values
+			// from an earlier path do not remain when the new path stops sooner.
+			Segment = null;
+			segmentIndex = null;
+			fieldRepeatIndex = null;
+			field = null;
+			component = null;
+			subComponent = null;
 			PathTerminationPoint = SplitInternal(path);
 		}
 
@@ -685,9 +691,8 @@ namespace DravaZo
             myPath.Append(this.Segment);
             myPath.Append(this.SegmentIndex);
 
-            // A null Field is not equal to "", so a segment-only path still gets a trailing "-"
-            // here.
-            if (this.Field != "")
+            // A null or empty Field means a segment-only path, so no "-" is added here.
+            if (!String.IsNullOrEmpty(this.Field))
             {
                 myPath.Append("-");
                 myPath.Append(this.Field);
@@ -714,7 +719,7 @@ namespace DravaZo
             myPath.Append(this.Segment);
             myPath.Append(this.SegmentIndex);
 
-            if (this.Field != "")
+            if (!String.IsNullOrEmpty(this.Field))
             {
                 myPath.Append("-");
                 myPath.Append(this.Field);
@@ -733,7 +738,7 @@ namespace DravaZo
             myPath.Append(this.Segment);
             myPath.Append(this.SegmentIndex);
 
-            if (this.Field != "")
+            if (!String.IsNullOrEmpty(this.Field))
             {
                 myPath.Append("-");
                 myPath.Append(this.Field);
@@ -778,7 +783,7 @@ namespace DravaZo
             myPath.Append(this.Segment);
             myPath.Append(this.SegmentIndex);
 
-            if (this.Field != "")
+            if (!String.IsNullOrEmpty(this.Field))
             {
                 myPath.Append("-");
                 myPath.Append(this.Field);
