@@ -13,6 +13,7 @@ public class MessageContainer : IMessageContainer
     private List<IMessageContainerControl> controls = new List<IMessageContainerControl>();
     private System.Guid lastUpdatedControlId;
     private bool updatingControls;
+    private int messageVersion;
 
     public void AddControl(IMessageContainerControl? control)
     {
@@ -46,6 +47,7 @@ public class MessageContainer : IMessageContainer
             // skips whichever control changed last.
             lastUpdatedControlId = control.ControlId;
             currentMessage = control.GetMessageFromMessageContainer();
+            messageVersion++;
 
             await UpdateControls();
         }
@@ -67,13 +69,19 @@ public class MessageContainer : IMessageContainer
     {
         try
         {
-            foreach (var control in controls)
+            int sentVersion;
+            do
             {
-                if (control.ControlId != triggerByControlId)
+                sentVersion = messageVersion;
+                foreach (var control in controls)
                 {
-                    await control.SetMessageFromMessageContainer(currentMessage);
+                    if (control.ControlId != triggerByControlId)
+                    {
+                        await control.SetMessageFromMessageContainer(currentMessage);
+                    }
                 }
-            }
+                triggerByControlId = lastUpdatedControlId;
+            } while (sentVersion != messageVersion);
         }
         finally
         {
