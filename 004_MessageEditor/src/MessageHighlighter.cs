@@ -291,7 +291,7 @@ public class MessageHighlighter : IMessageHighlighter
                 }
 
                 lastUpdatedValidationControlId = control.ControlId;
-                validationPaths = new List<string>(paths!);
+                validationPaths = paths != null ? new List<string>(paths) : new List<string>();
                 validationPathMessageType = pathMessageType;
                 appliedValidationPathClassesVersion = validationPathClassesVersion;
                 await UpdateValidationPathControls();
