@@ -748,8 +748,8 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
         // A null selection counts as collapsed so a missing selection does not block completion.
         return selection is null ||
             (
-                selection.SelectionStartLineNumber == selection.EndLineNumber &&
-                selection.SelectionStartColumn == selection.EndColumn
+                selection.StartLineNumber == selection.EndLineNumber &&
+                selection.StartColumn == selection.EndColumn
             );
     }
 
