@@ -307,7 +307,7 @@ public partial class MyEditor : ComponentBase, IMessageContainerControl, IMessag
 
         // A null token publishes an empty range, which clears the highlight of this type.
         var range = token is null
-            ? MessageHighlightRange.Empty("")
+            ? MessageHighlightRange.Empty(HighlightScopeId)
             : new MessageHighlightRange
               {
                   ScopeId = HighlightScopeId,
