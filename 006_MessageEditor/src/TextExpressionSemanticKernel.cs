@@ -48,9 +48,10 @@ public static class TextExpressionSemanticKernel
             int closeBrace = FindClosingExpressionBrace(safeText, bodyStart);
             if (closeBrace < 0)
             {
-                // With no closing brace after this "${", no later "${" can close either, since the
-                // scan would cover the same tail, so the search stops here.
-                break;
+                // With no closing brace after this "${", a later "${" can still close, since its
+                // scan starts again outside any parentheses, so the search resumes after this one.
+                searchIndex = bodyStart;
+                continue;
             }
 
             string bodyText = safeText[bodyStart..closeBrace];
