@@ -630,11 +630,21 @@ namespace DravaZo.Integrations.Condition
                     {
                         // An empty limit counts as 0, so LengthGreaterThan with no limit is true
                         // for any non-empty value.
-                        return ConditionHelpers.Invert(value.Length > int.Parse(comparedToValue.Length > 0 ? comparedToValue : "0"), not);
+                        if (!int.TryParse(comparedToValue.Length > 0 ? comparedToValue : "0", out var minLength))
+                        {
+                            return false;
+                        }
+
+                        return ConditionHelpers.Invert(value.Length > minLength, not);
                     }
                 case StringComparerOperators.LengthLessThan:
                     {
-                        return ConditionHelpers.Invert(value.Length < int.Parse(comparedToValue.Length > 0 ? comparedToValue : "0"), not);
+                        if (!int.TryParse(comparedToValue.Length > 0 ? comparedToValue : "0", out var maxLength))
+                        {
+                            return false;
+                        }
+
+                        return ConditionHelpers.Invert(value.Length < maxLength, not);
                     }
                 case StringComparerOperators.IsTitleCase:
                     {
@@ -797,7 +807,7 @@ namespace DravaZo.Integrations.Condition
         /// </summary>
         internal static bool TryParseDecimalValue(string value, out decimal parsedValue)
         {
-            if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out parsedValue))
+            if (decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out parsedValue))
             {
                 return true;
             }
