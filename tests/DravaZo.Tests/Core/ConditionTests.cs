@@ -67,6 +67,7 @@ public class ConditionTests
         Assert.True(Condition.EvaluateStringCondition("b", "a,b", false, StringComparerOperators.InList));
         Assert.False(Condition.EvaluateStringCondition("b", "a, b", false, StringComparerOperators.InList));
         Assert.True(Condition.EvaluateStringCondition("abcd", "3", false, StringComparerOperators.LengthGreaterThan));
+        Assert.False(Condition.EvaluateStringCondition("abcd", "three", false, StringComparerOperators.LengthGreaterThan));
     }
 
     [Fact]

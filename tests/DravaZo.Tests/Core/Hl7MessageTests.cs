@@ -64,6 +64,7 @@ public class Hl7MessageTests
         Assert.Contains("Field must be a number", notNumber.InvalidReason);
         Assert.False(new PathSplitter("PID").IsValid);
         Assert.True(new PathSplitter("PID", true).IsValid);
+        Assert.True(new PathSplitter("PID", 5).IsValid);
         Assert.Equal("OBX[3]-5[2].1.1", new PathSplitter("OBX[3]-5[2].1.1").ToString());
         Assert.Throws<Exception>(() => new PathSplitter("OBX[0]-5").SegmentIndexInt);
 

@@ -84,6 +84,8 @@ public class InterfaceControllerTests
         await highlighter.PathChanged(editor, new List<string> { "PID-5.1" }, MessageTypes.HL7V2, HighlighterType.Selected);
 
         Assert.Equal(("PID-5.1", MessageTypes.HL7V2, HighlighterType.Selected), editor.Highlights.Last());
+        await highlighter.PathChanged(editor, null, MessageTypes.HL7V2, HighlighterType.Validation);
+        Assert.Equal((null, MessageTypes.HL7V2, HighlighterType.Validation), editor.Highlights.Last());
         Assert.Equal("FamilyName", controller.CurrentField.Name);
         Assert.True(((StructureFieldUI)controller.CurrentField).IsSelected);
         Assert.Equal("PID-5.1", controller.GetPathForMessageType("PatientIdentification/PatientName/FamilyName", MessageTypes.MessageStructure, MessageTypes.HL7V2));
@@ -124,7 +126,7 @@ public class InterfaceControllerTests
 
         public Task HighlightPath(List<string> path, MessageTypes pathMessageType, HighlighterType highlighterType)
         {
-            Highlights.Add((path.Single(), pathMessageType, highlighterType));
+            Highlights.Add((path.SingleOrDefault(), pathMessageType, highlighterType));
             return Task.CompletedTask;
         }
 

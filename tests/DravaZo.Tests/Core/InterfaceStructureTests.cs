@@ -29,6 +29,8 @@ public class InterfaceStructureTests
     [InlineData(MessageTypes.XML, "<patient id=\"7\"><name>Jim</name><phone>1</phone><phone>2</phone></patient>", "patient/phone", "patient\n\tid\n\tname\n\tphone\n")]
     [InlineData(MessageTypes.JSON, "{\"patient\":{\"id\":7,\"name\":\"Jim\",\"phones\":[\"1\",\"2\"]}}", "patient.phones", "patient\n\tid\n\tname\n\tphones\n")]
     [InlineData(MessageTypes.CSV, "id,name\r\n7,Jim\r\n8,Ann\r\n", "[1]", "id\nname\n")]
+    [InlineData(MessageTypes.JSON, "[{\"name\":\"Jim\",\"id\":7},{\"name\":\"Ann\",\"id\":8}]", "[0].name", "name\nid\n")]
+    [InlineData(MessageTypes.CSV, "id,name\r\n7,Jim\r\n8,Ann,\r\n", "[1]", "id\nname\n")]
     public async Task A_sample_message_gives_a_structure_and_the_structure_gives_the_sample_back(MessageTypes type, string text, string repeatedPath, string outline)
     {
         IMessageTypeOptions options = type switch
@@ -41,8 +43,8 @@ public class InterfaceStructureTests
         var (controller, _) = await LoadAsync(text, type, options);
 
         Assert.Equal(outline.Replace("\n", Environment.NewLine), controller.currentMessage.Text);
-        Assert.Equal(2, Field(controller, repeatedPath, type).SampleValues.Count);
         var sample = controller.GetSampleMessage();
+        Assert.Equal(2, Field(controller, repeatedPath, type).SampleValues.Count);
         Assert.Equal(type, sample.MessageType);
         Assert.Contains("Jim", sample.Text);
         Assert.Contains(type == MessageTypes.CSV ? "8,Ann" : "7", sample.Text);

@@ -60,6 +60,7 @@ public class TextExpressionTests
         Assert.Equal("${Name:HL7Encode:UpperCase:Trim}", TextExpressionSemanticKernel.SetFormatter(name, TextExpressionFormatterBucket.Truncation, "Trim"));
         Assert.Equal("${Name:HL7Encode}", TextExpressionSemanticKernel.RemoveFormatterOccurrence(name, 0));
         Assert.Empty(TextExpressionSemanticKernel.Parse("${").Tokens);
+        Assert.Equal("${Name}", Assert.Single(TextExpressionSemanticKernel.Parse("${Fn(a ${Name}", new[] { "Name" }).Tokens).SerializedText);
     }
 
     [Fact]

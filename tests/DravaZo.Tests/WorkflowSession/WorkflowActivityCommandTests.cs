@@ -99,5 +99,10 @@ public class WorkflowActivityCommandTests
         session.Undo();
         session.Undo();
         AssertUndoRestoresLoadedDocument(session);
+
+        var custom = Guid.NewGuid();
+        Run(session, WorkflowCommandEnvelope.Create(new AddActivityAfterV1(Lab, custom, WorkflowBuiltInActivityKind.CustomActivityContainer, null,
+            $"{{\"$type\":\"DravaZo.Functions.Settings.Activities.CustomActivityContainerSetting, DravaZoWorkflow\",\"Id\":\"{custom}\",\"CustomActivityTypeName\":\"Acme.CodeLookup\",\"Parameters\":{{\"Since\":\"2024-01-01T10:00:00+02:00\"}}}}"), session.Version));
+        Assert.Equal("2024-01-01T10:00:00+02:00", (string?)Setting(session, custom)["Parameters"]!["Since"]);
     }
 }
