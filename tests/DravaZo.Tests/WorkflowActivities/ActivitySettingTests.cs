@@ -6,7 +6,7 @@ using static DravaZo.Tests.WorkflowActivities.ActivityWorkflow;
 namespace DravaZo.Tests.WorkflowActivities;
 
 /// <summary>
-/// The setting property panels (job C4): each edit goes through WorkflowDocumentSession.Execute and
+/// The setting property panels: each edit goes through WorkflowDocumentSession.Execute and
 /// is undone again.
 /// </summary>
 public class ActivitySettingTests

@@ -6,7 +6,7 @@ using static DravaZo.Tests.WorkflowActivities.ActivityWorkflow;
 namespace DravaZo.Tests.WorkflowActivities;
 
 /// <summary>
-/// Transformer and filter list edits (job C5) on the MLLP sender, whose private hosts do not exist
+/// Transformer and filter list edits on the MLLP sender, whose private hosts do not exist
 /// yet: the first add creates them, Undo removes them again.
 /// </summary>
 public class TransformerListTests

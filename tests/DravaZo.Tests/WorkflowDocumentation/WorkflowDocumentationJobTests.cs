@@ -8,7 +8,7 @@ using Newtonsoft.Json.Linq;
 
 namespace DravaZo.Tests.WorkflowDocumentation;
 
-/// <summary>One test a job (C6, C7, C9, C10), through the library as a caller uses it.</summary>
+/// <summary>One test a job, through the library as a caller uses it.</summary>
 public class WorkflowDocumentationJobTests
 {
     internal static readonly Guid Receiver = Guid.Parse("6b1f4c1e-0000-4000-8000-000000000001");
