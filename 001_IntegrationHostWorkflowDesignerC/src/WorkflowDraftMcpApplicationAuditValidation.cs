@@ -93,7 +93,8 @@ internal static class WorkflowDraftMcpApplicationAuditValidation
 
     /// <summary>
     /// Accepts only round-trip "O" text with a zero offset that formats back to the identical
-    /// string, so "Z" with seven fraction digits passes and "+00:00" or fewer digits fail.
+    /// string, so "+00:00" with seven fraction digits, as the records write it, passes and "Z" or
+    /// fewer digits fail.
     /// </summary>
     internal static bool TryCanonicalUtc(string value, out DateTimeOffset parsed) =>
         DateTimeOffset.TryParseExact(
