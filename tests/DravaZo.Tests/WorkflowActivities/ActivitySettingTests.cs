@@ -1,5 +1,9 @@
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
 using IntegrationHost.WorkflowDesigner.Core;
 using IntegrationHost.WorkflowDesigner.Core.Commands;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using static DravaZo.Tests.WorkflowActivities.ActivityWorkflow;
 
@@ -69,6 +73,24 @@ public class ActivitySettingTests
     {
         ExecuteThenUndo(Load(), version => WorkflowCommandEnvelope.Create(new UpdateDatabaseSettingV1(DatabaseSender, "{\"MessageTemplate\":\"INSERT INTO t VALUES (@id, @name)\"}"), version), document =>
             Assert.Equal(new[] { "@id", "@name" }, Setting(document, DatabaseSender)["Parameters"]!.Select(row => (string?)row["Name"])));
+
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            ExecuteThenUndo(Load(), version => WorkflowCommandEnvelope.Create(new UpdateDatabaseSettingV1(DatabaseReceiver, "{\"PollingInterval\":1.5}"), version), document =>
+                Assert.Equal("00:00:01.5000000", (string?)Setting(document, DatabaseReceiver)["PollingInterval"]));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+
+        var session = Load();
+        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Setting(session, DatabaseReceiver).ToString(Formatting.None))));
+        ExecuteThenUndo(session, version => WorkflowCommandEnvelope.Create(new ManageWorkflowNamedTemplateV1(DatabaseReceiver, WorkflowInboundTemplateRole.DatabaseReceiverInputRow,
+            WorkflowNamedTemplateAction.ReplacePayload, "__canonical__", "", "", hash, Guid.NewGuid(), Guid.NewGuid()), version), document =>
+            Assert.Equal("", (string?)Setting(document, DatabaseReceiver)["ReceivedMessageTemplate"]));
     }
 
     [Fact]

@@ -5,13 +5,13 @@ namespace DravaZo.Tests.WorkflowActivities;
 
 /// <summary>
 /// The test workflow (Data/workflow-activities.json): an MLLP receiver whose activities are one of
-/// each sender kind and a Custom Activity, plus a Timer and a Directory Scan receiver.
+/// each sender kind and a Custom Activity, plus a Timer, a Directory Scan and a Database receiver.
 /// </summary>
 internal static class ActivityWorkflow
 {
     internal static readonly Guid Receiver = Id(1), MllpSender = Id(2), HttpSender = Id(3), WebServiceSender = Id(4),
         DatabaseSender = Id(5), DicomSender = Id(6), ServiceBusSender = Id(7), CodeSender = Id(8), CustomActivity = Id(9),
-        FileWriter = Id(10), TimerReceiver = Id(11), DirectoryReceiver = Id(12), NewHost = Id(100);
+        FileWriter = Id(10), TimerReceiver = Id(11), DirectoryReceiver = Id(12), DatabaseReceiver = Id(13), NewHost = Id(100);
 
     internal static Guid Id(int number) => Guid.Parse($"5a1d0000-0000-4000-8000-{number:x12}");
 
