@@ -206,7 +206,7 @@ internal static class TimerSettingSemantics
                 return false;
             }
         }
-        else if (!double.TryParse(token.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out totalSeconds))
+        else if (!double.TryParse(token.ToString(Formatting.None), NumberStyles.Float, CultureInfo.InvariantCulture, out totalSeconds))
         {
             return false;
         }
