@@ -429,6 +429,8 @@ namespace MessageEditor
             List<StructureField> fields = messageStructureParser.Fields;
             messageStructureParser.SetFromFields(fields);
             currentMessage = new Message(messageStructureParser.Text, MessageTypes.MessageStructure);
+            // No control raised this text, so none is skipped, not even the one that typed last.
+            lastUpdatedControlId = Guid.Empty;
 
             await UpdateControls(immediate: true);
             await Hightlighter.UpdateSelectionPathControlsMultiSelect();

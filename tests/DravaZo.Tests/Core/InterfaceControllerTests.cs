@@ -114,6 +114,10 @@ public class InterfaceControllerTests
         Assert.Equal(MessageTypes.HL7V2, sample.Received.Single().MessageType);
         Assert.Equal("PatientIdentification/Sex", controller.messageStructureParser.GetFieldByMessageTypePath("PID-8", MessageTypes.HL7V2).StructurePath);
         Assert.Equal(1, changed);
+
+        controller.messageStructureParser.GetFieldByMessageTypePath("PID-8", MessageTypes.HL7V2).Name = "Gender";
+        await controller.UpdateMessageFromTheFields();
+        Assert.Contains("\tGender", outline.Received.Single().Text);
     }
 
     private sealed class Editor : IMessageHighlighterControl, IMessageContainerControl
