@@ -21,12 +21,12 @@ namespace MessageEditor
             {
 
                 var inMessage = editorInitialization.Message();
-                CurrentMessage = new Message(inMessage.Text, inMessage.MessageType);
-                // The parser is created from an empty message of the same type, so only the type
-                // selects the parser; the text is set on it afterwards.
-                messageParser = MessageParser.GetMessageParser(new Message("", inMessage.MessageType));
                 if (inMessage != null)
                 {
+                    CurrentMessage = new Message(inMessage.Text, inMessage.MessageType);
+                    // The parser is created from an empty message of the same type, so only the type
+                    // selects the parser; the text is set on it afterwards.
+                    messageParser = MessageParser.GetMessageParser(new Message("", inMessage.MessageType));
                     messageParser.SetMessage(inMessage.Text);
                     language = GetMessageTypeStringFromMessageType(inMessage.MessageType);
                     isJson = (inMessage.MessageType == MessageTypes.JSON);

@@ -56,6 +56,14 @@ public sealed class EditorInteractionTests : IDisposable
     };
 
     [Fact]
+    public void An_editor_whose_initialization_gives_no_message_starts_empty()
+    {
+        var empty = context.Render<MyEditor>(parameters => parameters.Add(p => p.EditorInitialization, new EditorInitialization { Message = () => null! }));
+
+        empty.WaitForAssertion(() => Assert.Equal(string.Empty, monaco.Texts[empty.Instance.NameControlId]), TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
     public async Task Typing_an_opener_raises_expression_started()
     {
         monaco.Texts[Id] = Template + " ${";
