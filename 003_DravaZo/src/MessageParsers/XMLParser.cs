@@ -265,7 +265,7 @@ namespace DravaZo.MessageParsers
                 while (stringReader.Read())
                 {
                     // Check if we have the closing node
-                    if (stringReader.NodeType == XmlNodeType.EndElement && stringReader.LocalName.ToUpper() == "EMPLOYEE")
+                    if (stringReader.NodeType == XmlNodeType.EndElement && stringReader.LocalName.ToUpper() == xElement.Name.LocalName.ToUpper())
                     {
                         // Capture the line number.
                         endLine = reader.LineNumber;
@@ -286,9 +286,9 @@ namespace DravaZo.MessageParsers
                 return element.Name.LocalName;
             }
 
-            // Counts earlier siblings with the same local name only, so differently named siblings
-            // don't affect the index.
-            int count = element.ElementsBeforeSelf(element.Name.LocalName).Count();
+            // Counts earlier siblings with the same name, namespace included, so differently named
+            // siblings don't affect the index.
+            int count = element.ElementsBeforeSelf(element.Name).Count();
             if (count > 0)
             {
                 return string.Format("{0}/{1}[{2}]", GetPathAtLocation(element.Parent), element.Name.LocalName, count + 1);
@@ -711,7 +711,7 @@ namespace DravaZo.MessageParsers
                                 else
                                 {
                                     //We're creating a structure field for a node that repeated earlier in the message, therefore lookup and add to the repeat field children
-                                    GetInterfaceStructure(node, newStructureField.Children, path, options, commonFields, (StructureFieldUI)repeatSiblingField.Children.FirstOrDefault(p => p.Name.Equals(node.Name, StringComparison.OrdinalIgnoreCase)), maxSampleValuesPerField);
+                                    GetInterfaceStructure(node, newStructureField.Children, path, options, commonFields, (StructureFieldUI)repeatSiblingField.Children.FirstOrDefault(p => p.Name.Equals(node.LocalName, StringComparison.OrdinalIgnoreCase)), maxSampleValuesPerField);
                                 }
 
                                 break;

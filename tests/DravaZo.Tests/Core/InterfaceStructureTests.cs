@@ -30,6 +30,7 @@ public class InterfaceStructureTests
     [InlineData(MessageTypes.JSON, "{\"patient\":{\"id\":7,\"name\":\"Jim\",\"phones\":[\"1\",\"2\"]}}", "patient.phones", "patient\n\tid\n\tname\n\tphones\n")]
     [InlineData(MessageTypes.CSV, "id,name\r\n7,Jim\r\n8,Ann\r\n", "[1]", "id\nname\n")]
     [InlineData(MessageTypes.JSON, "[{\"name\":\"Jim\",\"id\":7},{\"name\":\"Ann\",\"id\":8}]", "[0].name", "name\nid\n")]
+    [InlineData(MessageTypes.XML, "<r xmlns:p=\"urn:p\"><rec><p:name>Jim</p:name></rec><rec><p:name>7</p:name></rec></r>", "r/rec/name", "r\n\trec\n\t\tname\n")]
     [InlineData(MessageTypes.CSV, "id,name\r\n7,Jim\r\n8,Ann,\r\n", "[1]", "id\nname\n")]
     public async Task A_sample_message_gives_a_structure_and_the_structure_gives_the_sample_back(MessageTypes type, string text, string repeatedPath, string outline)
     {

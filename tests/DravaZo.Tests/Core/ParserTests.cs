@@ -8,6 +8,7 @@ public class ParserTests
 {
     [Theory]
     [InlineData(MessageTypes.XML, "<patient id=\"7\">\n  <name>Jim</name>\n  <phone>1</phone>\n  <phone>2</phone>\n</patient>", 4, 6, "patient/phone[2]", 4, 3)]
+    [InlineData(MessageTypes.XML, "<patient xmlns=\"urn:p\">\n  <phone>1</phone>\n  <phone>2</phone>\n</patient>", 3, 6, "patient/phone[2]", 3, 3)]
     [InlineData(MessageTypes.JSON, "{\n  \"patient\": {\n    \"name\": \"Jim\",\n    \"phones\": [\"1\", \"2\"]\n  }\n}", 3, 9, "patient.name", 3, 5)]
     [InlineData(MessageTypes.CSV, "id,name\r\n7,Jim\r\n8,Ann\r\n", 3, 3, "[1 3]", 3, 3)]
     [InlineData(MessageTypes.MessageStructure, "Patient\n\tName\n\tPhone\nVisit\n", 3, 3, "Patient/Phone", 3, 2)]
@@ -19,6 +20,15 @@ public class ParserTests
         var location = parser.GetLocationByPath(path);
         Assert.Equal((pathLine, pathColumn), (location.Line, location.Column));
         Assert.Null(parser.GetLocationByPath("nothing/here"));
+    }
+
+    [Fact]
+    public void An_xml_element_end_line_is_the_line_of_its_closing_tag()
+    {
+        var text = "<patient>\n  <phones>\n    <phone>1</phone>\n  </phones>\n</patient>";
+        var phones = System.Xml.Linq.XDocument.Parse(text, System.Xml.Linq.LoadOptions.SetLineInfo).Root.Element("phones");
+
+        Assert.Equal(4, new XMLParser(text).GetXelementEndLineNo(phones));
     }
 
     [Fact]
